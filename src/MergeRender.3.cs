@@ -413,7 +413,7 @@ namespace PerfMod
                     if (!s_farMeshData.TryGetValue(pt.Mesh, out FarMeshData md) || md == null) continue;
                     var j = new FarJob { Piece = fp, Data = md, Mats = pt.Mats, Local = pt.Local };
                     j.Proto.Layer = pt.Layer;
-                    j.Proto.TakeRenderer(pt.Rend);
+                    j.Proto.TakeRenderer(pt.Renderer);
                     j.Proto.Frozen = fp.T.Foliage;
                     // Snow from 0.25 to 1 is mapped onto 0 to 1 and rounded to steps of
                     // 1/SettleSeconds, so nearby snow values share a level.

@@ -370,8 +370,8 @@ namespace PerfMod { internal static partial class MergeRender {
                                 Simplify(lod, FarLevels[l], false); Pack(lod); r.Levels[l].Add(lod); prev = lod;
                             } }
                     }
-                    long fcb = cj(r.Levels[0]);
-                    for (int l = 1; l < FarLevels.Length; l++) { long cb = cj(r.Levels[l]);
+                    long fcb = FarTriTotal(r.Levels[0]);
+                    for (int l = 1; l < FarLevels.Length; l++) { long cb = FarTriTotal(r.Levels[l]);
                         // A level is dropped unless it costs at most MinLevelSaving times the last
                         // kept level. fcb tracks that kept level, so savings are compared against
                         // the real predecessor.

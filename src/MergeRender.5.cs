@@ -450,7 +450,7 @@ namespace PerfMod
             // A null entry marks this hash as attempted, so a template that fails is not retried
             // every tick.
             s_moverProtos[hash] = null;
-            FarTemplate t = Template(hash, autoRules: true, rock: false);
+            FarTemplate t = Template(hash, mover: true, foliage: false);
             if (t == null) return null;
             bool ready = true;
             foreach (var p in t.Parts)
@@ -461,18 +461,18 @@ namespace PerfMod
             var jobs = new List<FarJob>();
             foreach (var p in t.Parts)
             {
-                if (p.FromLod) continue;
+                if (p.Snow) continue;
                 FarMeshData src = s_farMeshData[p.Mesh]; //MeshData() put it there a moment ago
                 if (src == null) continue;
                 var job = new FarJob { Piece = new FarPiece { T = t, Pos = Vector3.zero, Rot = Quaternion.identity, Scale = Vector3.one }, Data = src, Mats = p.Mats, Local = p.Local };
-                job.Proto.Layer = p.Layer; job.Proto.TakeRenderer(p.Ren);
+                job.Proto.Layer = p.Layer; job.Proto.TakeRenderer(p.Renderer);
                 foreach (Material m in p.Mats) job.Keys.Add(MatKey(m));
                 jobs.Add(job);
             }
             FarCell ly = FarAssemble(0, Vector3.zero, jobs);
             if (ly == null) return null;
             foreach (FarGroup g in ly.Groups) { Simplify(g, FarCluster, false); Pack(g); }
-            var go = MakeFarObject($"far ship model {hash}", Vector3.zero, ly.Groups);
+            var go = MakeFarObject($"far ship model {hash}", Vector3.zero, ly.Groups, null);
             go.SetActive(false);
             return s_moverProtos[hash] = go;
         }

@@ -144,7 +144,7 @@ namespace PerfMod
                     p.Cell.LastChange = -100f;
                     continue;
                 }
-                if (IndexWriteMode == IndexWrites.Shadow)
+                if (IndexWriteMode == IndexWrites.Full)
                 {
                     ShadowWrite(rg, visible);
                     continue;

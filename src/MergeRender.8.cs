@@ -191,7 +191,7 @@ namespace PerfMod
             VizApply();
         }
 
-        private static void VizPieces(ref int pieces, ref int onScreen)
+        private static List<WearNTear> AllPieces()
         {
             // The registry Harmony made when the pieces were patched: it already holds exactly the
             // game's building pieces, so there are no Finds to be had while this runs four times a second.
@@ -200,7 +200,12 @@ namespace PerfMod
                 s_allPiecesLooked = true;
                 s_allPieces = AccessTools.Field(typeof(WearNTear), "s_allInstances")?.GetValue(null) as List<WearNTear>;
             }
-            var all = s_allPieces ?? new List<WearNTear>(UnityEngine.Object.FindObjectsByType<WearNTear>(FindObjectsSortMode.None));
+            return s_allPieces ?? new List<WearNTear>(UnityEngine.Object.FindObjectsByType<WearNTear>(FindObjectsSortMode.None));
+        }
+
+        private static void VizPieces(ref int pieces, ref int onScreen)
+        {
+            var all = AllPieces();
             foreach (var w in all)
             {
                 if (w == null) continue;

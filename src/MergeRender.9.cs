@@ -308,7 +308,7 @@ namespace PerfMod
             public bool SyncScale;
             public bool Foliage;
             public float CullK;
-            public readonly List<(Mesh, Material[], Matrix4x4, int, MeshRenderer, bool)> Parts = new List<(Mesh, Material[], Matrix4x4, int, MeshRenderer, bool)>();
+            public readonly List<(Mesh Mesh, Material[] Mats, Matrix4x4 Local, int Layer, MeshRenderer Renderer, bool Snow)> Parts = new List<(Mesh Mesh, Material[] Mats, Matrix4x4 Local, int Layer, MeshRenderer Renderer, bool Snow)>();
         }
         #endregion
         #region Results
@@ -567,13 +567,7 @@ namespace PerfMod
                 // piece or queue keeps pointing at objects from the previous session.
                 if (ZNetScene.instance == null)
                 {
-                    DestroyCells();
-                    s_pieces.Clear();
-                    s_queue.Clear();
-                    s_queued.Clear();
-                    s_later.Clear();
-                    s_suspended.Clear();
-                    s_validateList.Clear();
+                    DropPieces();
                     FarReset();
                     return;
                 }

@@ -18,8 +18,6 @@ namespace PerfMod
     // rewritten and the new objects are shown.
     internal static partial class MergeRender
     {
-        private static int s_jobFallbacks;
-
         // Prepare the build of a cell over several frames. The build is marked failed when a
         // piece mesh is not readable or there is nothing to merge.
         private static IEnumerator<bool> Prepare(Build b, List<MPiece> pieces)

@@ -145,7 +145,7 @@ internal static partial class MergeRender
     /// 2^60, the same kind of offset for small chunk keys, kept apart from the foliage offset.
     /// </summary>
     private const long SmallOffset = 1152921504606846976L;
-    private static readonly Dictionary<long, (int, int, int)> s_superMeta = new();
+    private static readonly Dictionary<long, (int tier, int gx, int gz)> s_superMeta = new();
     internal static int FarUploadVertsPerFrame;
     private const int FarLoadsPerSecond = 48;
     private const int RealizeVertsPerPass = 150000;
@@ -217,7 +217,7 @@ internal static partial class MergeRender
     private static readonly List<long> s_wantRes = new();
     private static readonly List<KeyValuePair<float, long>> s_wantCand = new();
     private static readonly Comparison<KeyValuePair<float, long>> s_byKey;
-    private static readonly Queue<(long, uint, List<FarEntry>)> s_areaQueue = new();
+    private static readonly Queue<(long area, uint hash, List<FarEntry> list)> s_areaQueue = new();
     private static float s_remoteForgetNext;
     private const float SettleSeconds = 10f;
     private static readonly HashSet<long> s_refilling = new();

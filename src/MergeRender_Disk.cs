@@ -53,7 +53,7 @@ internal static partial class MergeRender
                 && !(s_supers.TryGetValue(superId, out var superCell) && (superCell.Built || superCell.Building))) {
                 // The block is held while its chunks are, or while one is still to be made.
                 freeDist = s_superMeta.TryGetValue(superId, out var mt)
-                    ? Utils.DistanceXZ(new Vector3((mt.X + 0.5f) * SizeOf(mt.Level), 0, (mt.Z + 0.5f) * SizeOf(mt.Level)), refPos) : 1e6f;
+                    ? Utils.DistanceXZ(new Vector3((mt.gx + 0.5f) * SizeOf(mt.tier), 0, (mt.gz + 0.5f) * SizeOf(mt.tier)), refPos) : 1e6f;
                 reach = BuildLoadRange + FarLoadMargin + SizeOf(0);
             } else continue;
             // Anything still within reach is kept, even over the cap, so it is not deleted and
@@ -459,18 +459,19 @@ internal static partial class MergeRender
             MatKey = g.MatKey, Layer = g.Layer, Shadow = g.Shadow, Receive = g.Receive,
             LightProbe = g.LightProbe, ReflProbe = g.ReflProbe, SnowLevel = g.SnowLevel, Frozen = g.Frozen, Tri = tri2,
         };
-        r.Pos = ck(g.Pos); r.Nrm = ck(g.Nrm); r.Tan = ck(g.Tan); r.Col = ck(g.Col);
-        for (var c = 0; c < 4; c++) r.U[c] = ck(g.U[c]);
+        r.Pos = Cv(g.Pos, n, keep); r.Nrm = Cv(g.Nrm, n, keep); r.Tan = Cv(g.Tan, n, keep); r.Col = Cv(g.Col, n, keep);
+        for (var c = 0; c < 4; c++) r.U[c] = Cv(g.U[c], n, keep);
         return r;
+    }
 
-        T[] ck<T>(T[] all)
-        {
-            // An attribute array missing or of the wrong length is dropped, not cut.
-            if (all == null || all.Length != n) return null;
-            var res = new T[keep.Count];
-            for (var k = 0; k < res.Length; k++) res[k] = all[keep[k]];
-            return res;
-        }
+    // One per-vertex array cut down to the kept vertices, in keep's order.
+    private static T[] Cv<T>(T[] all, int n, List<int> keep)
+    {
+        // An attribute array missing or of the wrong length is dropped, not cut.
+        if (all == null || all.Length != n) return null;
+        var res = new T[keep.Count];
+        for (var k = 0; k < res.Length; k++) res[k] = all[keep[k]];
+        return res;
     }
 
     // === Worlds on servers ===

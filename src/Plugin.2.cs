@@ -8,6 +8,7 @@ using System.Threading;
 using BepInEx;
 using BepInEx.Bootstrap;
 using BepInEx.Configuration;
+using BepInEx.Logging;
 using HarmonyLib;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -258,6 +259,7 @@ namespace PerfMod
             // FarNet ticks even without graphics, so a dedicated server can still serve far
             // records.
             FarNet.Tick();
+            ZoneUnload.Tick();
             if (Headless) return;
             FarLandsLink.CleanBuildingClaims();
             // The key is ignored while the console or chat has focus, so typing doesn't cycle the

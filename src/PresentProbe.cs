@@ -10,6 +10,9 @@ namespace PerfMod
     // hooks. The time spent between them is accumulated per frame.
     internal static partial class PresentProbe
     {
+        // The marker types of the two hooks.
+        private struct Before { }
+        private struct After { }
         private static long s_t;
         private static double s_ms;
         // Returns and resets the accumulated time.
