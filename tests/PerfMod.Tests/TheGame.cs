@@ -41,5 +41,13 @@ namespace PerfMod.Tests
             GameMain.Frames(lines.Length + 3);
             return Output().Substring(from);
         }
+
+        // Runs frames until the game's clock has moved on by the given seconds.
+        public static void Wait(float seconds)
+        {
+            _ = Root;
+            float until = UnityEngine.Time.time + seconds;
+            while (UnityEngine.Time.time < until) GameMain.Frames(1);
+        }
     }
 }
