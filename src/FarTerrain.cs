@@ -162,7 +162,12 @@ namespace PerfMod {
                 if (bytes == null) {
                     continue;
                 }
-                var z = Parse(bytes);
+                ZoneEdits z;
+                try {
+                    z = Parse(bytes);
+                } catch (Exception) {
+                    z = null; // cut short or not compressed: counted unreadable, and the rest still read
+                }
                 if (z == null) {
                     bad++;
                     continue;

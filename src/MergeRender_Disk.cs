@@ -75,9 +75,10 @@ internal static partial class MergeRender
             if (total <= target) break;
             if (n >= 2000) break; // The rest next time: the scan runs again on its own
             var f = item.Value;
+            var len = f.Length; // read first: a deleted file has no length to read
             // A file that cannot be deleted is skipped and its size is not taken off the total.
             try { f.Delete(); } catch { continue; }
-            total -= f.Length;
+            total -= len;
             n++;
             if (f.Extension != ".far") continue;
             var fn = Path.GetFileNameWithoutExtension(f.Name);

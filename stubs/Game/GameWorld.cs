@@ -18,7 +18,8 @@ public static partial class GameWorld
         new ZRoutedRpc();
         var net = new GameObject("_NetScene");
         ZNet znet = net.AddComponent<ZNet>();
-        znet.m_dedicated = o.Batch;
+        // A dedicated server runs without graphics, in batch mode or not.
+        znet.m_dedicated = o.Batch || o.NoGraphics;
         if (o.Connect != null) znet.Join(o.Connect);
         else
         {
@@ -36,6 +37,7 @@ public static partial class GameWorld
         scene.AddPrefab(Piece("wood_floor", Box(new Vector3(2f, 0.2f, 2f), true), wood));
         scene.AddPrefab(Piece("stone_wall", Box(new Vector3(2f, 2f, 1f), false), stone));
         scene.AddPrefab(Piece("stone_floor", Box(new Vector3(2f, 0.5f, 2f), false), stone));
+        scene.AddPrefab(Piece("stone_carved", Carved(), stone));
         GameObject chest = Piece("chest", Box(new Vector3(1f, 0.6f, 0.6f), true), wood);
         Container c = chest.AddComponent<Container>();
         c.m_closed = Part(chest, "closed", Box(new Vector3(1f, 0.1f, 0.6f), true), wood, new Vector3(0f, 0.35f, 0f));
@@ -44,10 +46,13 @@ public static partial class GameWorld
         raft.AddComponent<Rigidbody>();
         raft.AddComponent<ZSyncTransform>();
         scene.AddPrefab(raft);
-        GameObject tree = Prefab("beech");
-        tree.AddComponent<TreeBase>();
-        Part(tree, "trunk", Box(new Vector3(0.6f, 8f, 0.6f), false), wood, new Vector3(0f, 4f, 0f));
-        scene.AddPrefab(tree);
+        GameObject item = Prefab("wood");
+        item.AddComponent<ItemDrop>();
+        item.AddComponent<Rigidbody>();
+        item.AddComponent<ZSyncTransform>();
+        scene.AddPrefab(item);
+        scene.AddPrefab(Tree("beech", wood));
+        scene.AddPrefab(Rock("rock", stone));
         GameObject terrain = Prefab("_TerrainCompiler");
         terrain.AddComponent<TerrainComp>();
         scene.AddPrefab(terrain);
@@ -55,7 +60,7 @@ public static partial class GameWorld
         net.AddComponent<Game>();
         var cam = new GameObject("Main Camera") { tag = "MainCamera" };
         cam.AddComponent<Camera>();
-        if (!o.Batch)
+        if (!znet.m_dedicated)
         {
             var player = new GameObject("Player");
             player.transform.position = Ground(0f, 0f);
@@ -139,6 +144,9 @@ public static partial class GameWorld
     {
         string[] w = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
         if (w.Length == 0) return false;
+        if (Terrain(w)) return true;
+        if (PieceAction(w)) return true;
+        if (FoliageAction(w)) return true;
         if (w[0] == "goto" && w.Length == 3)
         {
             Transform t = Player.m_localPlayer ? Player.m_localPlayer.transform : Camera.main?.transform;

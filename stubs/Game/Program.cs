@@ -3,6 +3,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using BepInEx;
 using BepInEx.Bootstrap;
@@ -122,6 +123,8 @@ public static partial class GameMain
                 case "quit": s_quit = true; return;
                 case "wait": s_waitUntil = Time.time + float.Parse(w[1], CultureInfo.InvariantCulture); return;
                 case "key": Input.Press(Enum.Parse<KeyCode>(w[1], true)); return;
+                // What a player would read on screen: the text the last frame's GUI drew.
+                case "screen": foreach (string l in Engine.GuiLabels.Distinct()) System.Console.WriteLine("[Screen] " + l.Replace("\n", "\n[Screen] ")); return;
             }
             if (!GameWorld.Command(line)) Console.instance.TryRunCommand(line);
         }

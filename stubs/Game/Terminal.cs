@@ -1,6 +1,5 @@
 // Stand-in for the game: its console and commands, the chat, and the messages on screen.
 using System.Collections.Generic;
-using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -50,15 +49,10 @@ public partial class Terminal : MonoBehaviour
         }
     }
 
-    // Registers the game's own commands; plug-ins add theirs after it.
+    // Sets up the console; plug-ins add their commands after it.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static void InitTerminal()
     {
-        new ConsoleCommand("help", "- the commands", args =>
-        {
-            foreach (var c in commands.Values.OrderBy(c => c.Command))
-                args.Context.AddString(c.Command + " " + c.Description);
-        });
     }
 
     // The console's text goes to standard output.

@@ -1,5 +1,6 @@
 // Stand-in for the game: water volumes, their waves, and the things that float in them.
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -12,7 +13,7 @@ public interface IWaterInteractable
 }
 
 // A zone's water: a 64 m box at the water level whose depth at each corner follows the ground.
-// Each frame it finds the characters over it and sets their liquid level from its waves.
+// Each frame it finds the characters and dropped items over it and sets their liquid level from its waves.
 public partial class WaterVolume : MonoBehaviour
 {
     public static readonly List<WaterVolume> Instances = new List<WaterVolume>();
@@ -66,9 +67,9 @@ public partial class WaterVolume : MonoBehaviour
             UpdateGlobals();
         }
         Bounds b = m_collider.bounds;
-        foreach (Character c in Character.s_characters)
+        foreach (IWaterInteractable c in Character.s_characters.Concat<IWaterInteractable>(ItemDrop.s_instances))
         {
-            Vector3 p = c.transform.position;
+            Vector3 p = c.GetTransform().position;
             bool over = p.x >= b.min.x && p.x < b.max.x && p.z >= b.min.z && p.z < b.max.z;
             if (over && !m_inWater.Contains(c)) m_inWater.Add(c);
             else if (!over) m_inWater.Remove(c);
@@ -177,4 +178,16 @@ public partial class WaterVolume : MonoBehaviour
         float t = time * speed;
         return (Troch(t + coord.y * length, sharp) * Troch(t * 0.123f + coord.x * 0.13123f * length, sharp) - 0.2f) * height;
     }
+}
+
+// A dropped item: it floats on the water it lies in.
+public partial class ItemDrop : MonoBehaviour, IWaterInteractable
+{
+    public static readonly List<ItemDrop> s_instances = new List<ItemDrop>();
+    public float m_liquidLevel = -10000f;
+
+    void Awake() => s_instances.Add(this);
+    void OnDestroy() => s_instances.Remove(this);
+    public Transform GetTransform() => transform;
+    public void SetLiquidLevel(float level, LiquidType type, Component liquidObj) => m_liquidLevel = level;
 }

@@ -40,7 +40,7 @@ public partial class ZoneSystem : MonoBehaviour
             Destroy(m_zones[z]);
             m_zones.Remove(z);
         }
-        // One coarse heightmap, 1 km across, follows the player for the land beyond the zones.
+        // One coarse heightmap, 2.5 km across, follows the player for the land beyond the zones.
         if (Player.m_localPlayer && SystemInfo.graphicsDeviceType != UnityEngine.Rendering.GraphicsDeviceType.Null)
         {
             Vector3 c = GetZonePos(here);
@@ -48,7 +48,7 @@ public partial class ZoneSystem : MonoBehaviour
             {
                 m_distantLod = new GameObject("distant lod").AddComponent<Heightmap>();
                 m_distantLod.m_isDistantLod = true;
-                m_distantLod.m_width = 64;
+                m_distantLod.m_width = 160;
                 m_distantLod.m_scale = 16f;
                 m_distantLod.transform.position = c;
             }
@@ -109,13 +109,14 @@ public partial class Heightmap : MonoBehaviour
         ApplyModifiers();
     }
 
-    // Lays the world's terrain edits onto the heights and paint; the stand-in world keeps none,
-    // so the base heights stand and the mask keeps the plain ground colour.
+    // Lays the zone's terrain edits onto the heights and paint over the plain ground colour; the
+    // distant land is built without them.
     [MethodImpl(MethodImplOptions.NoInlining)]
     void ApplyModifiers()
     {
         for (int y = 0; y <= m_width; y++)
             for (int x = 0; x <= m_width; x++) m_paintMask.SetPixel(x, y, Color.black);
+        if (!m_isDistantLod) ApplyEdits();
         m_paintMask.Apply();
     }
 }

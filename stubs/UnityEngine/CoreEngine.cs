@@ -58,6 +58,7 @@ namespace UnityEngine
         // Waits out the rest of the frame's time at Application.targetFrameRate (or vSync), then advances Time.
         static void WaitAndUpdateTime()
         {
+            WaitForGpu();
             int fps = QualitySettings.vSyncCount > 0 && !Application.isBatchMode ? Screen.refreshRate / QualitySettings.vSyncCount : Application.targetFrameRate;
             if (fps > 0 && s_lastFrame >= 0)
             {
@@ -114,6 +115,7 @@ namespace UnityEngine
 
         static void FinishFrame()
         {
+            Draw();
             Object[] due = s_destroys.ToArray();
             s_destroys.Clear();
             foreach (Object o in due) DestroyNow(o);

@@ -1,0 +1,213 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+using System.Threading;
+using BepInEx.Configuration;
+using UnityEngine;
+using Xunit;
+
+namespace PerfMod.Tests
+{
+    // The links to the two other plug-ins. Each is installed as a user does it, its dll dropped into
+    // the plugins folder of a second game started with a folder of its own, so the shared game
+    // keeps none of it. The rules under the links are tried on the shared game.
+    public class Issue11OtherPluginsTests
+    {
+        // A second game, typed into and read as a player would.
+        sealed class SecondGame : IDisposable
+        {
+            readonly Process m_p;
+            readonly StringBuilder m_out = new StringBuilder();
+            public readonly string Root = Path.Combine(Path.GetTempPath(), "perfmod-i11-" + Guid.NewGuid().ToString("N"));
+
+            public SecondGame(string plugin, string settings)
+            {
+                Directory.CreateDirectory(Path.Combine(Root, "BepInEx", "plugins"));
+                Directory.CreateDirectory(Path.Combine(Root, "BepInEx", "config"));
+                File.Copy(Path.Combine(AppContext.BaseDirectory, plugin + ".dll"), Path.Combine(Root, "BepInEx", "plugins", plugin + ".dll"));
+                foreach (var kv in new Dictionary<string, string> { [plugin == "FarLands" ? "ru.ivest.farlands" : "com.renderheim"] = settings,
+                         [Plugin.Guid] = "[Far builds]\nEnabled = true\nPreset = High\n" })
+                    File.WriteAllText(Path.Combine(Root, "BepInEx", "config", kv.Key + ".cfg"), kv.Value);
+                var psi = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false };
+                foreach (string a in new[] { Path.Combine(AppContext.BaseDirectory, "Game.dll"), "--root", Root }) psi.ArgumentList.Add(a);
+                m_p = Process.Start(psi);
+                m_p.OutputDataReceived += (_, e) => { lock (m_out) m_out.Append(e.Data).Append('\n'); };
+                m_p.BeginOutputReadLine();
+            }
+
+            public string Output { get { lock (m_out) return m_out.ToString(); } }
+
+            public void Type(params string[] lines) { foreach (string l in lines) m_p.StandardInput.WriteLine(l); }
+
+            // Waits until the text has come out after the given point of the output.
+            public int WaitFor(string text, int from = 0)
+            {
+                for (int i = 0; i < 600; i++, Thread.Sleep(100))
+                {
+                    int at = Output.IndexOf(text, from, StringComparison.Ordinal);
+                    if (at >= 0) return at;
+                }
+                throw new TimeoutException("no '" + text + "' in:\n" + Output);
+            }
+
+            public void Dispose()
+            {
+                try { m_p.StandardInput.WriteLine("quit"); m_p.StandardInput.Close(); } catch (IOException) { }
+                if (!m_p.WaitForExit(30000)) m_p.Kill(true);
+                m_p.Dispose();
+                try { Directory.Delete(Root, true); } catch (IOException) { }
+            }
+        }
+
+        [Fact]
+        public void FarLandsIsFollowedWarnedOfAndHandedOff()
+        {
+            using var game = new SecondGame("FarLands", "[Buildings]\nEnabled = true\n");
+            game.WaitFor("Chainloader startup complete");
+            game.WaitFor("far builds: FarLands 1.0.0 found (its live reach read; land 4000 m, trees 2500 m; its far buildings on, to 2500 m, from 250 m)");
+            game.WaitFor("merged buildings: FarLands handoff connected");
+            int drawing = game.WaitFor("far builds: FarLands drawing (land 4000 m, its trees 2500 m)");
+            game.WaitFor("[Hud Center] " + FarLandsLink.BuildingsWarning);
+
+            // Its reach changed in its settings file while the game runs: the frontier follows.
+            string cfg = Path.Combine(game.Root, "BepInEx", "config", "ru.ivest.farlands.cfg");
+            File.WriteAllText(cfg, File.ReadAllText(cfg).Replace("TerrainDistance = 4000", "TerrainDistance = 1200"));
+            game.WaitFor("far builds: FarLands drawing (land 1200 m, its trees 1200 m)", drawing);
+            string text = File.ReadAllText(cfg);
+            int general = text.LastIndexOf("Enabled = true", StringComparison.Ordinal);
+            File.WriteAllText(cfg, text.Remove(general) + "Enabled = false" + text.Substring(general + "Enabled = true".Length));
+            int notDrawing = game.WaitFor("far builds: FarLands not drawing", drawing);
+
+            // The plug-in's far terrain stood down while FarLands drew, and is back now it doesn't.
+            game.Type("goto 300 0");
+            Assert.True(game.WaitFor("far terrain: edits", notDrawing) > notDrawing);
+            string log = game.Output;
+            Assert.DoesNotContain("far terrain: edits", log.Substring(0, notDrawing));
+            Assert.Single(log.Split('\n'), l => l.StartsWith("[Warning:" + Plugin.ModName + "] " + FarLandsLink.BuildingsWarning));
+            Assert.Contains(Plugin.ModName + ": " + FarLandsLink.BuildingsWarning, log);
+            Assert.DoesNotContain("not installed", log);
+        }
+
+        [Fact]
+        public void RenderHeimSettingsFeedTheFarViewAndAWordFallsBack()
+        {
+            using var game = new SecondGame("RenderHeim", "[Fog]\nFog Density Multiplier = thick\n\n[Camera]\nCamera Far Plane Distance = 5000\n");
+            game.WaitFor("Chainloader startup complete");
+            game.Type("spawn stone_wall 4", "wait 2", "quit");
+            game.WaitFor("far builds: RenderHeim found (fog x1, far plane 5000 m, its trees and rocks to 2000 m)");
+            game.WaitFor("> quit");
+            Assert.DoesNotContain("far terrain: edits", game.Output);
+        }
+
+        static readonly Type Link = typeof(FarLandsLink);
+        static void Set(string field, object value) => Link.GetField(field, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, value);
+
+        // A FarLands whose live reach throws: its Enabled setting decides, its land distance is the reach.
+        [Fact]
+        public void WhenTheLiveReadFailsItsSettingsDecide()
+        {
+            FieldInfo[] state = Link.GetFields(BindingFlags.NonPublic | BindingFlags.Static).Where(f => !f.IsInitOnly && !f.IsLiteral).ToArray();
+            object[] was = state.Select(f => f.GetValue(null)).ToArray();
+            try
+            {
+                var cfg = new ConfigFile(Path.Combine(TheGame.Root, "i11-farlands.cfg"));
+                ConfigEntry<bool> on = cfg.Bind("General", "Enabled", true, "");
+                Set("s_looked", true); Set("s_present", true); Set("s_told", false);
+                Set("s_enabled", on);
+                Set("s_terrain", cfg.Bind("General", "TerrainDistance", 3000f, ""));
+                Set("s_forest", cfg.Bind("General", "ForestDistance", 5000f, ""));
+                Set("s_active", (Func<bool>)(() => true));
+                Set("s_size", (Func<float>)(() => throw new NullReferenceException("its far land is not made yet")));
+                Set("s_next", -1f);
+                Assert.Equal(3000f, FarLandsLink.Reach);
+                Assert.Equal(3000f, FarLandsLink.ForestRange);
+                Assert.Contains("far builds: FarLands could not be read (its far land is not made yet)", TheGame.Output());
+                on.Value = false;
+                Set("s_next", -1f);
+                Assert.False(FarLandsLink.Drawing);
+                Assert.Equal(0f, FarLandsLink.Reach);
+                Set("s_enabled", null);
+                Set("s_next", -1f);
+                Assert.True(FarLandsLink.Drawing);
+            }
+            finally
+            {
+                for (int i = 0; i < state.Length; i++) state[i].SetValue(null, was[i]);
+            }
+        }
+
+        static object Get(object o, string name)
+        {
+            Type t = o as Type ?? o.GetType();
+            const BindingFlags all = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
+            return t.GetField(name, all)?.GetValue(o is Type ? null : o) ?? t.GetProperty(name, all)?.GetValue(o is Type ? null : o);
+        }
+
+        // Whether the piece's triangles are drawn in its merged mesh (a cut triangle points three
+        // times at one vertex).
+        static bool InMergedMesh(WearNTear w)
+        {
+            var pieces = (System.Collections.IDictionary)Get(typeof(MergeRender), "s_pieces");
+            if (!pieces.Contains(w)) return false;
+            foreach (object rg in (System.Collections.IEnumerable)Get(pieces[w], "Ranges"))
+            {
+                int[] ix = ((Mesh)Get(Get(rg, "G"), "Mesh")).GetIndices(0);
+                int start = (int)Get(rg, "Start"), count = (int)Get(rg, "Count");
+                for (int i = start; i < start + count; i += 3)
+                    if (ix[i] != ix[i + 1] || ix[i] != ix[i + 2]) return true;
+            }
+            return false;
+        }
+
+        // FarLands' two renderer writes, as its patched piece hider makes them, on a merged piece:
+        // at every step the piece is drawn once, by its renderer, by the merged mesh or by FarLands.
+        [Fact]
+        public void FarLandsWritesAndTheMergeAgreeOnWhatIsHidden()
+        {
+            MethodInfo read = Link.GetMethod("BeforeBuildingHide", BindingFlags.NonPublic | BindingFlags.Static);
+            MethodInfo write = Link.GetMethod("SetBuildingHidden", BindingFlags.NonPublic | BindingFlags.Static);
+            _ = TheGame.Root;
+            Vector3 me = Player.m_localPlayer.transform.position;
+            float x = Mathf.Floor(me.x / 64f) * 64f - 56f, z = Mathf.Floor(me.z / 64f) * 64f - 40f;
+            TheGame.Type(FormattableString.Invariant($"spawn stone_floor 1 {x} {z}"));
+            WearNTear w = null;
+            for (int i = 0; i < 20 && w == null; i++, TheGame.Wait(0.25f))
+                w = UnityEngine.Object.FindObjectsByType<WearNTear>(FindObjectsSortMode.None)
+                    .FirstOrDefault(p => Mathf.Abs(p.transform.position.x - x) < 0.1f && Mathf.Abs(p.transform.position.z - z) < 0.1f);
+            MeshRenderer r = w.m_new.GetComponent<MeshRenderer>();
+            try
+            {
+                for (int i = 0; i < 40 && !InMergedMesh(w); i++) TheGame.Wait(0.5f);
+                Assert.True(InMergedMesh(w) && r.forceRenderingOff);
+
+                // Switched on by FarLands while the merge draws it: its renderer stays off.
+                write.Invoke(null, new object[] { r, false });
+                Assert.True(r.forceRenderingOff);
+                Assert.False(FarLandsLink.BuildingHidden(r));
+
+                // Handed to FarLands: the merge lets go first, then FarLands switches it off.
+                Assert.False((bool)read.Invoke(null, new object[] { r }));
+                write.Invoke(null, new object[] { r, true });
+                TheGame.Wait(3f);
+                Assert.True(r.forceRenderingOff && FarLandsLink.BuildingHidden(r));
+                Assert.False(InMergedMesh(w));
+
+                // Back from FarLands: its own renderer shows until the merge takes it again.
+                write.Invoke(null, new object[] { r, false });
+                Assert.False(r.forceRenderingOff || InMergedMesh(w));
+                for (int i = 0; i < 20 && !InMergedMesh(w); i++) TheGame.Wait(0.5f);
+                Assert.True(InMergedMesh(w) && r.forceRenderingOff);
+            }
+            finally
+            {
+                if (FarLandsLink.BuildingHidden(r)) write.Invoke(null, new object[] { r, false });
+                ZNetScene.instance.Destroy(w.gameObject);
+                TheGame.Wait(1f);
+            }
+        }
+    }
+}
