@@ -24,9 +24,12 @@ namespace PerfMod.Tests
         static List<WearNTear> Pieces(Vector3 at, string prefab = null) => UnityEngine.Object.FindObjectsByType<WearNTear>(FindObjectsSortMode.None)
             .Where(w => In(w.transform.position, at) && (prefab == null || Utils.GetPrefabName(w.name) == prefab)).ToList();
 
+        // The pieces of that kind in the block once the new ones stand.
         static List<WearNTear> Spawn(string prefab, int n, Vector3 at, float x, float z)
         {
+            int had = Pieces(at, prefab).Count;
             TheGame.Type($"spawn {prefab} {n} {at.x + x} {at.z + z}");
+            for (float end = Time.time + 5f; Pieces(at, prefab).Count < had + n && Time.time < end;) TheGame.Wait(0.1f);
             return Pieces(at, prefab);
         }
 

@@ -265,6 +265,7 @@ namespace PerfMod.Tests
         public void CachesOfWorldsNotPlayedFor60DaysGo()
         {
             string dir = Far.Dir, other = Path.Combine(Path.GetDirectoryName(dir), "123-32"), recent = other + "4";
+            DateTime written = Directory.GetLastWriteTimeUtc(dir);
             Directory.CreateDirectory(other);
             Directory.CreateDirectory(recent);
             Directory.SetLastWriteTimeUtc(other, DateTime.UtcNow.AddDays(-61));
@@ -275,6 +276,7 @@ namespace PerfMod.Tests
             Assert.True(Directory.Exists(recent));
             Assert.True(Directory.Exists(dir));
             Directory.Delete(recent);
+            Directory.SetLastWriteTimeUtc(dir, written);
         }
 
         [Fact]

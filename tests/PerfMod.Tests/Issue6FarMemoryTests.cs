@@ -138,14 +138,16 @@ namespace PerfMod.Tests
             Far.On(() =>
             {
                 Far.Base();
+                int from = TheGame.Output().Length;
                 Far.Goto(Far.Away);
-                Assert.True(Far.Until(() => Far.Cell() is object c && (bool)Far.F(c, "Evicted"), 40f));
+                // Evicted, and counted as a stub in the periodic line.
+                Assert.True(Far.Until(() => Far.Cell() is object c && (bool)Far.F(c, "Evicted") && Regex.IsMatch(TheGame.Output().Substring(from),
+                    @"far mem: cells \d+ with arrays \(\d+k vertices\) \+ [1-9]\d* stubs"), 40f));
                 object cell = Far.Cell();
                 Assert.Null(Far.F(((IList)Far.F(cell, "Groups"))[0], "Packed"));
                 Far.Call("RequestRefill", cell);
                 Assert.True(Far.Until(() => !(bool)Far.F(cell, "Evicted"), 10f));
                 Assert.NotNull(Far.F(((IList)Far.F(cell, "Groups"))[0], "Packed"));
-                Assert.Matches(@"far mem: cells \d+ with arrays \(\d+k vertices\) \+ [1-9]\d* stubs", TheGame.Output());
             });
         }
 
