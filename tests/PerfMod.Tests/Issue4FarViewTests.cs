@@ -242,12 +242,12 @@ namespace PerfMod.Tests
                     return p;
                 }).ToArray();
                 // What the drive scan hands over: the folder's files, their sizes, the drive.
-                void Trim(long cap)
+                void Trim(long cap, long free = 1L << 40)
                 {
                     object scan = Far.New("DiskScan");
                     var found = new DirectoryInfo(dir).GetFiles().ToList();
                     Far.F(scan, "Files", found); Far.F(scan, "Total", found.Sum(f => f.Length));
-                    Far.F(scan, "Free", 1L << 40); Far.F(scan, "Drive", 1L << 41);
+                    Far.F(scan, "Free", free); Far.F(scan, "Drive", 1L << 41);
                     Far.Set("s_diskCap", cap);
                     Far.Call("DiskTrim", scan);
                 }
@@ -257,6 +257,11 @@ namespace PerfMod.Tests
                 Trim(2000L);
                 Assert.Equal(new[] { true, false, false, false }, files.Select(File.Exists));
                 Assert.Contains("what is within reach alone is over the cache cap", TheGame.Output().Substring(from));
+                // A drive short of a twentieth free takes no more writes until it has room again.
+                Trim(1L << 40, 50L << 30);
+                Assert.False(MergeRender.FarWriting);
+                Trim(1L << 40);
+                Assert.True(MergeRender.FarWriting);
             }
             finally { Far.Set("s_diskCap", cap); Far.Set("FarDiskBytes", bytes); Directory.Delete(dir, true); }
         }

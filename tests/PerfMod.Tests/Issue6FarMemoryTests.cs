@@ -96,6 +96,10 @@ namespace PerfMod.Tests
                 Assert.False((bool)Far.F(nearer, "Unloaded"));
                 Assert.False((bool)Far.F(farthest, "Unloaded"));
                 Assert.Contains("far builds: 1 chunks not drawn let go from the graphics card", TheGame.Output().Substring(from));
+                // A big chunk the player stands in is let go; one out of the loaded area is not.
+                float clear = (float)Far.Call("ClearDistance", 0f), inner = 0f;
+                Assert.True((bool)Far.Call("ChunkUnneeded", 0, me, 0f, clear, inner, me, true));
+                Assert.False((bool)Far.Call("ChunkUnneeded", 0, me, clear + 100f, clear, inner, me, true));
             }
             finally
             {
