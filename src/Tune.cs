@@ -220,7 +220,7 @@ namespace PerfMod
 
         // ---- measurement --------------------------------------------------------------
 
-        internal class Window
+        private class Window
         {
             public readonly List<float> Frames = new List<float>();     // frame times, ms
             public readonly List<float> Waits = new List<float>();      // of which waiting for the GPU, ms
@@ -234,35 +234,13 @@ namespace PerfMod
             public float WaitShare => Median > 0 ? Pct(Waits, 0.5f) / Median : 0f;
         }
 
-        internal static float Pct(List<float> v, float q)
+        private static float Pct(List<float> v, float q)
         {
             if (v.Count == 0) return 0f;
             var s = v.OrderBy(x => x).ToList();
             // Nearest rank on a sorted copy, so the caller's list order is untouched. With 5
             // frames, q = 0.99 picks index round(3.96) = 4, which is the maximum.
             return s[Mathf.Clamp(Mathf.RoundToInt(q * (s.Count - 1)), 0, s.Count - 1)];
-        }
-
-        // Phase 2's rule: a cell size, measured in two windows, replaces the kept one only if
-        // faster beyond the noise.
-        internal static bool Beats(Window w, Window d, float kept, float noise, out float score)
-        {
-            score = (w.Median + d.Median) / 2;
-            return score < kept - noise;
-        }
-
-        // Phase 3's choice from the builds measured at each budget.
-        internal static float PickBudget(Dictionary<float, (float worst, float build)> times, float noise)
-        {
-            float bestBudget = 2f;
-            // The tolerance is twice the noise or 5% of the 2 ms p99, whichever is larger.
-            // For example, noise 0.2 ms and p99 10 ms give max(0.4, 0.5) = 0.5 ms.
-            float tol = Mathf.Max(noise * 2f, times[2f].worst * 0.05f);
-            // 1 ms wins only if its slow frames are lower by more than the tolerance. It
-            // is checked before 4 ms, so when both qualify, 1 ms is chosen.
-            if (times[1f].worst < times[2f].worst - tol) bestBudget = 1f;
-            else if (times[4f].worst <= times[2f].worst + tol && times[4f].build < times[2f].build * 0.8f) bestBudget = 4f;
-            return bestBudget;
         }
 
         private static bool Stopped()
@@ -419,9 +397,9 @@ namespace PerfMod
                         var w = new Window(); var d = new Window();
                         yield return Measure(3f, w); yield return Measure(3f, d);
                         if (Stopped()) { yield break; }
-                        bool better = Beats(w, d, kept, noise, out float score);
+                        float score = (w.Median + d.Median) / 2;
                         Plugin.Log.LogInfo($"perf tune: cell {size} m: median {score:0.00} ms (cell {bestCell} m: {kept:0.00}, noise {noise:0.00})");
-                        if (better) { kept = score; bestCell = size; }
+                        if (score < kept - noise) { kept = score; bestCell = size; }
                     }
                     // The winning size is set again here because the loop leaves the last size
                     // tried in place.
@@ -450,7 +428,14 @@ namespace PerfMod
                         times[b] = times.TryGetValue(b, out var p)
                             ? ((p.worst + run.worst) / 2, (p.build + run.build) / 2) : run;
                     }
-                    bestBudget = PickBudget(times, noise);
+                    bestBudget = 2f;
+                    // The tolerance is twice the noise or 5% of the 2 ms p99, whichever is larger.
+                    // For example, noise 0.2 ms and p99 10 ms give max(0.4, 0.5) = 0.5 ms.
+                    float tol = Mathf.Max(noise * 2f, times[2f].worst * 0.05f);
+                    // 1 ms wins only if its slow frames are lower by more than the tolerance. It
+                    // is checked before 4 ms, so when both qualify, 1 ms is chosen.
+                    if (times[1f].worst < times[2f].worst - tol) bestBudget = 1f;
+                    else if (times[4f].worst <= times[2f].worst + tol && times[4f].build < times[2f].build * 0.8f) bestBudget = 4f;
                     MergeRender.FrameBudgetMs = bestBudget;
                     yield return BuildAndWait(null);
                     if (Stopped()) { yield break; }

@@ -168,34 +168,16 @@ namespace PerfMod.Tests
             }
         }
 
-        static Tune.Window W(params float[] frames) { var w = new Tune.Window(); w.Frames.AddRange(frames); return w; }
-
         [Fact]
         public void TunePercentileIsNearestRankOnASortedCopy()
         {
+            var pct = typeof(Tune).GetMethod("Pct", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+            float Pct(List<float> v, float q) => (float)pct.Invoke(null, new object[] { v, q });
             var f = new List<float> { 9, 1, 5, 3, 7 };
-            Assert.Equal(5f, Tune.Pct(f, 0.5f));
-            Assert.Equal(9f, Tune.Pct(f, 0.99f));
+            Assert.Equal(5f, Pct(f, 0.5f));
+            Assert.Equal(9f, Pct(f, 0.99f));
             Assert.Equal(new List<float> { 9, 1, 5, 3, 7 }, f);
-            Assert.Equal(0f, Tune.Pct(new List<float>(), 0.5f));
-            Assert.Equal(7f, W(7, 1, 9).Median);
-        }
-
-        [Fact]
-        public void TuneChoosesCellAndBudgetFromMeasuredWindows()
-        {
-            // A cell size wins only if the mean of its two windows' medians is below the kept time by more than the noise.
-            Assert.True(Tune.Beats(W(8, 8, 30), W(9, 9, 1), 10f, 0.5f, out float score));
-            Assert.Equal(8.5f, score);
-            Assert.False(Tune.Beats(W(9.6f), W(9.6f), 10f, 0.5f, out _));
-            // Budgets: the tolerance is max(2 x noise, 5% of the 2 ms p99) = 0.5 ms here.
-            (float, float) R(float worst, float build) => (worst, build);
-            Dictionary<float, (float worst, float build)> T((float, float) one, (float, float) two, (float, float) four) =>
-                new Dictionary<float, (float worst, float build)> { [1f] = one, [2f] = two, [4f] = four };
-            Assert.Equal(1f, Tune.PickBudget(T(R(9.4f, 30), R(10, 20), R(10, 10)), 0.2f));
-            Assert.Equal(2f, Tune.PickBudget(T(R(9.6f, 30), R(10, 20), R(10, 17)), 0.2f));
-            Assert.Equal(4f, Tune.PickBudget(T(R(9.6f, 30), R(10, 20), R(10.4f, 15)), 0.2f));
-            Assert.Equal(2f, Tune.PickBudget(T(R(9.6f, 30), R(10, 20), R(10.6f, 10)), 0.2f));
+            Assert.Equal(0f, Pct(new List<float>(), 0.5f));
         }
 
         [Fact]

@@ -215,7 +215,7 @@ namespace PerfMod.Tests
         [Fact]
         public void CacheOfTheOlderNameIsMovedOnce()
         {
-            string root = Path.Combine(BepInEx.Paths.CachePath, "ValheimEnhancedEdition"), old = Path.Combine(BepInEx.Paths.CachePath, "PerfMod");
+            string root = Path.Combine(BepInEx.Paths.CachePath, Plugin.ModName.Replace(" ", "")), old = Path.Combine(BepInEx.Paths.CachePath, "PerfMod");
             _ = Far.Dir;
             Directory.Move(root, old);
             Far.Call("FarDirNow");
