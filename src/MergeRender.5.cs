@@ -103,8 +103,9 @@ namespace PerfMod
                     if (sc.Level >= 0 && sc.Levels[sc.Level] != null)
                     {
                         // A vegetation distance of zero or less keeps foliage on at every
-                        // distance; the foliage switch off keeps it off.
-                        bool foliage = (vegetation <= 0f || dist >= vegetation) && Plugin.FarFoliageOn != null && Plugin.FarFoliageOn.Value;
+                        // distance.
+                        bool foliage = vegetation <= 0f || dist >= vegetation;
+                        foliage &= Plugin.FarFoliageOn != null && Plugin.FarFoliageOn.Value;
                         // Also re-applied when the shown level object changes, since each level
                         // object has its own renderers.
                         if (foliage != sc.FoliageOn || sc.FoliageObj != sc.Levels[sc.Level])

@@ -23,23 +23,14 @@ namespace BepInEx.Bootstrap
             s_manager = new GameObject("BepInEx_Manager");
             foreach (string path in Directory.GetFiles(Paths.PluginPath, "*.dll", SearchOption.AllDirectories).OrderBy(p => p))
             {
-                Type[] types;
-                try { types = Types(Load(path)); }
-                catch (Exception e) { log.LogError("Could not load " + Path.GetFileName(path) + ": " + e.Message); continue; }
-                foreach (Type t in types)
+                foreach (Type t in Load(path).GetTypes())
                 {
                     var meta = t.GetCustomAttribute<BepInPlugin>();
                     if (meta == null || t.IsAbstract || !typeof(BaseUnityPlugin).IsAssignableFrom(t)) continue;
-                    if (PluginInfos.ContainsKey(meta.GUID)) { log.LogWarning("Skipping [" + meta.Name + "]: its GUID is already loaded"); continue; }
                     log.LogInfo("Loading [" + meta.Name + " " + meta.Version + "]");
                     var info = new PluginInfo { Metadata = meta };
                     PluginInfos[meta.GUID] = info;
-                    try { info.Instance = (BaseUnityPlugin)s_manager.AddComponent(t); }
-                    catch (Exception e)
-                    {
-                        PluginInfos.Remove(meta.GUID);
-                        log.LogError("Error loading [" + meta.Name + "]: " + e);
-                    }
+                    info.Instance = (BaseUnityPlugin)s_manager.AddComponent(t);
                 }
             }
             log.LogInfo("Chainloader startup complete");
@@ -54,12 +45,6 @@ namespace BepInEx.Bootstrap
             if (loaded != null) return loaded;
             try { return Assembly.Load(name); }
             catch (FileNotFoundException) { return Assembly.LoadFrom(path); }
-        }
-
-        static Type[] Types(Assembly a)
-        {
-            try { return a.GetTypes(); }
-            catch (ReflectionTypeLoadException e) { return e.Types.Where(t => t != null).ToArray(); }
         }
     }
 }

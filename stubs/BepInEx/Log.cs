@@ -10,7 +10,6 @@ namespace BepInEx.Logging
     {
         static readonly object s_lock = new object();
         static StreamWriter s_file;
-        static string s_filePath;
 
         public string SourceName { get; }
 
@@ -23,17 +22,10 @@ namespace BepInEx.Logging
             lock (s_lock)
             {
                 System.Console.WriteLine(line);
-                string path = Paths.BepInExRootPath == null ? null : Path.Combine(Paths.BepInExRootPath, "LogOutput.log");
-                if (path != s_filePath)
+                if (s_file == null && Paths.BepInExRootPath != null)
                 {
-                    s_file?.Dispose();
-                    s_file = null;
-                    s_filePath = path;
-                    if (path != null)
-                    {
-                        Directory.CreateDirectory(Paths.BepInExRootPath);
-                        s_file = new StreamWriter(new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.ReadWrite)) { AutoFlush = true };
-                    }
+                    Directory.CreateDirectory(Paths.BepInExRootPath);
+                    s_file = new StreamWriter(new FileStream(Path.Combine(Paths.BepInExRootPath, "LogOutput.log"), FileMode.Create, FileAccess.Write, FileShare.ReadWrite)) { AutoFlush = true };
                 }
                 s_file?.WriteLine(line);
             }

@@ -134,7 +134,7 @@ public static partial class GameWorld
         return m;
     }
 
-    static Vector3 Ground(float x, float z) => new Vector3(x, Mathf.Max(WorldGenerator.instance.GetHeight(x, z), ZoneSystem.instance ? ZoneSystem.instance.m_waterLevel : 30f), z);
+    static Vector3 Ground(float x, float z) => new Vector3(x, Mathf.Max(WorldGenerator.instance.GetHeight(x, z), ZoneSystem.instance.m_waterLevel), z);
 
     static float F(string s) => float.Parse(s, CultureInfo.InvariantCulture);
 
@@ -149,8 +149,7 @@ public static partial class GameWorld
         if (FoliageAction(w)) return true;
         if (w[0] == "goto" && w.Length == 3)
         {
-            Transform t = Player.m_localPlayer ? Player.m_localPlayer.transform : Camera.main?.transform;
-            if (t == null) { Reply("goto: nothing to move"); return true; }
+            Transform t = Player.m_localPlayer ? Player.m_localPlayer.transform : Camera.main.transform;
             t.position = Ground(F(w[1]), F(w[2]));
             Reply($"goto: at {t.position.x:0} {t.position.z:0}");
             return true;
@@ -173,9 +172,5 @@ public static partial class GameWorld
         return true;
     }
 
-    static void Reply(string s)
-    {
-        if (Console.instance) Console.instance.AddString(s);
-        else System.Console.WriteLine(s);
-    }
+    static void Reply(string s) => Console.instance.AddString(s);
 }

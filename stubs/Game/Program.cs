@@ -46,8 +46,6 @@ public partial class GameOptions
 
 public static partial class GameMain
 {
-    public static GameOptions Options { get; private set; }
-    public static string Root { get; private set; }
     static readonly ConcurrentQueue<string> s_lines = new ConcurrentQueue<string>();
     static volatile bool s_inputDone;
     static bool s_quit;
@@ -57,12 +55,10 @@ public static partial class GameMain
     // the loader (each plug-in's Awake), the console, the world. Frames are left to the caller.
     public static void Boot(GameOptions o)
     {
-        Options = o;
         Application.isBatchMode = o.Batch;
         if (o.NoGraphics) SystemInfo.graphicsDeviceType = GraphicsDeviceType.Null;
         if (o.GpuMemoryMB > 0) SystemInfo.graphicsMemorySize = o.GpuMemoryMB;
-        Root = Path.GetFullPath(o.Root);
-        Paths.SetRoot(Root);
+        Paths.SetRoot(o.Root);
         foreach (string dir in new[] { Paths.PluginPath, Paths.ConfigPath, Paths.CachePath })
             Directory.CreateDirectory(dir);
         // The built plug-ins sit in plugins/ beside the game; a test has the plug-in beside itself.

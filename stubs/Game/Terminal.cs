@@ -12,7 +12,7 @@ public partial class Terminal : MonoBehaviour
 
     public partial class ConsoleCommand
     {
-        public string Command, Description;
+        public string Command;
         public bool IsCheat;
         readonly ConsoleEvent m_action;
         readonly ConsoleOptionsFetcher m_options;
@@ -24,7 +24,6 @@ public partial class Terminal : MonoBehaviour
             bool alsoLocal = false, bool adminOnly = false)
         {
             Command = command;
-            Description = description;
             IsCheat = isCheat;
             m_action = action;
             m_options = optionsFetcher;
@@ -38,12 +37,10 @@ public partial class Terminal : MonoBehaviour
     public partial class ConsoleEventArgs
     {
         public string[] Args;
-        public string FullLine;
         public Terminal Context;
 
         public ConsoleEventArgs(string line, Terminal context, object unused = null)
         {
-            FullLine = line;
             Args = line.Split(' ', System.StringSplitOptions.RemoveEmptyEntries);
             Context = context;
         }

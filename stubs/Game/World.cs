@@ -109,7 +109,6 @@ public partial class ZDO
         for (int n = p.ReadInt(); n > 0; n--) z.m_floats[p.ReadInt()] = p.ReadSingle();
         for (int n = p.ReadInt(); n > 0; n--) z.m_vecs[p.ReadInt()] = p.ReadVector3();
         for (int n = p.ReadInt(); n > 0; n--) z.m_bytes[p.ReadInt()] = p.ReadByteArray();
-        z.InitSector();
         return z;
     }
 }
@@ -122,7 +121,6 @@ public partial class ZDOMan
     uint m_nextUid = 1;
     Dictionary<ZDOID, ZDO> m_objectsByID = new Dictionary<ZDOID, ZDO>();
     readonly Dictionary<Vector2s, List<ZDO>> m_objectsBySector = new Dictionary<Vector2s, List<ZDO>>();
-    readonly List<ZDO> m_portalObjects = new List<ZDO>();
     readonly List<ZDO> m_loading = new List<ZDO>();
     public Action<ZDO> m_onZDODestroyed;
 
@@ -157,12 +155,9 @@ public partial class ZDOMan
         if (m_objectsBySector.TryGetValue(sector, out List<ZDO> l)) l.Remove(zdo);
     }
 
-    // Portals are the objects listed apart from their sectors, so they are found from anywhere.
+    // The game lists portals apart from their sectors; the stand-in's world has none.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void AddIfPortal(ZDO zdo)
-    {
-        if (zdo.GetPrefab() == "portal".GetStableHashCode() && !m_portalObjects.Contains(zdo)) m_portalObjects.Add(zdo);
-    }
+    public void AddIfPortal(ZDO zdo) { }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void DestroyZDO(ZDO zdo)
@@ -177,7 +172,6 @@ public partial class ZDOMan
         if (zdo == null) return;
         m_onZDODestroyed?.Invoke(zdo);
         RemoveFromSector(zdo, zdo.GetSector());
-        m_portalObjects.Remove(zdo);
         m_objectsByID.Remove(uid);
     }
 

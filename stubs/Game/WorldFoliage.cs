@@ -60,7 +60,7 @@ public static partial class GameWorld
             if (v) v.transform.position = z.GetPosition();
         }
         if (ZNet.instance.IsServer()) ZDOMan.instance.Save();
-        Reply($"{w[0]}: {Utils.GetPrefabName(ZNetScene.instance.GetPrefab(z.GetPrefab()).name)} at {was.x:0.#} {was.z:0.#}" + (sail ? $" now at {z.GetPosition().x:0} {z.GetPosition().z:0}" : ""));
+        Reply($"{w[0]}: {ZNetScene.instance.GetPrefab(z.GetPrefab()).name} at {was.x:0.#} {was.z:0.#}" + (sail ? $" now at {z.GetPosition().x:0} {z.GetPosition().z:0}" : ""));
         return true;
     }
 }

@@ -108,9 +108,9 @@ public partial class Player : Character
         if (m_localPlayer == this) m_localPlayer = null;
     }
 
-    public void Message(MessageHud.MessageType type, string msg, int amount = 0, object icon = null)
+    public void Message(MessageHud.MessageType type, string msg)
     {
-        if (MessageHud.instance) MessageHud.instance.ShowMessage(type, msg, amount);
+        if (MessageHud.instance) MessageHud.instance.ShowMessage(type, msg);
     }
 }
 

@@ -60,12 +60,7 @@ namespace UnityEngine
         {
             WaitForGpu();
             int fps = QualitySettings.vSyncCount > 0 && !Application.isBatchMode ? Screen.refreshRate / QualitySettings.vSyncCount : Application.targetFrameRate;
-            if (fps > 0 && s_lastFrame >= 0)
-            {
-                double until = s_lastFrame + 1.0 / fps;
-                for (double left = until - Now; left > 0; left = until - Now)
-                    if (left > 0.002) Thread.Sleep((int)((left - 0.001) * 1000)); else Thread.SpinWait(100);
-            }
+            if (fps > 0 && s_lastFrame >= 0) WaitUntil(s_lastFrame + 1.0 / fps);
             double now = Now;
             float dt = s_lastFrame < 0 ? 0.02f : (float)(now - s_lastFrame);
             s_lastFrame = now;
@@ -76,6 +71,13 @@ namespace UnityEngine
             Time.frameCount = FrameCount;
         }
 
+        // Sleeps, then spins, until the clock reads t.
+        static void WaitUntil(double t)
+        {
+            for (double left = t - Now; left > 0; left = t - Now)
+                if (left > 0.002) Thread.Sleep((int)((left - 0.001) * 1000)); else Thread.SpinWait(100);
+        }
+
         static void RunUpdate()
         {
             try { BeforeUpdate?.Invoke(); } catch (Exception e) { Debug.LogException(e); }
@@ -84,7 +86,7 @@ namespace UnityEngine
             {
                 if (!b.isActiveAndEnabled || b.m_started) continue;
                 b.m_started = true;
-                if (Call(b, "Start") is IEnumerator e) b.StartCoroutine(e);
+                Call(b, "Start");
             }
             Each("Update");
         }
@@ -124,7 +126,7 @@ namespace UnityEngine
         }
 
         // Calls the named message on a behaviour through its real method, so patches on it run.
-        internal static object Call(Behaviour b, string name)
+        internal static void Call(Behaviour b, string name)
         {
             Type t = b.GetType();
             if (!s_methods.TryGetValue((t, name), out MethodInfo m))
@@ -133,9 +135,9 @@ namespace UnityEngine
                     m = k.GetMethod(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
                 s_methods[(t, name)] = m;
             }
-            if (m == null) return null;
-            try { return m.Invoke(b, null); }
-            catch (TargetInvocationException e) { Debug.LogException(e.InnerException); return null; }
+            if (m == null) return;
+            try { m.Invoke(b, null); }
+            catch (TargetInvocationException e) { Debug.LogException(e.InnerException); }
         }
 
         static int Order(Type t)
@@ -222,24 +224,16 @@ namespace UnityEngine
             c.Destroyed();
         }
 
-        // Instantiate: a deep copy of a game object's tree (or of a plain object), then Awake on the copies.
-        internal static Object Clone(Object original, Transform parent)
+        // Instantiate: a deep copy of a game object's tree, then Awake on the copies.
+        internal static GameObject Clone(GameObject original, Transform parent)
         {
             var map = new Dictionary<Object, Object>();
-            if (original is GameObject || original is Component)
-            {
-                GameObject src = original as GameObject ?? ((Component)original).gameObject;
-                GameObject root = CloneTree(src, map);
-                foreach (var kv in map) CopyFields(kv.Key, kv.Value, map);
-                root.name = src.name + "(Clone)";
-                if (parent) { root.transform.m_parent = parent; parent.m_children.Add(root.transform); }
-                WakeTree(root);
-                return map[original];
-            }
-            var copy = (Object)Activator.CreateInstance(original.GetType(), true);
-            CopyFields(original, copy, map);
-            copy.name = original.name + "(Clone)";
-            return copy;
+            GameObject root = CloneTree(original, map);
+            foreach (var kv in map) CopyFields(kv.Key, kv.Value, map);
+            root.name = original.name + "(Clone)";
+            if (parent) { root.transform.m_parent = parent; parent.m_children.Add(root.transform); }
+            WakeTree(root);
+            return root;
         }
 
         static GameObject CloneTree(GameObject src, Dictionary<Object, Object> map)
@@ -339,10 +333,8 @@ namespace UnityEngine
 
 namespace UnityEngine.PlayerLoop
 {
-    public struct Initialization { }
     public struct EarlyUpdate { public struct UpdateAsyncReadbackManager { } }
     public struct TimeUpdate { public struct WaitForLastPresentationAndUpdateTime { } }
-    public struct PreUpdate { }
     public struct Update { public struct ScriptRunBehaviourUpdate { } public struct ScriptRunDelayedDynamicFrameRate { } }
     public struct PreLateUpdate { public struct ScriptRunBehaviourLateUpdate { } }
     public struct PostLateUpdate { public struct PlayerUpdateGUI { } public struct FinishFrameRendering { } }
@@ -356,7 +348,6 @@ namespace UnityEngine.LowLevel
         public Type type;
         public PlayerLoopSystem[] subSystemList;
         public UpdateFunction updateDelegate;
-        public override string ToString() => type?.Name;
     }
 
     public static partial class PlayerLoop
@@ -371,10 +362,8 @@ namespace UnityEngine.LowLevel
             {
                 subSystemList = new[]
                 {
-                    S(typeof(UnityEngine.PlayerLoop.Initialization)),
                     S(typeof(UnityEngine.PlayerLoop.EarlyUpdate), typeof(UnityEngine.PlayerLoop.EarlyUpdate.UpdateAsyncReadbackManager)),
                     S(typeof(UnityEngine.PlayerLoop.TimeUpdate), typeof(UnityEngine.PlayerLoop.TimeUpdate.WaitForLastPresentationAndUpdateTime)),
-                    S(typeof(UnityEngine.PlayerLoop.PreUpdate)),
                     S(typeof(UnityEngine.PlayerLoop.Update), typeof(UnityEngine.PlayerLoop.Update.ScriptRunBehaviourUpdate), typeof(UnityEngine.PlayerLoop.Update.ScriptRunDelayedDynamicFrameRate)),
                     S(typeof(UnityEngine.PlayerLoop.PreLateUpdate), typeof(UnityEngine.PlayerLoop.PreLateUpdate.ScriptRunBehaviourLateUpdate)),
                     S(typeof(UnityEngine.PlayerLoop.PostLateUpdate), typeof(UnityEngine.PlayerLoop.PostLateUpdate.PlayerUpdateGUI), typeof(UnityEngine.PlayerLoop.PostLateUpdate.FinishFrameRendering)),

@@ -1,7 +1,6 @@
 // Stand-in for the Unity engine: what a frame would draw, and the graphics card's time for it,
 // which the next frame's present step (WaitForLastPresentationAndUpdateTime) waits out.
 using System.Collections.Generic;
-using System.Threading;
 using UnityEngine.Rendering;
 
 namespace UnityEngine
@@ -37,10 +36,6 @@ namespace UnityEngine
         }
 
         // The present step: waits until the card has finished the last frame.
-        static void WaitForGpu()
-        {
-            for (double left = s_gpuDone - Now; left > 0; left = s_gpuDone - Now)
-                if (left > 0.002) Thread.Sleep((int)((left - 0.001) * 1000)); else Thread.SpinWait(100);
-        }
+        static void WaitForGpu() => WaitUntil(s_gpuDone);
     }
 }

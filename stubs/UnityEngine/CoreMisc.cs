@@ -37,7 +37,6 @@ namespace UnityEngine
 
     public static partial class Screen
     {
-        public static int width { get; set; } = 1920;
         public static int height { get; set; } = 1080;
         internal static int refreshRate = 60;
     }
@@ -105,8 +104,6 @@ namespace UnityEngine
     public static partial class Debug
     {
         static void Write(string level, object m) { lock (typeof(Debug)) Console.WriteLine($"[{level,-7}:Unity Log] {m}"); }
-        public static void Log(object m) => Write("Info", m);
-        public static void LogWarning(object m) => Write("Warning", m);
         public static void LogError(object m) => Write("Error", m);
         public static void LogException(Exception e) => Write("Error", e);
     }

@@ -29,13 +29,11 @@ namespace UnityEngine
         public static void Destroy(Object o) => Engine.QueueDestroy(o);
         public static void DontDestroyOnLoad(Object o) { }
 
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Engine.Clone(original, parent);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => Instantiate(original, position, rotation, null);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
+        public static GameObject Instantiate(GameObject original, Transform parent) => Engine.Clone(original, parent);
+        public static GameObject Instantiate(GameObject original, Vector3 position, Quaternion rotation)
         {
-            T c = (T)Engine.Clone(original, parent);
-            Transform t = c is GameObject g ? g.transform : (c as Component)?.transform;
-            if (t != null) { t.position = position; t.rotation = rotation; }
+            GameObject c = Engine.Clone(original, null);
+            c.transform.position = position; c.transform.rotation = rotation;
             return c;
         }
 
@@ -48,12 +46,11 @@ namespace UnityEngine
                 if (g is T gt) r.Add(gt);
                 foreach (Component c in g.m_components) if (c is T ct && c) r.Add(ct);
             }
-            if (mode == FindObjectsSortMode.InstanceID) r.Sort((a, b) => a.m_id.CompareTo(b.m_id));
             return r.ToArray();
         }
     }
 
-    public enum FindObjectsSortMode { None, InstanceID }
+    public enum FindObjectsSortMode { None }
 
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class DefaultExecutionOrder : Attribute
@@ -70,7 +67,6 @@ namespace UnityEngine
         public int layer;
         public string tag = "Untagged";
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name, params Type[] components)
         {
             this.name = name;
@@ -84,7 +80,6 @@ namespace UnityEngine
         internal GameObject(Transform t) { m_transform = t; t.m_gameObject = this; m_components.Add(t); Engine.s_objects.Add(this); }
 
         public Transform transform => m_transform;
-        public GameObject gameObject => this;
         public bool activeSelf => m_active;
         public bool activeInHierarchy => !m_destroyed && m_active && (m_transform.m_parent is null || m_transform.m_parent.m_gameObject.activeInHierarchy);
         public bool CompareTag(string t) => tag == t;
@@ -117,11 +112,11 @@ namespace UnityEngine
             r.AddRange(t.gameObject.Live.OfType<T>());
             foreach (Transform c in t.m_children.ToArray()) if (c) Collect(c, inactive, r);
         }
-        public T GetComponentInParent<T>(bool includeInactive = false)
+        public T GetComponentInParent<T>()
         {
             for (Transform t = transform; t; t = t.m_parent)
             {
-                if (!includeInactive && !t.gameObject.activeInHierarchy) continue;
+                if (!t.gameObject.activeInHierarchy) continue;
                 T c = t.gameObject.GetComponent<T>();
                 if (c != null) return c;
             }
@@ -136,10 +131,9 @@ namespace UnityEngine
         public Transform transform => m_gameObject?.transform;
         public override string name { get => m_gameObject?.name; set => m_gameObject.name = value; }
         public T GetComponent<T>() => m_gameObject.GetComponent<T>();
-        public T GetComponentInChildren<T>(bool includeInactive = false) => m_gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => m_gameObject.GetComponentsInChildren<T>(includeInactive);
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> r) => m_gameObject.GetComponentsInChildren(includeInactive, r);
-        public T GetComponentInParent<T>(bool includeInactive = false) => m_gameObject.GetComponentInParent<T>(includeInactive);
+        public T GetComponentInParent<T>() => m_gameObject.GetComponentInParent<T>();
     }
 
     public partial class Behaviour : Component
@@ -177,16 +171,12 @@ namespace UnityEngine
     {
         internal Stack<IEnumerator> m_stack = new Stack<IEnumerator>();
         internal bool m_done;
-        Coroutine m_wait;
         int m_frame = -1;
         internal bool SteppedThisFrame => m_frame == Engine.FrameCount;
 
-        // Runs the routine to its next yield: null waits a frame, a nested routine runs to its end first,
-        // a started coroutine is waited for.
+        // Runs the routine to its next yield: null waits a frame, a nested routine runs to its end first.
         internal void Step()
         {
-            if (m_wait != null && !m_wait.m_done) return;
-            m_wait = null;
             m_frame = Engine.FrameCount;
             while (!m_done && m_stack.Count > 0)
             {
@@ -197,7 +187,6 @@ namespace UnityEngine
                 if (!more) { m_stack.Pop(); continue; }
                 object y = top.Current;
                 if (y is IEnumerator nested) { m_stack.Push(nested); continue; }
-                m_wait = y as Coroutine;
                 return;
             }
             m_done = true;

@@ -20,10 +20,7 @@ namespace Unity.Profiling
 
     public partial struct ProfilerCategory
     {
-        readonly string m_name;
-        ProfilerCategory(string name) { m_name = name; }
-        public static ProfilerCategory Render => new ProfilerCategory("Render");
-        public override string ToString() => m_name;
+        public static ProfilerCategory Render => default;
     }
 
     // Recorders read the render counters the engine publishes once a frame (what it would draw).

@@ -1,11 +1,10 @@
 // Stand-in for the Unity engine: the transform hierarchy with real positions, rotations and scales.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public partial class Transform : Component, IEnumerable
+    public partial class Transform : Component
     {
         [NonSerialized] internal Transform m_parent;
         [NonSerialized] internal List<Transform> m_children = new List<Transform>();
@@ -17,9 +16,8 @@ namespace UnityEngine
         // A change to a transform moves everything under it too.
         void Changed() { hasChanged = true; foreach (Transform c in m_children) c.Changed(); }
 
-        public Transform parent { get => m_parent; set => SetParent(value, true); }
+        public Transform parent => m_parent;
         public int childCount => m_children.Count;
-        public IEnumerator GetEnumerator() => m_children.ToArray().GetEnumerator();
         public Transform Find(string path)
         {
             Transform t = this;
@@ -63,8 +61,6 @@ namespace UnityEngine
         }
         public Vector3 lossyScale => m_parent is null ? m_localScale : Vector3.Scale(m_parent.lossyScale, m_localScale);
         public Vector3 forward => rotation * Vector3.forward;
-        public Vector3 right => rotation * Vector3.right;
-        public Vector3 up => rotation * Vector3.up;
         public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
 
         public Matrix4x4 localToWorldMatrix
@@ -78,6 +74,5 @@ namespace UnityEngine
         public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
         public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
         public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4(p);
-        public void Translate(Vector3 d) => position += rotation * d;
     }
 }

@@ -127,11 +127,11 @@ namespace UnityEngine
             }
         }
 
-        internal int[] Indices(int sub, bool applyBase)
+        internal int[] Indices(int sub)
         {
             var d = Subs[sub];
             var r = new int[d.indexCount];
-            for (int i = 0; i < r.Length; i++) r[i] = GetIndex(d.indexStart + i) + (applyBase ? d.baseVertex : 0);
+            for (int i = 0; i < r.Length; i++) r[i] = GetIndex(d.indexStart + i) + d.baseVertex;
             return r;
         }
 
@@ -209,16 +209,16 @@ namespace UnityEngine
                 var idx = new int[s.IndexCount];
                 for (int i = 0; i < idx.Length; i++) idx[i] = s.GetIndex(i);
                 s.SetIndexParams(idx.Length, value);
-                WriteIndices(s, idx, 0);
+                WriteIndices(s, idx);
             }
         }
         public Bounds bounds { get => m_store.Bounds; set => m_store.Bounds = value; }
 
-        static void WriteIndices(MeshStore s, int[] idx, int at)
+        static void WriteIndices(MeshStore s, int[] idx)
         {
             for (int i = 0; i < idx.Length; i++)
-                if (s.Format == IndexFormat.UInt32) MemoryMarshal.Write(s.Index.AsSpan((at + i) * 4), (uint)idx[i]);
-                else MemoryMarshal.Write(s.Index.AsSpan((at + i) * 2), (ushort)idx[i]);
+                if (s.Format == IndexFormat.UInt32) MemoryMarshal.Write(s.Index.AsSpan(i * 4), (uint)idx[i]);
+                else MemoryMarshal.Write(s.Index.AsSpan(i * 2), (ushort)idx[i]);
         }
 
         // CPU reads of an unreadable mesh fail as the engine's do: an error and nothing read.
@@ -262,7 +262,7 @@ namespace UnityEngine
             {
                 if (!CanRead("triangles")) return new int[0];
                 var all = new List<int>();
-                for (int i = 0; i < subMeshCount; i++) all.AddRange(m_store.Indices(i, true));
+                for (int i = 0; i < subMeshCount; i++) all.AddRange(m_store.Indices(i));
                 return all.ToArray();
             }
             set
@@ -271,14 +271,14 @@ namespace UnityEngine
                     if (i < 0 || i >= vertexCount || (i > 65535 && indexFormat == IndexFormat.UInt16))
                     { Debug.LogError("Failed setting triangles. Some indices are referencing out of bounds vertices."); return; }
                 m_store.SetIndexParams(value.Length, indexFormat);
-                WriteIndices(m_store, value, 0);
+                WriteIndices(m_store, value);
                 subMeshCount = 1;
                 m_store.SetSub(0, new SubMeshDescriptor(0, value.Length), MeshUpdateFlags.Default);
             }
         }
 
         public int[] GetTriangles(int submesh) => GetIndices(submesh);
-        public int[] GetIndices(int submesh, bool applyBaseVertex = true) => CanRead("indices") ? m_store.Indices(submesh, applyBaseVertex) : new int[0];
+        public int[] GetIndices(int submesh) => CanRead("indices") ? m_store.Indices(submesh) : new int[0];
         public uint GetIndexCount(int submesh) => (uint)m_store.Subs[submesh].indexCount;
         public SubMeshDescriptor GetSubMesh(int index) => m_store.Subs[index];
         public void SetSubMesh(int index, SubMeshDescriptor desc, MeshUpdateFlags flags = MeshUpdateFlags.Default) => m_store.SetSub(index, desc, flags);
@@ -306,20 +306,21 @@ namespace UnityEngine
             return new GraphicsBuffer(() => s.Streams[stream]);
         }
 
-        // One sub-mesh from each instance, all vertices of each mesh, moved by its matrix.
-        public void CombineMeshes(CombineInstance[] combine, bool mergeSubMeshes = true, bool useMatrices = true)
+        // One sub-mesh from each instance, all vertices of each mesh, moved by its matrix, merged into
+        // one sub-mesh (the plug-in always merges and uses the matrices).
+        public void CombineMeshes(CombineInstance[] combine, bool mergeSubMeshes, bool useMatrices)
         {
             var attrs = new[] { VertexAttribute.Position, VertexAttribute.Normal, VertexAttribute.Tangent, VertexAttribute.Color,
                 VertexAttribute.TexCoord0, VertexAttribute.TexCoord1, VertexAttribute.TexCoord2, VertexAttribute.TexCoord3 };
             var data = new List<float>[attrs.Length];
-            var idx = new List<int[]>();
+            var idx = new List<int>();
             int n = 0;
             foreach (var ci in combine)
             {
                 Mesh m = ci.mesh;
                 if (m == null) continue;
                 if (!m.m_readable) { Debug.LogError($"Cannot combine mesh that does not allow access: {m.name}"); continue; }
-                Matrix4x4 t = useMatrices ? ci.transform : Matrix4x4.identity, iv = t.inverse;
+                Matrix4x4 t = ci.transform, iv = t.inverse;
                 for (int a = 0; a < attrs.Length; a++)
                 {
                     float[] f = m.m_store.Read(attrs[a], a == 0 || a == 1 ? 3 : 4);
@@ -334,27 +335,16 @@ namespace UnityEngine
                     }
                     data[a].AddRange(f);
                 }
-                int[] s = m.m_store.Indices(ci.subMeshIndex, true);
-                for (int i = 0; i < s.Length; i++) s[i] += n;
-                idx.Add(s);
+                foreach (int i in m.m_store.Indices(ci.subMeshIndex)) idx.Add(i + n);
                 n += m.vertexCount;
             }
             var st = m_store = new MeshStore { Format = indexFormat };
             for (int a = 0; a < attrs.Length; a++)
                 if (data[a] != null) st.Write(attrs[a], VertexAttributeFormat.Float32, a < 2 ? 3 : 4, data[a].ToArray(), n);
-            var all = new List<int>();
-            foreach (var s in idx) all.AddRange(s);
-            st.SetIndexParams(all.Count, st.Format);
-            WriteIndices(st, all.ToArray(), 0);
-            int at = 0;
-            subMeshCount = mergeSubMeshes ? 1 : idx.Count;
-            for (int i = 0; i < subMeshCount; i++)
-            {
-                int c = mergeSubMeshes ? all.Count : idx[i].Length;
-                st.SetSub(i, new SubMeshDescriptor(at, c), MeshUpdateFlags.Default);
-                at += c;
-            }
-            st.RecalculateBounds(false);
+            st.SetIndexParams(idx.Count, st.Format);
+            WriteIndices(st, idx.ToArray());
+            subMeshCount = 1;
+            st.SetSub(0, new SubMeshDescriptor(0, idx.Count), MeshUpdateFlags.Default);
         }
 
         public static MeshDataArray AcquireReadOnlyMeshData(List<Mesh> meshes)
@@ -431,7 +421,7 @@ namespace UnityEngine
             public NativeArray<T> GetVertexData<T>(int stream = 0) where T : struct => R.View<T>(m_s.Streams[stream], m_s.VertexCount * m_s.Stride[stream]);
             public NativeArray<T> GetIndexData<T>() where T : struct => R.View<T>(m_s.Index, m_s.IndexCount * m_s.IndexSize);
 
-            public void GetIndices(NativeArray<int> outIndices, int submesh, bool applyBaseVertex = true) => Fill(outIndices, R.Indices(submesh, applyBaseVertex));
+            public void GetIndices(NativeArray<int> outIndices, int submesh) => Fill(outIndices, R.Indices(submesh));
             public void GetVertices(NativeArray<Vector3> outVertices) => Fill(outVertices, VertexAttribute.Position, 3);
             public void GetNormals(NativeArray<Vector3> outNormals) => Fill(outNormals, VertexAttribute.Normal, 3);
             public void GetTangents(NativeArray<Vector4> outTangents) => Fill(outTangents, VertexAttribute.Tangent, 4);
@@ -478,7 +468,6 @@ namespace UnityEngine.Rendering
     {
         public int indexStart { get; set; }
         public int indexCount { get; set; }
-        public MeshTopology topology { get; set; }
         public int baseVertex { get; set; }
         public int firstVertex { get; set; }
         public int vertexCount { get; set; }
@@ -486,7 +475,7 @@ namespace UnityEngine.Rendering
 
         public SubMeshDescriptor(int indexStart, int indexCount, MeshTopology topology = MeshTopology.Triangles)
         {
-            this.indexStart = indexStart; this.indexCount = indexCount; this.topology = topology;
+            this.indexStart = indexStart; this.indexCount = indexCount;
             baseVertex = firstVertex = vertexCount = 0; bounds = default;
         }
     }

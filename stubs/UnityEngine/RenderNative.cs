@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 
 namespace Unity.Collections
 {
-    public enum Allocator { Invalid, None, Temp, TempJob, Persistent }
+    public enum Allocator { Temp, TempJob, Persistent }
     public enum NativeArrayOptions { UninitializedMemory, ClearMemory }
 
     [AttributeUsage(AttributeTargets.Field | AttributeTargets.Parameter)]
@@ -29,7 +29,6 @@ namespace Unity.Collections
         {
             if (length < 0) throw new ArgumentOutOfRangeException(nameof(length));
             if (RuntimeHelpers.IsReferenceOrContainsReferences<T>()) throw new InvalidOperationException($"{typeof(T)} used in NativeArray must be unmanaged");
-            if (allocator <= Allocator.None) throw new ArgumentException("Allocator must be Temp, TempJob or Persistent", nameof(allocator));
             nuint bytes = (nuint)Math.Max(1, length * Unsafe.SizeOf<T>());
             m_Life = new NativeLife();
             if (allocator == Allocator.Temp)

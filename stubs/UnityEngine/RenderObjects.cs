@@ -67,7 +67,6 @@ namespace UnityEngine
                 m_ownMaterial = true;
                 return sharedMaterial;
             }
-            set { sharedMaterial = value; m_ownMaterial = true; }
         }
 
         public bool HasPropertyBlock() => m_block != null;
@@ -228,7 +227,7 @@ namespace UnityEngine.Rendering
     public enum ShadowCastingMode { Off, On }
     public enum LightProbeUsage { Off, BlendProbes }
     public enum ReflectionProbeUsage { Off, BlendProbes }
-    public enum GraphicsDeviceType { Null, OpenGLCore, Vulkan }
+    public enum GraphicsDeviceType { Null, Vulkan }
 
     // A GPU buffer of a mesh: reads the mesh's current bytes when a readback runs.
     public partial class GraphicsBuffer : IDisposable

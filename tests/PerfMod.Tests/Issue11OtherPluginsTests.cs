@@ -1,11 +1,8 @@
 using System;
-using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Text;
-using System.Threading;
+using System.Text.RegularExpressions;
 using BepInEx.Configuration;
 using UnityEngine;
 using Xunit;
@@ -17,74 +14,42 @@ namespace PerfMod.Tests
     // keeps none of it. The rules under the links are tried on the shared game.
     public class Issue11OtherPluginsTests
     {
-        // A second game, typed into and read as a player would.
-        sealed class SecondGame : IDisposable
+        // A second game with the other plug-in's dll in its plugins folder and the settings of both.
+        static GameProcess SecondGame(string plugin, string settings)
         {
-            readonly Process m_p;
-            readonly StringBuilder m_out = new StringBuilder();
-            public readonly string Root = Path.Combine(Path.GetTempPath(), "perfmod-i11-" + Guid.NewGuid().ToString("N"));
-
-            public SecondGame(string plugin, string settings)
-            {
-                Directory.CreateDirectory(Path.Combine(Root, "BepInEx", "plugins"));
-                Directory.CreateDirectory(Path.Combine(Root, "BepInEx", "config"));
-                File.Copy(Path.Combine(AppContext.BaseDirectory, plugin + ".dll"), Path.Combine(Root, "BepInEx", "plugins", plugin + ".dll"));
-                foreach (var kv in new Dictionary<string, string> { [plugin == "FarLands" ? "ru.ivest.farlands" : "com.renderheim"] = settings,
-                         [Plugin.Guid] = "[Far builds]\nEnabled = true\nPreset = High\n" })
-                    File.WriteAllText(Path.Combine(Root, "BepInEx", "config", kv.Key + ".cfg"), kv.Value);
-                var psi = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false };
-                foreach (string a in new[] { Path.Combine(AppContext.BaseDirectory, "Game.dll"), "--root", Root }) psi.ArgumentList.Add(a);
-                m_p = Process.Start(psi);
-                m_p.OutputDataReceived += (_, e) => { lock (m_out) m_out.Append(e.Data).Append('\n'); };
-                m_p.BeginOutputReadLine();
-            }
-
-            public string Output { get { lock (m_out) return m_out.ToString(); } }
-
-            public void Type(params string[] lines) { foreach (string l in lines) m_p.StandardInput.WriteLine(l); }
-
-            // Waits until the text has come out after the given point of the output.
-            public int WaitFor(string text, int from = 0)
-            {
-                for (int i = 0; i < 600; i++, Thread.Sleep(100))
-                {
-                    int at = Output.IndexOf(text, from, StringComparison.Ordinal);
-                    if (at >= 0) return at;
-                }
-                throw new TimeoutException("no '" + text + "' in:\n" + Output);
-            }
-
-            public void Dispose()
-            {
-                try { m_p.StandardInput.WriteLine("quit"); m_p.StandardInput.Close(); } catch (IOException) { }
-                if (!m_p.WaitForExit(30000)) m_p.Kill(true);
-                m_p.Dispose();
-                try { Directory.Delete(Root, true); } catch (IOException) { }
-            }
+            string root = Path.Combine(Path.GetTempPath(), "perfmod-i11-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(root, "BepInEx", "plugins"));
+            Directory.CreateDirectory(Path.Combine(root, "BepInEx", "config"));
+            File.Copy(Path.Combine(AppContext.BaseDirectory, plugin + ".dll"), Path.Combine(root, "BepInEx", "plugins", plugin + ".dll"));
+            File.WriteAllText(Path.Combine(root, "BepInEx", "config", (plugin == "FarLands" ? "ru.ivest.farlands" : "com.renderheim") + ".cfg"), settings);
+            return new GameProcess(root, "[Far builds]\nEnabled = true\nPreset = High\n", true);
         }
+
+        // Waits until the text has come out after the given point of the output.
+        static int WaitFor(GameProcess game, string text, int from = 0) => game.WaitFor(Regex.Escape(text), from, 60).Index;
 
         [Fact]
         public void FarLandsIsFollowedWarnedOfAndHandedOff()
         {
-            using var game = new SecondGame("FarLands", "[Buildings]\nEnabled = true\n");
-            game.WaitFor("Chainloader startup complete");
-            game.WaitFor("far builds: FarLands 1.0.0 found (its live reach read; land 4000 m, trees 2500 m; its far buildings on, to 2500 m, from 250 m)");
-            game.WaitFor("merged buildings: FarLands handoff connected");
-            int drawing = game.WaitFor("far builds: FarLands drawing (land 4000 m, its trees 2500 m)");
-            game.WaitFor("[Hud Center] " + FarLandsLink.BuildingsWarning);
+            using var game = SecondGame("FarLands", "[Buildings]\nEnabled = true\n");
+            WaitFor(game, "Chainloader startup complete");
+            WaitFor(game, "far builds: FarLands 1.0.0 found (its live reach read; land 4000 m, trees 2500 m; its far buildings on, to 2500 m, from 250 m)");
+            WaitFor(game, "merged buildings: FarLands handoff connected");
+            int drawing = WaitFor(game, "far builds: FarLands drawing (land 4000 m, its trees 2500 m)");
+            WaitFor(game, "[Hud Center] " + FarLandsLink.BuildingsWarning);
 
             // Its reach changed in its settings file while the game runs: the frontier follows.
             string cfg = Path.Combine(game.Root, "BepInEx", "config", "ru.ivest.farlands.cfg");
             File.WriteAllText(cfg, File.ReadAllText(cfg).Replace("TerrainDistance = 4000", "TerrainDistance = 1200"));
-            game.WaitFor("far builds: FarLands drawing (land 1200 m, its trees 1200 m)", drawing);
+            WaitFor(game, "far builds: FarLands drawing (land 1200 m, its trees 1200 m)", drawing);
             string text = File.ReadAllText(cfg);
             int general = text.LastIndexOf("Enabled = true", StringComparison.Ordinal);
             File.WriteAllText(cfg, text.Remove(general) + "Enabled = false" + text.Substring(general + "Enabled = true".Length));
-            int notDrawing = game.WaitFor("far builds: FarLands not drawing", drawing);
+            int notDrawing = WaitFor(game, "far builds: FarLands not drawing", drawing);
 
             // The plug-in's far terrain stood down while FarLands drew, and is back now it doesn't.
             game.Type("goto 300 0");
-            Assert.True(game.WaitFor("far terrain: edits", notDrawing) > notDrawing);
+            Assert.True(WaitFor(game, "far terrain: edits", notDrawing) > notDrawing);
             string log = game.Output;
             Assert.DoesNotContain("far terrain: edits", log.Substring(0, notDrawing));
             Assert.Single(log.Split('\n'), l => l.StartsWith("[Warning:" + Plugin.ModName + "] " + FarLandsLink.BuildingsWarning));
@@ -95,11 +60,11 @@ namespace PerfMod.Tests
         [Fact]
         public void RenderHeimSettingsFeedTheFarViewAndAWordFallsBack()
         {
-            using var game = new SecondGame("RenderHeim", "[Fog]\nFog Density Multiplier = thick\n\n[Camera]\nCamera Far Plane Distance = 5000\n");
-            game.WaitFor("Chainloader startup complete");
+            using var game = SecondGame("RenderHeim", "[Fog]\nFog Density Multiplier = thick\n\n[Camera]\nCamera Far Plane Distance = 5000\n");
+            WaitFor(game, "Chainloader startup complete");
             game.Type("spawn stone_wall 4", "wait 2", "quit");
-            game.WaitFor("far builds: RenderHeim found (fog x1, far plane 5000 m, its trees and rocks to 2000 m)");
-            game.WaitFor("> quit");
+            WaitFor(game, "far builds: RenderHeim found (fog x1, far plane 5000 m, its trees and rocks to 2000 m)");
+            WaitFor(game, "> quit");
             Assert.DoesNotContain("far terrain: edits", game.Output);
         }
 
@@ -140,23 +105,16 @@ namespace PerfMod.Tests
             }
         }
 
-        static object Get(object o, string name)
-        {
-            Type t = o as Type ?? o.GetType();
-            const BindingFlags all = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
-            return t.GetField(name, all)?.GetValue(o is Type ? null : o) ?? t.GetProperty(name, all)?.GetValue(o is Type ? null : o);
-        }
-
         // Whether the piece's triangles are drawn in its merged mesh (a cut triangle points three
         // times at one vertex).
         static bool InMergedMesh(WearNTear w)
         {
-            var pieces = (System.Collections.IDictionary)Get(typeof(MergeRender), "s_pieces");
+            var pieces = Far.Dict("s_pieces");
             if (!pieces.Contains(w)) return false;
-            foreach (object rg in (System.Collections.IEnumerable)Get(pieces[w], "Ranges"))
+            foreach (object rg in (System.Collections.IEnumerable)Far.F(pieces[w], "Ranges"))
             {
-                int[] ix = ((Mesh)Get(Get(rg, "G"), "Mesh")).GetIndices(0);
-                int start = (int)Get(rg, "Start"), count = (int)Get(rg, "Count");
+                int[] ix = ((Mesh)Far.F(Far.F(rg, "G"), "Mesh")).GetIndices(0);
+                int start = (int)Far.F(rg, "Start"), count = (int)Far.F(rg, "Count");
                 for (int i = start; i < start + count; i += 3)
                     if (ix[i] != ix[i + 1] || ix[i] != ix[i + 2]) return true;
             }

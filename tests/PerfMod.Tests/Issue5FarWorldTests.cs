@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using UnityEngine;
 using Xunit;
 
@@ -12,31 +11,14 @@ namespace PerfMod.Tests
     // Far view from the world's records: a base, trees, a rock and a ship placed 1.2 km from Home.
     public class Issue5FarWorldTests
     {
-        const BindingFlags All = BindingFlags.Static | BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
-        static readonly Type MR = typeof(Plugin).Assembly.GetType("PerfMod.MergeRender");
         static readonly Vector3 Home = new Vector3(-2000f, 0f, 1400f), Place = new Vector3(-2000f, 0f, 2600f);
         static readonly Vector3 Trees = Place + new Vector3(0f, 0f, 40f), Ship = Place + new Vector3(0f, 0f, -40f);
         static bool s_placed;
 
-        static object Call(string name, params object[] a) =>
-            MR.GetMethods(All).First(m => m.Name == name && m.GetParameters().Length == a.Length).Invoke(null, a);
-        static object Get(string name) => MR.GetField(name, All).GetValue(null);
-        static object F(object o, string name) => o.GetType().GetField(name, All).GetValue(o);
-        static long Cell(Vector3 p, bool foliage) => (long)Call("CellOf", p) + (foliage ? 2305843009213693952L : 0L);
-        static string FarFile(long id, bool foliage) => (string)Call("FarPath", id, foliage);
-        static object FarCell(long id) => ((IDictionary)Get("s_far"))[id];
+        static long Cell(Vector3 p, bool foliage) => (long)Far.Call("CellOf", p) + (foliage ? 2305843009213693952L : 0L);
+        static string FarFile(long id, bool foliage) => (string)Far.Call("FarPath", id, foliage);
+        static object FarCell(long id) => ((IDictionary)Far.Get("s_far"))[id];
         static string Xz(string cmd, params Vector3[] ps) => cmd + string.Concat(ps.Select(p => FormattableString.Invariant($" {p.x} {p.z}")));
-
-        static bool Until(Func<bool> done, float seconds)
-        {
-            float end = Time.time + seconds;
-            while (!done())
-            {
-                if (Time.time > end) return false;
-                TheGame.Wait(0.5f);
-            }
-            return true;
-        }
 
         // Far view on with the whole world and foliage; settings and the player's place as they were after.
         static void FarOn(Action body)
@@ -51,7 +33,7 @@ namespace PerfMod.Tests
                 {
                     TheGame.Type(Xz("goto", Place), Xz("spawn wood_wall 20", Place), Xz("spawn stone_wall 3", Place - new Vector3(12f, 0f, 0f)),
                         Xz("spawn beech 9", Trees), Xz("spawn rock 1", Trees + new Vector3(20f, 0f, 0f)), Xz("spawn raft 1", Ship));
-                    Assert.True(Until(() => File.Exists(FarFile(Cell(Place, false), false)) && File.Exists(FarFile(Cell(Trees, true), true)), 60f));
+                    Assert.True(Far.Until(() => File.Exists(FarFile(Cell(Place, false), false)) && File.Exists(FarFile(Cell(Trees, true), true)), 60f));
                     s_placed = true;
                 }
                 TheGame.Type(Xz("goto", Home));
@@ -67,7 +49,7 @@ namespace PerfMod.Tests
         }
 
         static IEnumerable<MeshRenderer> FarRenderers() =>
-            ((GameObject)Get("s_farRoot")).GetComponentsInChildren<MeshRenderer>(true);
+            ((GameObject)Far.Get("s_farRoot")).GetComponentsInChildren<MeshRenderer>(true);
 
         [Fact]
         public void WholeWorldBuildsTheBaseFromItsRecords()
@@ -75,8 +57,8 @@ namespace PerfMod.Tests
             FarOn(() =>
             {
                 Assert.Contains("far builds: world scanned, ", TheGame.Output());
-                Assert.True(Until(() => FarCell(Cell(Place, false)) != null, 20f));
-                var mats = ((IEnumerable)F(FarCell(Cell(Place, false)), "Groups")).Cast<object>().Select(g => (string)F(g, "MatKey"));
+                Assert.True(Far.Until(() => FarCell(Cell(Place, false)) != null, 20f));
+                var mats = ((IEnumerable)Far.F(FarCell(Cell(Place, false)), "Groups")).Cast<object>().Select(g => (string)Far.F(g, "MatKey"));
                 Assert.Equal(new[] { "stone|Custom/Piece", "wood|Custom/Piece" }, mats.OrderBy(m => m));
             });
         }
@@ -87,14 +69,14 @@ namespace PerfMod.Tests
             FarOn(() =>
             {
                 long id = Cell(Trees, true);
-                Assert.True(Until(() => FarCell(id) != null && FarRenderers().Any(r => r.isVisible && r.sharedMaterial.name == "leaves (far, still)"), 30f));
+                Assert.True(Far.Until(() => FarCell(id) != null && FarRenderers().Any(r => r.isVisible && r.sharedMaterial.name == "leaves (far, still)"), 30f));
                 object before = FarCell(id);
                 int verts = (int)before.GetType().GetProperty("VertexTotal").GetValue(before);
                 Assert.StartsWith("fell: beech", TheGame.Type(Xz("fell", Trees)).Split('\n').First(l => l.StartsWith("fell")));
-                Assert.True(Until(() => FarCell(id) != before, 20f));
+                Assert.True(Far.Until(() => FarCell(id) != before, 20f));
                 Assert.True((int)FarCell(id).GetType().GetProperty("VertexTotal").GetValue(FarCell(id)) < verts);
                 TheGame.Type("perf foliage off");
-                Assert.True(Until(() => !FarRenderers().Any(r => r.isVisible && r.sharedMaterial.name.EndsWith("(far, still)")), 10f));
+                Assert.True(Far.Until(() => !FarRenderers().Any(r => r.isVisible && r.sharedMaterial.name.EndsWith("(far, still)")), 10f));
             });
         }
 
@@ -104,18 +86,18 @@ namespace PerfMod.Tests
             FarOn(() =>
             {
                 ZDO z = ZDOMan.instance.Nearest(Ship, 4f, p => p.name == "raft");
-                Transform Model() => ((GameObject)Get("s_farRoot")).GetComponentsInChildren<Transform>().FirstOrDefault(t => t.name == "far ship");
-                Assert.True(Until(() => Model() != null, 20f));
+                Transform Model() => ((GameObject)Far.Get("s_farRoot")).GetComponentsInChildren<Transform>().FirstOrDefault(t => t.name == "far ship");
+                Assert.True(Far.Until(() => Model() != null, 20f));
                 Assert.Equal(z.GetPosition().x, Model().position.x, 2);
                 Assert.True(Model().position.y >= z.GetPosition().y);
                 Vector3 to = Ship + new Vector3(-60f, 0f, -30f);
                 TheGame.Type(Xz("sail", Ship, to));
                 try
                 {
-                    Assert.True(Until(() => Utils.DistanceXZ(Model().position, to) < 1f, 5f));
+                    Assert.True(Far.Until(() => Utils.DistanceXZ(Model().position, to) < 1f, 5f));
                     // Sailed out of reach: no far copy.
                     TheGame.Type(Xz("sail", to, Home + new Vector3(0f, 0f, 8000f)));
-                    Assert.True(Until(() => Model() == null, 5f));
+                    Assert.True(Far.Until(() => Model() == null, 5f));
                 }
                 finally { TheGame.Type(Xz("sail", to, Ship), Xz("sail", Home + new Vector3(0f, 0f, 8000f), Ship)); }
             });
@@ -125,8 +107,8 @@ namespace PerfMod.Tests
         public void TreesAndRocksAreFoliageAndBoatsAreMovers()
         {
             _ = TheGame.Root;
-            bool Foliage(GameObject p) => (bool)Call("IsFoliage", p);
-            object T(string n, bool mover, bool foliage) => Call("Template", n.GetStableHashCode(), mover, foliage);
+            bool Foliage(GameObject p) => (bool)Far.Call("IsFoliage", p);
+            object T(string n, bool mover, bool foliage) => Far.Call("Template", n.GetStableHashCode(), mover, foliage);
             Assert.True(Foliage(ZNetScene.instance.GetPrefab("beech")) && Foliage(ZNetScene.instance.GetPrefab("rock")));
             Assert.False(Foliage(ZNetScene.instance.GetPrefab("wood_wall")) || Foliage(ZNetScene.instance.GetPrefab("raft")));
             var log = new GameObject("log");
@@ -138,15 +120,15 @@ namespace PerfMod.Tests
             Assert.Null(T("raft", false, false));
             Assert.Null(T("wood_wall", true, false));
             // A far tree is its coarsest level of detail.
-            object part = Assert.Single((IList)F(T("beech", false, true), "Parts"));
-            Assert.Equal("lod1", ((MeshRenderer)F(part, "Item5")).name);
+            object part = Assert.Single((IList)Far.F(T("beech", false, true), "Parts"));
+            Assert.Equal("lod1", ((MeshRenderer)Far.F(part, "Item5")).name);
         }
 
         [Fact]
         public void FoliageSignatureFollowsTheTreesNotTheirOrderAndIsKeptOnDisk()
         {
             _ = TheGame.Root;
-            Type fp = MR.GetNestedType("FarPiece", All);
+            Type fp = Far.New("FarPiece").GetType();
             long Sig(params Vector3[] ps)
             {
                 var l = (IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(fp));
@@ -156,7 +138,7 @@ namespace PerfMod.Tests
                     fp.GetField("Pos").SetValue(o, p);
                     l.Add(o);
                 }
-                return (long)Call("FolSig", l);
+                return (long)Far.Call("FolSig", l);
             }
             Vector3 a = new Vector3(1f, 30f, 3f), b = new Vector3(40f, 31f, 7f), c = new Vector3(9f, 33f, 9f);
             long sig = Sig(a, b, c);
@@ -164,23 +146,23 @@ namespace PerfMod.Tests
             Assert.NotEqual(sig, Sig(a, b));
             Assert.NotEqual(sig, Sig(a, b, c + Vector3.right));
             // Saved, then read back as the next start reads it.
-            var sigs = (IDictionary)Get("s_folSig");
+            var sigs = (IDictionary)Far.Get("s_folSig");
             const long Id = 0x1234_0000_5678L;
-            Call("FarDirNow");
+            Far.Call("FarDirNow");
             try
             {
                 sigs[Id] = sig;
-                MR.GetField("s_folSigDirty", All).SetValue(null, true);
-                Call("FolSigSave");
+                Far.Set("s_folSigDirty", true);
+                Far.Call("FolSigSave");
                 sigs.Clear();
-                Call("FolSigLoad");
+                Far.Call("FolSigLoad");
                 Assert.Equal(sig, sigs[Id]);
             }
             finally
             {
                 sigs.Remove(Id);
-                MR.GetField("s_folSigDirty", All).SetValue(null, true);
-                Call("FolSigSave");
+                Far.Set("s_folSigDirty", true);
+                Far.Call("FolSigSave");
             }
         }
     }

@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
-using System.IO;
 using System.Globalization;
 using System.Reflection;
 using System.Text.RegularExpressions;
@@ -117,30 +115,6 @@ namespace PerfMod.Tests
                 Plugin.FarOn.Value = far;
                 Plugin.FarTerrainOn.Value = edits;
             }
-        }
-
-        // With the other plug-in installed (a second game, as a user drops its dll into plugins/)
-        // or drawing, a dig made before far view is switched on stays off the distant land.
-        [Theory]
-        [InlineData("FarLands", "far builds: FarLands drawing")]
-        [InlineData("RenderHeim", "far builds: RenderHeim found")]
-        public void StandsDownForTheOtherFarPlugins(string plugin, string found)
-        {
-            string root = Path.Combine(Path.GetTempPath(), "perfmod-i7-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(Path.Combine(root, "BepInEx", "plugins"));
-            File.Copy(Path.Combine(AppContext.BaseDirectory, plugin + ".dll"), Path.Combine(root, "BepInEx", "plugins", plugin + ".dll"));
-            var psi = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true };
-            foreach (string a in new[] { Path.Combine(AppContext.BaseDirectory, "Game.dll"), "--root", root }) psi.ArgumentList.Add(a);
-            using Process game = Process.Start(psi);
-            var said = game.StandardOutput.ReadToEndAsync();
-            foreach (string line in new[] { "wait 2", "goto 1000 1000", "terrain dig 1008 1008 6 2", "perf far on", "goto 2000 1000", "wait 2", "height 1008 1008", "quit" })
-                game.StandardInput.WriteLine(line);
-            game.StandardInput.Close();
-            Assert.True(game.WaitForExit(120000));
-            Assert.Contains(found, said.Result);
-            Match m = Regex.Match(said.Result, @"untouched ([-\d.]+),.* distant land \1 paint");
-            Assert.True(m.Success, said.Result);
-            Assert.DoesNotContain("far terrain: edits of", said.Result);
         }
 
         static byte[] TCData(int count, float level, float smooth, int paints)
