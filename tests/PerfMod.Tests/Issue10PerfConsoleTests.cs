@@ -15,6 +15,7 @@ namespace PerfMod.Tests
         // A small base beside the player, merged.
         static void Base()
         {
+            TheGame.Type("goto 0 0");
             if (!s_built) { TheGame.Type("spawn wood_wall 30 20 20"); s_built = true; }
             for (int i = 0; i < 100 && (!MergeRender.Active || !MergeRender.Settled || MergeRender.CellCount == 0); i++) TheGame.Wait(0.1f);
         }
