@@ -622,7 +622,7 @@ namespace PerfMod
       s_farLoaded = false;
       s_farDir = null; s_farDisk.Clear(); s_farLoading.Clear();
       s_worldCells.Clear(); s_worldBuilt.Clear(); s_scanList = null; s_scanAt = -1;
-      s_worldPick = 0; s_worldQueue.Clear(); s_worldQueueAt = 0; s_worldScanAt = -1; s_worldScan.Clear();
+      s_worldPick = NoPick; s_worldQueue.Clear(); s_worldQueueAt = 0; s_worldScanAt = -1; s_worldScan.Clear();
       MoverReset();
       foreach (var sp in s_supers.Values) SuperClear(sp);
       s_supers.Clear(); s_superDirty.Clear(); s_superBuilding = 0;

@@ -375,7 +375,7 @@ namespace PerfMod
             if (s_worldScanAt >= 0 || now >= s_worldNextPick) WorldPickSlice(now);
             s_tPickEnd = Now;
             Vector3 playerPos = ZNet.instance.GetReferencePosition();
-            if (s_worldPick == 0)
+            if (s_worldPick == NoPick)
                 while (s_worldQueueAt < s_worldQueue.Count)
                 {
                     KeyValuePair<float, long> peek = s_worldQueue[s_worldQueueAt++];
@@ -385,7 +385,7 @@ namespace PerfMod
                     s_worldPick = next;
                     break;
                 }
-            if (s_worldPick == 0 || s_worldInFlight >= WorkersInFlight) return;
+            if (s_worldPick == NoPick || s_worldInFlight >= WorkersInFlight) return;
             List<FarPiece> pieces = s_worldCells[s_worldPick];
             bool ready = true;
             // every mesh read once globally
@@ -399,7 +399,7 @@ namespace PerfMod
             // is reported only through s_worldDone.
             s_worldBuilt.Add(cid);
             if (pieces[0].T.Foliage) { s_folSig[cid] = FolSig(pieces); s_folSigDirty = true; }
-            s_worldPick = 0;
+            s_worldPick = NoPick;
             // cells line up to the build chunk grid, so the origin matches the chunk boundaries
             Vector3 origin = new Vector3(
                 Mathf.Floor(pieces[0].Pos.x / CellSize) * CellSize, 0f,
@@ -514,7 +514,7 @@ namespace PerfMod
             // The live queue is swapped only when a run completes, so a partly scored list is
             // never picked from.
             s_worldQueue.Clear(); s_worldQueue.AddRange(s_worldQueueNext);
-            s_worldQueueAt = 0; s_worldPick = 0;
+            s_worldQueueAt = 0; s_worldPick = NoPick;
             s_worldIdleCells = s_worldCells.Count;
             s_worldIdleBuilt = s_worldBuilt.Count;
             s_worldIdleAt = playerPos;

@@ -332,7 +332,7 @@ namespace PerfMod { internal static partial class MergeRender {
                     foreach (var (origin, gs) in list) {
                         // members shift from their own origin to the chunk's
                         var shift = origin - sc.Origin;
-                        foreach (var g in gs) {
+                        foreach (var g in gs) lock (g) {    // held while unpacked: two chunk builders can share a member group
                             Unpack(g);    // packed groups back to the accumulator's vectors
                             if (g.Pos == null) continue;
                             string key = g.Key;

@@ -251,7 +251,8 @@ namespace PerfMod
             foreach (var c in s_cells.Values)
             {
                 if (c.Go == null) continue;
-                int bucket = (int)((uint)(c.Id * 2654435761L) % 24u);
+                // x and z both count: x is folded into the low bits before they are hashed
+                int bucket = (int)((uint)((c.Id + (c.Id >> 32) * 2654435761L) * 2654435761L) % 24u);
                 foreach (var g in c.Groups)
                     if (g.R != null)
                     {

@@ -75,7 +75,9 @@ internal static partial class MergeRender
     private static List<ZDO> s_scanList;
     private static int s_scanAt;
     private static float s_worldNextPick;
-    private static long s_worldPick;
+    // "nothing picked" is a value no cell id can have: cell (0,0) has the id 0
+    private const long NoPick = long.MinValue;
+    private static long s_worldPick = NoPick;
     private const int WorldQueueSize = 32;
     private static readonly List<KeyValuePair<float, long>> s_worldQueue = new();
     private static int s_worldQueueAt;

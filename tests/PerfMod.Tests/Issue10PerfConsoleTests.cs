@@ -16,7 +16,7 @@ namespace PerfMod.Tests
         static void Base()
         {
             TheGame.Type("goto 0 0");
-            if (!s_built) { TheGame.Type("spawn wood_wall 30 20 20"); s_built = true; }
+            if (!s_built) { TheGame.Type("spawn wood_wall 30 24 20"); s_built = true; }
             for (int i = 0; i < 100 && (!MergeRender.Active || !MergeRender.Settled || MergeRender.CellCount == 0); i++) TheGame.Wait(0.1f);
         }
 
@@ -121,6 +121,10 @@ namespace PerfMod.Tests
                 Assert.Contains(Engine.GuiLabels, l => System.Text.RegularExpressions.Regex.IsMatch(l, @"^View: cells   [1-9]\d* merged meshes \(\d+ on screen\) holding [1-9]"));
                 Assert.Contains("each merged mesh area one colour", Engine.GuiLabels);
                 Assert.Contains(UnityEngine.Object.FindObjectsByType<MeshRenderer>(FindObjectsSortMode.None), r => r.sharedMaterial != null && r.sharedMaterial.name.EndsWith("(perf viz)"));
+                // The base spans two cells side by side along x: one tint each (a tint is shared per material and colour).
+                Material Tint(float x) => UnityEngine.Object.FindObjectsByType<MeshRenderer>(FindObjectsSortMode.None)
+                    .First(r => r.transform.position == new Vector3(x, 0f, 0f) && r.sharedMaterial.name.EndsWith("(perf viz)")).sharedMaterial;
+                Assert.NotSame(Tint(0f), Tint(32f));
                 Assert.Contains("perf viz pieces|cells|far|lod|foliage|off - ", TheGame.Type("perf viz nonsense"));
                 Assert.Equal(MergeRender.VizMode.Cells, MergeRender.Viz);
             }

@@ -64,6 +64,19 @@ namespace PerfMod.Tests
         }
 
         [Fact]
+        public void TheOriginCellIsBuiltFromTheRecordsLikeAnyOther()
+        {
+            // A base on record in the cell x 0..32, z 0..32, whose id is 0, with no far copy yet.
+            TheGame.Type("goto 0 0", "spawn wood_wall 4 10 10");
+            File.Delete(FarFile(0L, false));
+            FarOn(() =>
+            {
+                TheGame.Type("goto 900 0");
+                Assert.True(Far.Until(() => File.Exists(FarFile(0L, false)), 30f));
+            });
+        }
+
+        [Fact]
         public void FarTreesAreStillAndAFelledTreeLeavesItsCell()
         {
             FarOn(() =>
