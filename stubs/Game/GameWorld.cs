@@ -8,11 +8,14 @@ public static partial class GameWorld
 {
     public static string Root;
     static GameObject s_prefabs;
+    static GameObject[] s_scene;
+    static GameOptions s_options;
 
     // A host or single player keeps its world's objects under Root/worlds; a guest gets the
     // host's world when it joins.
     public static void Create(GameOptions o)
     {
+        s_options = o;
         Root = Path.GetFullPath(o.Root);
         new ZDOMan(new System.Random().NextInt64(1, long.MaxValue));
         new ZRoutedRpc();
@@ -58,8 +61,10 @@ public static partial class GameWorld
         scene.AddPrefab(terrain);
         net.AddComponent<ZoneSystem>();
         net.AddComponent<Game>();
+        net.AddComponent<Weather>();
         var cam = new GameObject("Main Camera") { tag = "MainCamera" };
         cam.AddComponent<Camera>();
+        s_scene = new[] { net, s_prefabs, cam };
         if (!znet.m_dedicated)
         {
             var player = new GameObject("Player");
@@ -67,6 +72,7 @@ public static partial class GameWorld
             player.AddComponent<Player>();
             cam.transform.SetParent(player.transform, false);
             cam.transform.localPosition = new Vector3(0f, 1.8f, 0f);
+            s_scene[2] = player;
         }
     }
 
@@ -147,6 +153,7 @@ public static partial class GameWorld
         if (Terrain(w)) return true;
         if (PieceAction(w)) return true;
         if (FoliageAction(w)) return true;
+        if (Session(w)) return true;
         if (w[0] == "goto" && w.Length == 3)
         {
             Transform t = Player.m_localPlayer ? Player.m_localPlayer.transform : Camera.main.transform;

@@ -92,7 +92,7 @@ public static partial class GameMain
     }
 
     // Runs frames, taking console lines from input, until 'quit', or until the input has ended
-    // and every line has run (a 'wait' included).
+    // and every line has run (a 'wait' included); then leaves the world.
     public static void Run(TextReader input)
     {
         s_quit = s_inputDone = false;
@@ -103,6 +103,9 @@ public static partial class GameMain
         }) { IsBackground = true, Name = "console input" }.Start();
         while (!s_quit && !(s_inputDone && s_lines.IsEmpty && Time.time >= s_waitUntil))
             Engine.Frame();
+        // The world is left as logout leaves it before the process ends.
+        GameWorld.Leave();
+        Frames(2);
     }
 
     static void NextLine()

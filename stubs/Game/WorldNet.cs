@@ -82,6 +82,7 @@ public partial class ZNet : MonoBehaviour
                 return;
             }
             catch (SocketException) when (i < 50) { Thread.Sleep(200); }
+            catch (SocketException) { System.Console.WriteLine("could not connect to " + hostPort); Environment.Exit(0); }
     }
 
     void Attach(TcpClient c, bool byServer)
@@ -129,7 +130,8 @@ public partial class ZNet : MonoBehaviour
     {
         m_listener?.Stop();
         foreach (ZNetPeer p in GetPeers()) p.m_socket.Close();
-        if (instance == this) instance = null;
+        // The world's objects are let go with the session.
+        if (instance == this) { instance = null; World = null; ZDOMan.instance = null; }
     }
 }
 

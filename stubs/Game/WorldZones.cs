@@ -17,6 +17,13 @@ public partial class ZoneSystem : MonoBehaviour
 
     void Awake() => instance = this;
 
+    void OnDestroy()
+    {
+        foreach (GameObject z in m_zones.Values) Destroy(z);
+        if (m_distantLod) Destroy(m_distantLod.gameObject);
+        if (instance == this) instance = null;
+    }
+
     public static Vector2s GetZone(Vector3 p) => new Vector2s(Mathf.FloorToInt((p.x + 32f) / 64f), Mathf.FloorToInt((p.z + 32f) / 64f));
     public static Vector3 GetZonePos(Vector2s z) => new Vector3(z.x * 64f, 0f, z.y * 64f);
     public bool IsZoneLoaded(Vector2s z) => m_zones.ContainsKey(z);

@@ -226,28 +226,25 @@ namespace PerfMod.Tests
         public void LeavingTheWorldDropsEverythingAndTheNextStartsClean()
         {
             Vector3 at = Spot(5);
-            ZNetScene scene = ZNetScene.instance;
             try
             {
-                List<WearNTear> walls = Spawn("wood_wall", 4, at, 4, 4);
+                Spawn("wood_wall", 4, at, 4, 4);
                 Settle();
                 int pieces = MergeRender.PieceCount;
-                ZNetScene.instance = null;
-                TheGame.Type();
+                Assert.Contains("logout: left world", TheGame.Type("logout"));
                 Assert.Equal(0, MergeRender.PieceCount);
                 Assert.Equal(0, MergeRender.CellCount);
                 Assert.Empty(Cells(at));
-                Assert.All(walls, w => Assert.False(Drawn(w).Single().forceRenderingOff));
 
-                ZNetScene.instance = scene;
+                TheGame.Type("enter world", "goto 0 0");
                 Settle();
                 Assert.Equal(pieces, MergeRender.PieceCount);
                 Assert.Single(Cells(at));
-                Assert.All(walls, w => Assert.True(Merged(w)));
+                Assert.All(Pieces(at), w => Assert.True(Merged(w)));
             }
             finally
             {
-                ZNetScene.instance = scene;
+                if (ZNetScene.instance == null) TheGame.Type("enter world", "goto 0 0");
                 TakeDown(at);
             }
         }

@@ -287,19 +287,17 @@ namespace PerfMod.Tests
         [Fact]
         public void FarViewIdlesInThickFogAndReachesItsDistance()
         {
-            bool fog = RenderSettings.fog;
-            FogMode mode = RenderSettings.fogMode;
-            float density = RenderSettings.fogDensity, distance = Plugin.FarDistanceCfg.Value;
+            float distance = Plugin.FarDistanceCfg.Value;
             Far.On(() =>
             {
                 try
                 {
                     TheGame.Wait(1f);
-                    RenderSettings.fog = true; RenderSettings.fogMode = FogMode.Exponential; RenderSettings.fogDensity = 0.05f;
+                    TheGame.Type("weather fog");
                     Assert.True(Far.Until(() => MergeRender.FarIdleNow, 3f));
                     Assert.Contains("far builds: idle, the fog hides everything past the loaded area (78 m)", TheGame.Output());
-                    RenderSettings.fogDensity = 0.002f;
                     int from = TheGame.Output().Length;
+                    TheGame.Type("weather clear");
                     Assert.True(Far.Until(() => !MergeRender.FarIdleNow, 3f));
                     Assert.Contains("far builds: active, seen to 1000 m", TheGame.Output().Substring(from));
                     Assert.Equal(Mathf.Min(2000f, (float)Far.Get("s_presetReach")), (float)Far.Get("BuildReach"));
@@ -310,7 +308,7 @@ namespace PerfMod.Tests
                 }
                 finally
                 {
-                    RenderSettings.fog = fog; RenderSettings.fogMode = mode; RenderSettings.fogDensity = density;
+                    TheGame.Type("weather clear");
                     Plugin.FarDistanceCfg.Value = distance;
                 }
             });
