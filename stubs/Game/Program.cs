@@ -49,7 +49,7 @@ public static partial class GameMain
     static readonly ConcurrentQueue<string> s_lines = new ConcurrentQueue<string>();
     static volatile bool s_inputDone;
     static bool s_quit;
-    static float s_waitUntil;
+    internal static float s_waitUntil;
 
     // Starts the game once per process: the settings the plug-in reads at load, the game folder,
     // the loader (each plug-in's Awake), the console, the world. Frames are left to the caller.

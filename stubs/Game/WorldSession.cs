@@ -42,6 +42,8 @@ public static partial class GameWorld
         {
             string name = ZNet.World?.m_name;
             Leave();
+            // The game's menu comes between: the next line runs a second later.
+            GameMain.s_waitUntil = Time.time + 1f;
             Reply(name == null ? "logout: not in a world" : "logout: left " + name);
         }
         else if (w[0] == "enter" && w.Length == 2)

@@ -236,6 +236,7 @@ namespace PerfMod.Tests
                 Assert.Equal(0, MergeRender.CellCount);
                 Assert.Empty(Cells(at));
 
+                TheGame.Wait(1f);
                 TheGame.Type("enter world", "goto 0 0");
                 Settle();
                 Assert.Equal(pieces, MergeRender.PieceCount);
@@ -244,7 +245,7 @@ namespace PerfMod.Tests
             }
             finally
             {
-                if (ZNetScene.instance == null) TheGame.Type("enter world", "goto 0 0");
+                if (ZNetScene.instance == null) { TheGame.Wait(1f); TheGame.Type("enter world", "goto 0 0"); }
                 TakeDown(at);
             }
         }

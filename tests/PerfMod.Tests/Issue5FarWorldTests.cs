@@ -66,8 +66,11 @@ namespace PerfMod.Tests
         [Fact]
         public void TheOriginCellIsBuiltFromTheRecordsLikeAnyOther()
         {
-            // A base on record in the cell x 0..32, z 0..32, whose id is 0, with no far copy yet.
-            TheGame.Type("goto 0 0", "spawn wood_wall 4 10 10");
+            // A base on record in the cell x 0..32, z 0..32, whose id is 0, with no far copy yet; the
+            // world entered again, so far view reads its records anew.
+            TheGame.Type("goto 0 0", "spawn wood_wall 4 10 10", "logout");
+            TheGame.Wait(1f);
+            TheGame.Type("enter world");
             File.Delete(FarFile(0L, false));
             FarOn(() =>
             {
