@@ -107,6 +107,7 @@ namespace PerfMod {
                 z.Centre = ZoneSystem.GetZonePos(v);
                 s_zones[v] = z;
             } catch (Exception e) {
+                s_zones.Remove(v);
                 Plugin.Log.LogWarning($"far terrain: zone {min},{zone} from the server unreadable: {e.Message}");
             }
         }

@@ -280,9 +280,9 @@ namespace PerfMod
       float horizon = OthersVegetation;
       var sim = ZNet.instance.GetSyncedSimulationDistance();
       float z = ZoneSystem.instance.m_zoneSize;
-      // A near-simulation distance of 1 means a single zone; otherwise FarCpuBudgetMs is used as
-      // the zone count.
-      float simDist = (sim.NearSimulationDistance == 1 ? 1f : FarCpuBudgetMs) * z;
+      // A near-simulation distance of 1 means a single zone; otherwise the simulated area's edge,
+      // half a zone inside the last simulated zone's centre.
+      float simDist = (sim.NearSimulationDistance == 1 ? 1f : sim.NearSimulationDistance - 0.5f) * z;
       float shownMin = simDist + z + CellSize;
       float shownMax = simDist - z;
       var zonePos = ZoneSystem.GetZonePos(zone);
@@ -442,7 +442,7 @@ namespace PerfMod
       // Foliage ids are offset from building ids; the offset is taken off before the coordinates
       // are unpacked.
       if (foliage) id -= FoliageOffset;
-      int x = (int)(id >> WorldQueueSize);
+      int x = (int)(id >> 32);
       // The low 32 bits, read as an unsigned value and then cast, give back a negative z.
       int z = (int)(uint)id;
       return new Vector3(x * CellSize, 0f, z * CellSize);

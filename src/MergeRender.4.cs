@@ -47,7 +47,7 @@ namespace PerfMod { internal static partial class MergeRender {
             // Tier 1 keys are shifted by SmallOffset so the two tiers covering the same ground
             // never share a key. The uint cast stops a negative gz from sign-extending and
             // overwriting the gx bits above it.
-            long key = ((long)gx << WorldQueueSize ^ (uint)gz) + (tier == 1 ? SmallOffset : 0L);
+            long key = ((long)gx << 32 ^ (uint)gz) + (tier == 1 ? SmallOffset : 0L);
             // Grid coordinates are remembered per key so ChunkMembers and SuperTick can rebuild
             // origin and size from the key alone.
             if (!s_superMeta.ContainsKey(key)) s_superMeta[key] = (tier, gx, gz);
@@ -217,7 +217,7 @@ namespace PerfMod { internal static partial class MergeRender {
                 // This must match the sub-cell id layout: gx in the high part, gz as uint in the
                 // low part, and no tier offset. Example: in a tier 1 chunk (cs 2) at gx 3, the
                 // sub-cell columns are 6 and 7.
-                long id = ((long)(m.gx * cs + dx) << WorldQueueSize ^ (uint)(m.gz * cs + dz));
+                long id = ((long)(m.gx * cs + dx) << 32 ^ (uint)(m.gz * cs + dz));
                 if (s_far.TryGetValue(id, out var c)) s_members.Add(c);
                 // A foliage record sits at its cell id plus FoliageOffset and joins the same
                 // chunk.

@@ -403,11 +403,11 @@ namespace PerfMod
                     if (p.Anchor == null) return "gone";
                     if (!t.IsChildOf(p.Anchor)) return "detached";
                     // An anchored piece is compared by its pose relative to the anchor, so it can
-                    // move together with its parent. Only the first 12 elements of the matrix are
-                    // compared, with a tolerance of 0.001.
+                    // move together with its parent. All 16 elements of the matrix (the translation
+                    // too) are compared, with a tolerance of 0.001.
                     Matrix4x4 now = p.Anchor.worldToLocalMatrix * r.localToWorldMatrix;
                     Matrix4x4 was = p.LocalPose[i];
-                    for (int k = 0; k < 12; k++) if (Mathf.Abs(now[k] - was[k]) > 0.001f) return "moved on its parent";
+                    for (int k = 0; k < 16; k++) if (Mathf.Abs(now[k] - was[k]) > 0.001f) return "moved on its parent";
                 }
                 else if (t.hasChanged) return "moved";
                 if (r.sharedMaterial != p.Mats[i]) return "material swapped";

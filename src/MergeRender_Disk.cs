@@ -326,7 +326,7 @@ internal static partial class MergeRender
             var byVram = vram <= 4608 ? FarPreset.Low : vram < 11264 ? FarPreset.Medium : FarPreset.High;
             var byCpu = cpus <= 4 ? FarPreset.Low : cpus < 12 ? FarPreset.Medium : FarPreset.High;
             // A free-memory value of -1, unknown, is ignored, and only installed memory decides.
-            var byRam = (ram <= InlineCompactVerts || (freeMb >= 0 && freeMb < 4096)) ? FarPreset.Low
+            var byRam = (ram <= 8192 || (freeMb >= 0 && freeMb < 4096)) ? FarPreset.Low
                 : (ram <= 16384 || (freeMb >= 0 && freeMb < 10240)) ? FarPreset.Medium : FarPreset.High;
             // The lowest of the three by numeric value, so a single weak part limits the preset.
             preset = (FarPreset)Mathf.Min((int)byVram, Mathf.Min((int)byCpu, (int)byRam));

@@ -151,6 +151,16 @@ namespace PerfMod.Tests
                 Assert.Equal(8, Pieces(at).Count);
                 Assert.True(Merged(worn));
                 Assert.Equal(Own(Pieces(at)), Count(Meshes(at)));
+
+                // A piece on a ship, shifted on it, leaves the ship's mesh.
+                WearNTear raft = Spawn("raft", 1, at, 20, 40).Single();
+                WearNTear deck = Spawn("wood_wall", 1, at, 20, 30).Single(w => w.transform.position.z > at.z + 25f);
+                deck.transform.SetParent(raft.transform, true);
+                Settle();
+                Assert.True(Merged(deck) && raft.GetComponentsInChildren<Transform>().Any(t => t.name.StartsWith("cell ")));
+                deck.transform.localPosition += new Vector3(0f, 0f, 1f);
+                TheGame.Wait(1f);
+                Assert.False(Merged(deck));
             }
             finally
             {
