@@ -281,7 +281,7 @@ namespace PerfMod
       var sim = ZNet.instance.GetSyncedSimulationDistance();
       float z = ZoneSystem.instance.m_zoneSize;
       // A near-simulation distance of 1 means a single zone; otherwise the simulated area's edge,
-      // half a zone inside the last simulated zone's centre.
+      // half a zone past the centre of its last zone.
       float simDist = (sim.NearSimulationDistance == 1 ? 1f : sim.NearSimulationDistance - 0.5f) * z;
       float shownMin = simDist + z + CellSize;
       float shownMax = simDist - z;
