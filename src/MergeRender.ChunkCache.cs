@@ -193,18 +193,18 @@ namespace PerfMod
             return Path.Combine(s_farDir ?? FarDirNow(), "super_" + key.ToString("X16") + ".sup");
         }
 
-        private static long Signature(List<(long, int)> members)
+        private static long Signature(List<(long id, int blocks)> members)
         {
             // Sorting first makes the signature independent of the order in which members were
             // gathered, so the same set always hashes the same.
-            members.Sort((a, b) => a.Item1.CompareTo(b.Item1));
+            members.Sort((a, b) => a.id.CompareTo(b.id));
             // FNV-1a style fold over both fields of each member; any change in a member id or its
             // count changes the signature and invalidates the cached file.
             long h = 1469598103934665603L;
-            foreach ((long, int) m in members)
+            foreach (var m in members)
             {
-                h = (h ^ m.Item1) * 1099511628211L;
-                h = (h ^ m.Item2) * 1099511628211L;
+                h = (h ^ m.id) * 1099511628211L;
+                h = (h ^ m.blocks) * 1099511628211L;
             }
             return h;
         }

@@ -583,9 +583,8 @@ internal static partial class MergeRender
             } else {
                 // Already received with the same content, or already on its way.
                 uint have;
-                (uint, HashSet<long>, HashSet<long>) pg;
                 if ((s_remoteBuilt.TryGetValue(kv.Key, out have) && have == kv.Value)
-                    || (s_remotePending.TryGetValue(kv.Key, out pg) && pg.Item1 == kv.Value)) continue;
+                    || (s_remotePending.TryGetValue(kv.Key, out var pg) && pg.hash == kv.Value)) continue;
             }
             // An area asked for within RemoteAskAgain seconds is not asked again yet.
             if (s_remoteAsked.TryGetValue(kv.Key, out var at) && now - at < RemoteAskAgain) continue;

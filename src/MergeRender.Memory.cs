@@ -323,11 +323,11 @@ namespace PerfMod { internal static partial class MergeRender {
                 pieces++;
                 long key = SuperKey(p.Pos, 0);
                 foreach (var pt in p.T.Parts) {
-                    if (pt.Item1 == null) continue;
-                    seen.Add(pt.Item1); parts++;
-                    for (int s = 0; s < pt.Item1.subMeshCount; s++) {
-                        long n = pt.Item1.GetIndexCount(s) / 3; tris += n; if (p.T.Foliage) foliageTris += n;
-                        var dk = (key, pt.Item1, s);
+                    if (pt.Mesh == null) continue;
+                    seen.Add(pt.Mesh); parts++;
+                    for (int s = 0; s < pt.Mesh.subMeshCount; s++) {
+                        long n = pt.Mesh.GetIndexCount(s) / 3; tris += n; if (p.T.Foliage) foliageTris += n;
+                        var dk = (key, pt.Mesh, s);
                         draws.TryGetValue(dk, out int c); draws[dk] = c + 1;
                     }
                 }

@@ -170,14 +170,14 @@ namespace PerfMod
                 if (!s_remotePending.TryGetValue(area, out var p)) continue;           // area superseded/forgotten since queueing
                 // If Remove fails, the cell is not in this area's current set. It is a leftover
                 // from a listing that was replaced.
-                if (!p.Item2.Remove(cell)) continue;                          // stale cell id from a previous list
-                if (p.Item2.Count == 0)
+                if (!p.waiting.Remove(cell)) continue;                          // stale cell id from a previous list
+                if (p.waiting.Count == 0)
                 {
                     s_remotePending.Remove(area);
-                    DropStale(area, p.Item3);                                 // stale cells outside the listing lose their picture
+                    DropStale(area, p.listed);                                 // stale cells outside the listing lose their picture
                     // The hash is recorded only after every touched cell has been built, so a
                     // partly built area is asked for again after a forget.
-                    s_remoteBuilt[area] = p.Item1;                                // complete — matching hashes skip future re-fetch
+                    s_remoteBuilt[area] = p.hash;                                // complete — matching hashes skip future re-fetch
                     s_remoteDirty = true;
                 }
             }
@@ -205,7 +205,7 @@ namespace PerfMod
             {
                 // Built world cells are kept, and only unbuilt ones are released, so the area is
                 // fetched again when it comes back into reach.
-                foreach (var cell in s_remotePending[area].Item2) { s_pendingArea.Remove(cell); if (!s_worldBuilt.Contains(cell)) s_worldCells.Remove(cell); }
+                foreach (var cell in s_remotePending[area].waiting) { s_pendingArea.Remove(cell); if (!s_worldBuilt.Contains(cell)) s_worldCells.Remove(cell); }
                 s_remotePending.Remove(area);
                 s_remoteAsked.Remove(area);
             }
@@ -322,7 +322,7 @@ namespace PerfMod
             int cleared = 0; foreach (var sc in s_supers.Values) if (sc.Unloaded) cleared++;
             // A dirty key counts only when its super (or, if not loaded, its saved meta) is tier
             // 0.
-            int dirty = 0; foreach (var kv in s_superDirty) { SuperCell sc; if (s_supers.TryGetValue(kv.Key, out sc) ? sc.Tier == 0 : s_superMeta.TryGetValue(kv.Key, out var sm) && sm.Item1 == 0) dirty++; }
+            int dirty = 0; foreach (var kv in s_superDirty) { SuperCell sc; if (s_supers.TryGetValue(kv.Key, out sc) ? sc.Tier == 0 : s_superMeta.TryGetValue(kv.Key, out var sm) && sm.tier == 0) dirty++; }
             Plugin.Log.LogInfo("far work (10 s): " + s_tRefills + " stubs read back (" + (s_tRefillBytes >> 20) + " MB), " + s_tSuperWaits + " chunk picks waiting for stubs, " +
                 s_tNoFile + " stubs with no file, " + s_tRealized + " cells meshed one by one, " + s_far.Values.Count(f => f.Go != null) + " cell meshes held; " +
                 dirty + " big chunks dirty, " + s_superWait.Count + " waiting; GC heap " + (GC.GetTotalMemory(false) >> 20) + " MB, gen0 collections " + GC.CollectionCount(0));

@@ -104,7 +104,7 @@ namespace PerfMod
             s_quadLater = new HashSet<long>();
             QuadricBounds = BoundsOf(FarLevels);
             s_remoteBuilt = new Dictionary<long, uint>();
-            s_remotePending = new Dictionary<long, (uint, HashSet<long>, HashSet<long>)>();
+            s_remotePending = new Dictionary<long, (uint hash, HashSet<long> waiting, HashSet<long> listed)>();
             s_remoteAsked = new Dictionary<long, float>();
             s_remoteStale = new HashSet<long>();
             s_remoteTerrain = new Dictionary<long, uint>();

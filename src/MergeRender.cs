@@ -206,7 +206,7 @@ internal static partial class MergeRender
     private static readonly float[] QuadricBounds;
     private static float s_quadLastEnd;
     private static readonly Dictionary<long, uint> s_remoteBuilt = new();
-    private static readonly Dictionary<long, (uint, HashSet<long>, HashSet<long>)> s_remotePending = new();
+    private static readonly Dictionary<long, (uint hash, HashSet<long> waiting, HashSet<long> listed)> s_remotePending = new();
     private static readonly Dictionary<long, float> s_remoteAsked = new();
     private static readonly HashSet<long> s_remoteStale = new();
     private static readonly Dictionary<long, uint> s_remoteTerrain = new();
