@@ -47,28 +47,28 @@ namespace PerfMod
         {
             // Every path that could un-create a sector object, or make an object
             // land in a sector list the next pass iterates.
-            void cg(Type t, string m, string pre = null, string post = null)
+            void Hook(Type t, string m, string pre = null, string post = null)
             {
                 h.Patch(AccessTools.Method(t, m), pre == null ? null : new HarmonyMethod(typeof(CreateDestroySkip), pre),
                     post == null ? null : new HarmonyMethod(typeof(CreateDestroySkip), post));
             }
             // Pre decides the skip and Post records the verdict; CreateObject only counts
             // creations, and every other hook just bumps the version.
-            cg(typeof(ZNetScene), "CreateDestroyObjects", "Pre", "Post");
-            cg(typeof(ZNetScene), "CreateObject", post: "Created");
-            cg(typeof(ZDOMan), "AddToSector", post: "Bump");
-            cg(typeof(ZDOMan), "InitialAddToSector", post: "Bump");
-            cg(typeof(ZDOMan), "RemoveFromSector", post: "Bump");
-            cg(typeof(ZDOMan), "AddIfPortal", post: "Bump");
-            cg(typeof(ZDOMan), "HandleDestroyedZDO", post: "Bump");
-            cg(typeof(ZDOMan), "DestroyZDO", post: "Bump");
-            cg(typeof(ZDOMan), "Load", post: "Bump");
-            cg(typeof(ZDOMan), "LoadChunks", post: "Bump");
+            Hook(typeof(ZNetScene), "CreateDestroyObjects", "Pre", "Post");
+            Hook(typeof(ZNetScene), "CreateObject", post: "Created");
+            Hook(typeof(ZDOMan), "AddToSector", post: "Bump");
+            Hook(typeof(ZDOMan), "InitialAddToSector", post: "Bump");
+            Hook(typeof(ZDOMan), "RemoveFromSector", post: "Bump");
+            Hook(typeof(ZDOMan), "AddIfPortal", post: "Bump");
+            Hook(typeof(ZDOMan), "HandleDestroyedZDO", post: "Bump");
+            Hook(typeof(ZDOMan), "DestroyZDO", post: "Bump");
+            Hook(typeof(ZDOMan), "Load", post: "Bump");
+            Hook(typeof(ZDOMan), "LoadChunks", post: "Bump");
             h.Patch(AccessTools.PropertySetter(typeof(ZDO), "Distant"), postfix: new HarmonyMethod(typeof(CreateDestroySkip), "Bump"));
-            cg(typeof(ZNetScene), "AddInstance", post: "Bump");
+            Hook(typeof(ZNetScene), "AddInstance", post: "Bump");
             h.Patch(AccessTools.Method(typeof(ZNetScene), "Destroy",
                 new[] { typeof(GameObject) }), postfix: new HarmonyMethod(typeof(CreateDestroySkip), "Bump"));
-            cg(typeof(ZNetScene), "OnZDODestroyed", post: "Bump");
+            Hook(typeof(ZNetScene), "OnZDODestroyed", post: "Bump");
         }
 
         /// <summary>

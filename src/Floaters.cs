@@ -108,7 +108,7 @@ namespace PerfMod {
                 s_w2 = w2;
                 WindDir(w2, out s_dir2, out s_tan2);
             }
-            bool sandUsed = false;
+            bool waveComputed = false;
             s_remove.Clear();
             for (int t = 0; t < count; t++) {
                 var iw = list[t];
@@ -132,7 +132,7 @@ namespace PerfMod {
                     // Zero depth gives zero wave, so Wave is skipped and the tables are not
                     // touched.
                     if (depth != 0f) {
-                        sandUsed = true;
+                        waveComputed = true;
                         wWave = alpha == 0f ? Wave(pos, depth, w1.w, s_dir1, s_tan1, dayTime, shelf)
                             : Mathf.LerpUnclamped(Wave(pos, depth, w1.w, s_dir1, s_tan1, dayTime, shelf), Wave(pos, depth, w2.w, s_dir2, s_tan2, dayTime, shelf), alpha);
                     }
@@ -161,7 +161,7 @@ namespace PerfMod {
             }
             // Ships share the game's own direction tables: put the current wind direction in their
             // first slot once a wave has been worked out.
-            if (sandUsed) {
+            if (waveComputed) {
                 // With blending on, slot 0 gets the second wind's direction, as alpha lerps toward
                 // it.
                 directions[0] = alpha == 0f ? s_dir1 : s_dir2;
@@ -203,7 +203,7 @@ namespace PerfMod {
 
         private static float Wave(Vector3 p, float depth, float windW, Vector2 d0, Vector2 t0, float dayTime, float big) {
             // Wave strength grows with depth: depth 0 gives none, depth 1 the full wind strength.
-            float xlfw = Mathf.Lerp(0f, windW, depth);
+            float strength = Mathf.Lerp(0f, windW, depth);
             float s = dayTime / 20f;
             var d = s_dir; var t = s_tan;
             // Only the six longest components fade with the deep-north factor; the four shortest
@@ -218,7 +218,7 @@ namespace PerfMod {
             float w7 = One(p, s, 51.5123f, 1.3f, 0.4f, d[7], t[7], 0.9f);
             float w8 = One(p, s, 54.2f, 1.3f, 0.3f, d[8], t[8], 0.9f);
             float w9 = One(p, s, 56.123f, 1.5f, 0.2f, d[9], t[9], 0.9f);
-            return (w0 + w1 + w2 + w3 + w4 + w5 + w6 + w7 + w8 + w9) * xlfw;
+            return (w0 + w1 + w2 + w3 + w4 + w5 + w6 + w7 + w8 + w9) * strength;
         }
     }
 }

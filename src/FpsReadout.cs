@@ -153,7 +153,7 @@ namespace PerfMod {
             string title = "View: " + MergeRender.Viz.ToString().ToLowerInvariant() + "   " + MergeRender.VizLine;
             float width = s.CalcSize(new GUIContent(title)).x;
             foreach (var item in legend) {
-                width = Mathf.Max(width, swatch + 8f * scale + s.CalcSize(new GUIContent(item.Item2)).x);
+                width = Mathf.Max(width, swatch + 8f * scale + s.CalcSize(new GUIContent(item.Label)).x);
             }
             float height = row * (legend.Count + 1);
             // The box sits above the bottom edge by six pads, clear of the game's bottom-left HUD.
@@ -168,10 +168,10 @@ namespace PerfMod {
             GUI.Label(new Rect(box.x + pad, box.y + pad * 0.5f, width, row), title, s);
             for (int i = 0; i < legend.Count; i++) {
                 float y = box.y + pad * 0.5f + row * (i + 1);
-                GUI.color = legend[i].Item1;
+                GUI.color = legend[i].Colour;
                 GUI.DrawTexture(new Rect(box.x + pad, y + (row - swatch) * 0.5f, swatch, swatch), Texture2D.whiteTexture);
                 GUI.color = prev;
-                GUI.Label(new Rect(box.x + pad + swatch + 8f * scale, y, width, row), legend[i].Item2, s);
+                GUI.Label(new Rect(box.x + pad + swatch + 8f * scale, y, width, row), legend[i].Label, s);
             }
         }
 

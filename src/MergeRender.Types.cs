@@ -226,7 +226,7 @@ namespace PerfMod
             s_vizTmp = new List<Renderer>();
             // The debug view cycles through the modes in this order and wraps back to Off.
             s_vizCycle = new[] { VizMode.Off, VizMode.Pieces, VizMode.Cells, VizMode.Far, VizMode.Lod, VizMode.Foliage };
-            s_legend = new List<(Color, string)>();
+            s_legend = new List<(Color Colour, string Label)>();
         }
 
         /// <summary>

@@ -411,7 +411,7 @@ namespace PerfMod
             return SetViz(s_vizCycle[(at + 1) % s_vizCycle.Length]);
         }
 
-        internal static List<(Color, string)> VizLegend()
+        internal static List<(Color Colour, string Label)> VizLegend()
         {
             var l = s_legend; l.Clear();
             switch (Viz)

@@ -413,7 +413,7 @@ internal static partial class MergeRender
     private const int PaletteSize = 24;
     private const int KeyFar = 1000;
     private static readonly VizMode[] s_vizCycle;
-    private static readonly List<(Color, string)> s_legend = new();
+    private static readonly List<(Color Colour, string Label)> s_legend = new();
 
     [DllImport("kernel32.dll", EntryPoint = "GlobalMemoryStatusEx", SetLastError = true)]
     private static extern bool GlobalMemoryStatusEx(ref MemoryStatusEx status);

@@ -13,15 +13,15 @@ namespace PerfMod
         // The marker types of the two hooks.
         private struct Before { }
         private struct After { }
-        private static long s_t;
-        private static double s_ms;
+        private static long s_before;
+        private static double s_stallMs;
         // Returns and resets the accumulated time.
         internal static double Take()
         {
             // Take is called once per frame by the reader, so the value covers every bracketed
             // interval since the previous call.
-            double v = s_ms;
-            s_ms = 0;
+            double v = s_stallMs;
+            s_stallMs = 0;
             return v;
         }
         // Removes any earlier hooks first, so installing twice leaves a single pair.
@@ -46,10 +46,10 @@ namespace PerfMod
                             updateDelegate = () =>
                             {
                                 // The zero check skips the first After call when no Before ran
-                                // since the last reset; clearing s_t afterwards keeps a stale
+                                // since the last reset; clearing s_before afterwards keeps a stale
                                 // stamp from being counted twice.
-                                if (s_t != 0) s_ms += (Stopwatch.GetTimestamp() - s_t) * Clock.TickMs;
-                                s_t = 0;
+                                if (s_before != 0) s_stallMs += (Stopwatch.GetTimestamp() - s_before) * Clock.TickMs;
+                                s_before = 0;
                             }
                         });
                         // Inserted after the After hook so idx still points at the probed system;
@@ -57,7 +57,7 @@ namespace PerfMod
                         l.Insert(idx, new PlayerLoopSystem
                         {
                             type = typeof(Before),
-                            updateDelegate = () => s_t = Stopwatch.GetTimestamp()
+                            updateDelegate = () => s_before = Stopwatch.GetTimestamp()
                         });
                         root.subSystemList[i].subSystemList = l.ToArray();
                         // Only the first subsystem list holding the probed system gets hooks; the
