@@ -61,8 +61,8 @@ namespace PerfMod
                     s_size = (Func<float>)Delegate.CreateDelegate(typeof(Func<float>), size);
                 }
                 Plugin.Log.LogInfo($"far builds: FarLands {info.Metadata.Version} found ({(s_active != null ? "its live reach read" : "its settings only")}; " +
-                    $"land {F(s_terrain, 4000f):0} m, trees {F(s_forest, 2500f):0} m; " +
-                    (s_bEnabled == null ? "no far buildings of its own)" : $"its far buildings {(s_bEnabled.Value ? "on" : "off")}, to {F(s_bDistance, 2500f):0} m, from {F(s_bHandoff, 250f):0} m)"));
+                    $"land {FloatOr(s_terrain, 4000f):0} m, trees {FloatOr(s_forest, 2500f):0} m; " +
+                    (s_bEnabled == null ? "no far buildings of its own)" : $"its far buildings {(s_bEnabled.Value ? "on" : "off")}, to {FloatOr(s_bDistance, 2500f):0} m, from {FloatOr(s_bHandoff, 250f):0} m)"));
             }
             catch (Exception e)
             {
@@ -84,7 +84,7 @@ namespace PerfMod
             Plugin.Log.LogWarning($"far builds: FarLands could not be read ({e.Message}); going by its settings, or as if it were absent");
         }
 
-        private static float F(ConfigEntry<float> e, float def) => e == null ? def : e.Value;
+        private static float FloatOr(ConfigEntry<float> e, float def) => e == null ? def : e.Value;
 
         private static void Refresh()
         {
@@ -99,7 +99,7 @@ namespace PerfMod
             s_forestRange = 0f;
             if (!s_present)
                 return;
-            float terrain = F(s_terrain, 4000f);
+            float terrain = FloatOr(s_terrain, 4000f);
             if (s_active != null)
             {
                 try
@@ -127,7 +127,7 @@ namespace PerfMod
                 s_reach = Mathf.Max(0f, terrain);
                 // The tree range never goes past the land reach: trees set to 2500 with a 1000 m
                 // reach give 1000.
-                s_forestRange = Mathf.Clamp(F(s_forest, 2500f), 0f, s_reach);
+                s_forestRange = Mathf.Clamp(FloatOr(s_forest, 2500f), 0f, s_reach);
             }
             // Only a change of the drawing flag, or of the reach by more than 1 m, is logged, so
             // the 0.25 s refresh cannot flood the log.
@@ -191,15 +191,15 @@ namespace PerfMod
             Type piece = Chainloader.PluginInfos[Guid].Instance.GetType().Assembly.GetType("FarLands.PieceHider", false);
             if (piece == null)
                 return;
-            MethodInfo off = AccessTools.DeclaredMethod(piece, "SwitchOff");
-            MethodInfo some = AccessTools.DeclaredMethod(piece, "RestoreSome");
-            if (off == null || some == null)
+            MethodInfo switchOff = AccessTools.DeclaredMethod(piece, "SwitchOff");
+            MethodInfo restoreSome = AccessTools.DeclaredMethod(piece, "RestoreSome");
+            if (switchOff == null || restoreSome == null)
                 throw new MissingMethodException("FarLands' piece visibility methods changed");
             try
             {
                 var tr = new HarmonyMethod(typeof(FarLandsLink), nameof(BuildingVisibility));
-                h.Patch(off, transpiler: tr);
-                h.Patch(some, transpiler: tr);
+                h.Patch(switchOff, transpiler: tr);
+                h.Patch(restoreSome, transpiler: tr);
                 s_buildingsPatched = true;
                 Plugin.Log.LogInfo("merged buildings: FarLands handoff connected; near merging works with its distant buildings");
             }
@@ -207,8 +207,8 @@ namespace PerfMod
             {
                 // Each patch applies on its own; the compiled piece assumes both
                 // shapes, so a half visibility layer can't run.
-                h.Unpatch(off, HarmonyPatchType.Transpiler, h.Id);
-                h.Unpatch(some, HarmonyPatchType.Transpiler, h.Id);
+                h.Unpatch(switchOff, HarmonyPatchType.Transpiler, h.Id);
+                h.Unpatch(restoreSome, HarmonyPatchType.Transpiler, h.Id);
                 throw;
             }
         }

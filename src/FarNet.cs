@@ -155,10 +155,10 @@ namespace PerfMod
         {
             if (!ZNet.instance || !ZNet.instance.IsServer() || !Serving) return;
             int protocol = pkg.ReadInt();
-            if (protocol != 1)
+            if (protocol != FarManifest.Protocol)
             {
                 Plugin.Log.LogInfo("far view on servers: a client with protocol " + protocol +
-                    " (ours " + 1 + ") asked: not served");
+                    " (ours " + FarManifest.Protocol + ") asked: not served");
                 return;
             }
             bool first = s_subs.Count == 0;
@@ -401,7 +401,7 @@ namespace PerfMod
             {
                 s_helloAt = Time.unscaledTime;
                 var hello = new ZPackage();
-                hello.Write(1);
+                hello.Write(FarManifest.Protocol);
                 ZRoutedRpc.instance.InvokeRoutedRPC(Hello, hello);
             }
             if (NoServerMod && !s_told)

@@ -87,9 +87,9 @@ namespace PerfMod {
         internal static void RemoteZone(long id, byte[] data) {
             // The id packs the zone coordinates; FarManifest unpacks them into the two halves of
             // the Vector2s key.
-            int min, zone;
-            FarManifest.TerrainZone(id, out min, out zone);
-            var v = new Vector2s(min, zone);
+            int zoneX, zoneZ;
+            FarManifest.TerrainZone(id, out zoneX, out zoneZ);
+            var v = new Vector2s(zoneX, zoneZ);
             // Null from the server means the zone has no edits now, so any older copy is dropped
             // rather than kept.
             if (data == null) {
@@ -108,7 +108,7 @@ namespace PerfMod {
                 s_zones[v] = z;
             } catch (Exception e) {
                 s_zones.Remove(v);
-                Plugin.Log.LogWarning($"far terrain: zone {min},{zone} from the server unreadable: {e.Message}");
+                Plugin.Log.LogWarning($"far terrain: zone {zoneX},{zoneZ} from the server unreadable: {e.Message}");
             }
         }
 
@@ -202,7 +202,7 @@ namespace PerfMod {
             if (w * w != count || w < 2) {
                 return null;
             }
-            var z = new ZoneEdits { Width = w - 1, Scale = 64f / (w - 1), Delta = new float[count], Paint = new Color[count] };
+            var z = new ZoneEdits { Width = w - 1, Scale = FarManifest.Zone / (w - 1), Delta = new float[count], Paint = new Color[count] };
             for (int i = 0; i < count; i++) {
                 if (pkg.ReadBool()) {
                     // The two stored floats are added into one change and held to plus or minus 8

@@ -15,7 +15,7 @@ using UnityEngine.SceneManagement;
 
 namespace PerfMod
 {
-    [BepInPlugin(Guid, ModName, "1.1.1")]
+    [BepInPlugin(Guid, ModName, Version)]
     public class Plugin : BaseUnityPlugin
     {
         /// <summary>
@@ -67,7 +67,7 @@ namespace PerfMod
             // The old mod's settings move into this mod's file, once, when it has none of its own.
             try
             {
-                string old = System.IO.Path.Combine(BepInEx.Paths.ConfigPath, "com.example.perfmod.cfg");
+                string old = System.IO.Path.Combine(BepInEx.Paths.ConfigPath, OldGuid + ".cfg");
                 // The copy happens only while this mod has no file of its own, so it runs at most
                 // once and never overwrites settings already made here.
                 if (!System.IO.File.Exists(Config.ConfigFilePath) && System.IO.File.Exists(old))
@@ -318,23 +318,23 @@ namespace PerfMod
         /// <summary>
         /// Any setting that is missing or won't convert gives the default instead of throwing.
         /// </summary>
-        static float F(ConfigEntryBase e, float def)
+        static float FloatOr(ConfigEntryBase e, float def)
         { try { return e != null ? Convert.ToSingle(e.BoxedValue) : def; } catch { return def; } }
-        static bool B(ConfigEntryBase e, bool def)
+        static bool BoolOr(ConfigEntryBase e, bool def)
         { try { return e != null ? Convert.ToBoolean(e.BoxedValue) : def; } catch { return def; } }
         /// <summary>
         /// Counts as present when either the fog or the LOD key was found.
         /// </summary>
         internal static bool Present { get { Look(); return s_fog != null || s_enabled != null; } }
-        internal static bool Active { get { return Present && B(s_enabled, true); } }
+        internal static bool Active { get { return Present && BoolOr(s_enabled, true); } }
         /// <summary>
         /// A negative fog multiplier is clamped to 0.
         /// </summary>
-        internal static float FogMultiplier { get { return Present ? Math.Max(0f, F(s_fog, 1f)) : 1f; } }
+        internal static float FogMultiplier { get { return Present ? Math.Max(0f, FloatOr(s_fog, 1f)) : 1f; } }
         /// Where RenderHeim's camera far plane is, when it extends it; 0 otherwise.
-        internal static float FarPlane { get { return Present && B(s_extend, false) ? F(s_far, 0f) : 0f; } }
+        internal static float FarPlane { get { return Present && BoolOr(s_extend, false) ? FloatOr(s_far, 0f) : 0f; } }
         /// How far RenderHeim's trees and rocks go (their own limits; 0 off).
-        internal static float VegetationRange { get { return !Active ? 0f : Math.Max(F(s_tree, 0f), F(s_rock, 0f)); } }
+        internal static float VegetationRange { get { return !Active ? 0f : Math.Max(FloatOr(s_tree, 0f), FloatOr(s_rock, 0f)); } }
     }
 
     /// <summary>
@@ -347,7 +347,7 @@ namespace PerfMod
         internal const int Cap = 128;
         static FieldInfo s_lock, s_toBuild, s_ready;
         static MethodInfo s_isEqual, s_request;
-        static Type s_data;
+        static Type s_buildDataType;
 
         internal static void Patch(Harmony h)
         {
@@ -357,8 +357,8 @@ namespace PerfMod
             s_ready = AccessTools.Field(hb, "m_ready");
             // The nested build-data type is reached by reflection because it isn't public; IsEqual
             // and the constructor are both called on it in SyncPrefix.
-            s_data = AccessTools.Inner(hb, "HMBuildData");
-            s_isEqual = AccessTools.Method(s_data, "IsEqual");
+            s_buildDataType = AccessTools.Inner(hb, "HMBuildData");
+            s_isEqual = AccessTools.Method(s_buildDataType, "IsEqual");
             s_request = AccessTools.Method(hb, "RequestTerrain");
             // The transpiler only affects BuildThread runs started after patching; a thread
             // already running keeps the 16 compiled into its loop.
@@ -429,7 +429,7 @@ namespace PerfMod
                     // back is moved up so this synchronous caller isn't queued behind background
                     // requests.
                     if (at > 0) { var hit = q[at]; q.RemoveAt(at); q.Insert(0, hit); }
-                    else if (at < 0) q.Insert(0, Activator.CreateInstance(s_data, args));
+                    else if (at < 0) q.Insert(0, Activator.CreateInstance(s_buildDataType, args));
                 }
             }
             // RequestTerrain hands back null until the build is in the ready list, so this polls

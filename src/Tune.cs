@@ -205,7 +205,7 @@ namespace PerfMod
         }
 
         internal static string Status() =>
-            $"{"Valheim Enhanced Edition"} {"1.1.1"}: merged buildings {(Plugin.MergeOn.Value ? "on" : "off")} (cell {Plugin.MergeCellSize.Value} m, budget {Plugin.MergeBudgetMs.Value:0.#} ms" +
+            $"{Plugin.ModName} {Plugin.Version}: merged buildings {(Plugin.MergeOn.Value ? "on" : "off")} (cell {Plugin.MergeCellSize.Value} m, budget {Plugin.MergeBudgetMs.Value:0.#} ms" +
             $"{(MergeRender.Active ? $", {MergeRender.PieceCount} pieces in {MergeRender.CellCount} cells" : "")}), " +
             $"object streaming skip {(Plugin.CreateSkipOn.Value ? "on" : "off")}, water {(Plugin.WaterMatOn.Value ? "on" : "off")}, " +
             $"zone unload {(Plugin.ZoneUnloadOn.Value ? "on" : "off")}, terrain cache {(Plugin.TerrainCacheOn.Value ? "on" : "off")}\n" +
