@@ -372,14 +372,14 @@ namespace PerfMod
                     for (int k = 0; k < 3; k++)
                     {
                         int p = P(t, k), q = P(t, (k + 1) % 3);
-                        int oppie = Opposite(p, q);
+                        int opposite = Opposite(p, q);
                         double bw;
-                        if (oppie < 0) bw = BorderWeight;
+                        if (opposite < 0) bw = BorderWeight;
                         else
                         {
                             int ia = m_tri[t * 3 + k], ib = m_tri[t * 3 + (k + 1) % 3];
-                            int ja = m_tri[oppie * 3 + CornerOf(oppie, p)];
-                            int jb = m_tri[oppie * 3 + CornerOf(oppie, q)];
+                            int ja = m_tri[opposite * 3 + CornerOf(opposite, p)];
+                            int jb = m_tri[opposite * 3 + CornerOf(opposite, q)];
                             // A seam plane is added only where the two faces name different
                             // vertices at the same positions.
                             if (ia == ja && ib == jb) continue;   // both faces share the vertices: no seam
@@ -509,7 +509,7 @@ namespace PerfMod
 
                     // Starting at the bound means only collapses costing at most the bound are
                     // accepted. On a cost tie, the first candidate found is kept.
-                    double bestCost = bound2; int bestV = -1; bool ocandidate = false, wmiss = false;
+                    double bestCost = bound2; int bestV = -1; bool overBound = false, wedgeMissed = false;
                     for (int j = m_off[u]; j < m_off[u + 1]; j++)
                     {
                         int t = m_adj[j];
@@ -521,17 +521,17 @@ namespace PerfMod
                             // point; this keeps the outline in place.
                             if (m_kind[u] == 1 && !(m_kind[v] == 1 && Open(u, v))) continue;
                             double c = Cost(u, v);
-                            if (c > bound2) { ocandidate = true; continue; }
+                            if (c > bound2) { overBound = true; continue; }
                             if (c > bestCost || (c == bestCost && bestV >= 0)) continue;
                             // The wedge check is costly, so it runs only for a candidate that
                             // would otherwise win.
-                            if (!WedgeMap(u, v)) { wmiss = true; continue; }
+                            if (!WedgeMap(u, v)) { wedgeMissed = true; continue; }
                             bestCost = c; bestV = v;
                         }
                     }
 
                     if (bestV < 0)
-                    { if (wmiss) NoWedge++; else if (ocandidate) OverBound++; continue; }
+                    { if (wedgeMissed) NoWedge++; else if (overBound) OverBound++; continue; }
                     m_candU[cn] = u; m_candV[cn] = bestV; m_candCost[cn] = bestCost; cn++;
                 }
 

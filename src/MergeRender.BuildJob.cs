@@ -23,7 +23,7 @@ namespace PerfMod
         private static IEnumerator<bool> Prepare(Build b, List<MPiece> pieces)
         {
             s_prepStage = 0;
-            Cell c = b.C;
+            Cell c = b.Cell;
             Dictionary<GroupKey, List<KeyValuePair<MPiece, Part>>> byKey = s_pByKey;
             // The lists are returned to the pool before the dictionary is cleared, so they are
             // reused instead of reallocated on every build.
@@ -100,7 +100,7 @@ namespace PerfMod
                     chunkVerts += subVerts;
                     // A chunk gets an attribute if any of its parts has it, and the widest UV
                     // dimension of any part, so every part fits the shared vertex layout.
-                    desc.Normal |= mi.N; desc.Tangent |= mi.T; desc.Color |= mi.C;
+                    desc.Normal |= mi.Normal; desc.Tangent |= mi.Tangent; desc.Color |= mi.Color;
                     desc.Uv0 = Math.Max(desc.Uv0, mi.Uv[0]); desc.Uv1 = Math.Max(desc.Uv1, mi.Uv[1]);
                     desc.Uv2 = Math.Max(desc.Uv2, mi.Uv[2]); desc.Uv3 = Math.Max(desc.Uv3, mi.Uv[3]);
                     // Yield every fourth part so grouping a large cell is spread over frames.
@@ -202,15 +202,15 @@ namespace PerfMod
                 Build b = s_builds.FirstOrDefault(Done);
                 if (b == null) return;
                 s_builds.Remove(b);
-                b.C.Pending = null;
+                b.Cell.Pending = null;
                 foreach (ChunkJob j in b.Jobs) j.Handle.Complete();
                 while (s_jobErrors.TryDequeue(out string e)) if (s_loggedErrors.Add(e)) Plugin.Log.LogWarning("MergeRender job: " + e);
                 // The cell changed, was removed or lost its anchor while the jobs ran, so the
                 // result is thrown away.
-                if (b.C.Stale || !s_cells.ContainsKey(b.C.Id) || (b.C.Anchored && b.C.Anchor == null)) { Dispose(b); s_jobDiscarded++; return; }
-                s_finishing = f = new Finishing { B = b, Made = new Mesh[b.Jobs.Count], Groups = new Group[b.Jobs.Count] };
+                if (b.Cell.Stale || !s_cells.ContainsKey(b.Cell.Id) || (b.Cell.Anchored && b.Cell.Anchor == null)) { Dispose(b); s_jobDiscarded++; return; }
+                s_finishing = f = new Finishing { Build = b, Made = new Mesh[b.Jobs.Count], Groups = new Group[b.Jobs.Count] };
             }
-            Cell c = f.B.C;
+            Cell c = f.Build.Cell;
             // Checked again on every step, since the cell can change between the frames of a
             // finish.
             if (c.Stale || !s_cells.ContainsKey(c.Id) || (c.Anchored && c.Anchor == null)) { Drop(f); return; }
@@ -223,30 +223,29 @@ namespace PerfMod
                     for (int count = 0; f.Applied < f.Made.Length && (count == 0 || Stopwatch.GetTimestamp() < end) && Fits(s_estApply); count++)
                     {
                         long a0 = Stopwatch.GetTimestamp();
-                        int k = f.Applied; ChunkJob job = f.B.Jobs[k];
+                        int k = f.Applied; ChunkJob job = f.Build.Jobs[k];
                         Mesh.MeshData d = job.Out[0];
                         // The indices are copied out before ApplyAndDisposeWritableMeshData, which
                         // frees the writable data; the copies are kept in the group as its
                         // original indices.
                         object raw = d.indexFormat != IndexFormat.UInt16 ? (object)d.GetIndexData<uint>().ToArray() : d.GetIndexData<ushort>().ToArray();
                         long len = raw is ushort[] sh ? sh.Length : ((uint[])raw).Length;
-                        if (len != f.B.Info[k].Expected) throw new InvalidOperationException($"merged index count {len} != expected {f.B.Info[k].Expected} for merged {f.B.Info[k].Mat.name}");
-                        var mesh = new Mesh { name = "merged " + f.B.Info[k].Mat.name };
+                        if (len != f.Build.Info[k].Expected) throw new InvalidOperationException($"merged index count {len} != expected {f.Build.Info[k].Expected} for merged {f.Build.Info[k].Mat.name}");
+                        var mesh = new Mesh { name = "merged " + f.Build.Info[k].Mat.name };
                         f.Made[k] = mesh;
-                        Mesh me = mesh;
-                        Mesh.ApplyAndDisposeWritableMeshData(job.Out, me, MeshUpdateFlags.DontValidateIndices | MeshUpdateFlags.DontRecalculateBounds);
+                        Mesh.ApplyAndDisposeWritableMeshData(job.Out, mesh, MeshUpdateFlags.DontValidateIndices | MeshUpdateFlags.DontRecalculateBounds);
                         // Marked so Dispose does not dispose the writable data a second time.
                         job.OutGone = true;
                         if (job.Parts.IsCreated) job.Parts.Dispose(); if (job.Bases.IsCreated) job.Bases.Dispose(); if (job.Desc.IsCreated) job.Desc.Dispose();
-                        me.RecalculateBounds();
-                        f.Groups[k] = new Group { Mesh = me, Is32 = raw is uint[], Orig16 = raw as ushort[], Orig32 = raw as uint[] };
+                        mesh.RecalculateBounds();
+                        f.Groups[k] = new Group { Mesh = mesh, Is32 = raw is uint[], Orig16 = raw as ushort[], Orig32 = raw as uint[] };
                         f.Applied++;
                         double total = (Stopwatch.GetTimestamp() - a0) * Clock.TickMs;
                         s_estApply = Est(s_estApply, total);
                     }
                     // The source mesh data is only released once every chunk is applied, because
                     // all copy jobs read from it.
-                    if (f.Applied == f.Made.Length) { if (f.B.HaveIn) { f.B.In.Dispose(); f.B.HaveIn = false; } f.B.Jobs.Clear(); }
+                    if (f.Applied == f.Made.Length) { if (f.Build.HaveIn) { f.Build.In.Dispose(); f.Build.HaveIn = false; } f.Build.Jobs.Clear(); }
                     double ms = (Stopwatch.GetTimestamp() - t0) * Clock.TickMs;
                     s_applyMaxMs = Math.Max(s_applyMaxMs, ms); s_finishMaxMs = Math.Max(s_finishMaxMs, ms);
                     return;
@@ -258,7 +257,7 @@ namespace PerfMod
                 while (f.Next < f.Made.Length && (made == 0 ? Fits(0.2) : Stopwatch.GetTimestamp() < end))
                 {
                     int g = f.Next++;
-                    ChunkInfo info = f.B.Info[g];
+                    ChunkInfo info = f.Build.Info[g];
                     Mesh mesh = f.Made[g];
                     var go = new GameObject(mesh.name) { layer = info.Key.Layer };
                     go.transform.SetParent(f.Go.transform, false);
@@ -268,7 +267,7 @@ namespace PerfMod
                     r.sharedMaterial = info.Mat; r.shadowCastingMode = src.shadowCastingMode; r.receiveShadows = src.receiveShadows;
                     r.lightProbeUsage = src.lightProbeUsage; r.reflectionProbeUsage = src.reflectionProbeUsage; r.renderingLayerMask = src.renderingLayerMask;
                     r.motionVectorGenerationMode = src.motionVectorGenerationMode; r.allowOcclusionWhenDynamic = src.allowOcclusionWhenDynamic;
-                    f.Groups[g].R = r;
+                    f.Groups[g].Renderer = r;
                     f.Renderers.Add(r);
                     made++;
                 }
@@ -291,7 +290,7 @@ namespace PerfMod
                 {
                     Group gr = f.Groups[g];
                     int at = 0;
-                    foreach (KeyValuePair<MPiece, Part> kv in f.B.Info[g].Parts)
+                    foreach (KeyValuePair<MPiece, Part> kv in f.Build.Info[g].Parts)
                     {
                         // Ranges are laid out in the same part order the layout used, so each
                         // piece's start matches the offsets the copy wrote.
@@ -302,7 +301,7 @@ namespace PerfMod
                     }
                     c.Groups.Add(gr);
                 }
-                AddCellLod(c, f.Renderers, f.B.CullRatio);
+                AddCellLod(c, f.Renderers, f.Build.CullRatio);
                 FarBuilt(c);
                 c.Go.SetActive(true);
                 foreach (MPiece p in swap)
@@ -345,7 +344,7 @@ namespace PerfMod
         {
             if (f.Made != null) foreach (Mesh m in f.Made) if (m != null) UnityEngine.Object.Destroy(m);
             if (f.Go != null) UnityEngine.Object.Destroy(f.Go);
-            Dispose(f.B);
+            Dispose(f.Build);
             s_finishing = null; s_jobDiscarded++;
         }
 
@@ -353,7 +352,7 @@ namespace PerfMod
         {
             // Cancelling is not counted as a discard, so the count Drop adds is undone.
             if (s_finishing != null) { Drop(s_finishing); s_jobDiscarded--; }
-            foreach (Build b in s_builds) { Dispose(b); if (b.C != null) b.C.Pending = null; }
+            foreach (Build b in s_builds) { Dispose(b); if (b.Cell != null) b.Cell.Pending = null; }
             s_builds.Clear();
         }
 

@@ -49,7 +49,7 @@ namespace PerfMod
                 }
                 cullRatio = Mathf.Min(cullRatio, p.CullRatio);
             }
-            var parent = new List<Renderer>();
+            var renderers = new List<Renderer>();
             var cis = new List<CombineInstance>();
             foreach (var gp in groups)
             {
@@ -107,11 +107,11 @@ namespace PerfMod
                 mr.lightProbeUsage = prot.lightProbeUsage; mr.reflectionProbeUsage = prot.reflectionProbeUsage;
                 mr.renderingLayerMask = prot.renderingLayerMask; mr.motionVectorGenerationMode = prot.motionVectorGenerationMode;
                 mr.allowOcclusionWhenDynamic = prot.allowOcclusionWhenDynamic;
-                g.R = mr;
+                g.Renderer = mr;
                 c.Groups.Add(g);
-                parent.Add(mr);
+                renderers.Add(mr);
             }
-            AddCellLod(c, parent, cullRatio);
+            AddCellLod(c, renderers, cullRatio);
             FarBuilt(c);
             // The vanilla renderers are switched off only after the merged meshes and LOD exist.
             // Doing it earlier would leave a frame where the building isn't drawn at all.
@@ -430,9 +430,9 @@ namespace PerfMod
             // entry.
             if (s_meshInfo.TryGetValue(m, out i)) return i;
             i = new MeshInfo { SubVerts = new int[m.subMeshCount], SubIndices = new long[m.subMeshCount],
-                N = m.HasVertexAttribute(VertexAttribute.Normal),
-                T = m.HasVertexAttribute(VertexAttribute.Tangent),
-                C = m.HasVertexAttribute(VertexAttribute.Color) };
+                Normal = m.HasVertexAttribute(VertexAttribute.Normal),
+                Tangent = m.HasVertexAttribute(VertexAttribute.Tangent),
+                Color = m.HasVertexAttribute(VertexAttribute.Color) };
             for (int s = 0; s < i.SubVerts.Length; s++)
             {
                 SubMeshDescriptor d = m.GetSubMesh(s);
@@ -512,7 +512,7 @@ namespace PerfMod
             if (c.Pieces.Count == 0 || s_warmState != 2) return false;
             // A serial number lets results from an outdated build be told apart from newer ones
             // for the same cell.
-            var b = new Build { C = c, Started = Stopwatch.GetTimestamp(), Serial = ++s_buildSerial };
+            var b = new Build { Cell = c, Started = Stopwatch.GetTimestamp(), Serial = ++s_buildSerial };
             // everything that reads piece state runs here, as a coroutine the frame
             // loop steps with a time budget
             b.Prep = Prepare(b, c.Pieces.ToList());
@@ -562,20 +562,20 @@ namespace PerfMod
             b.Prep = null;
             if (s_firstStartMs < 0) s_firstStartMs = b.PrepMs;
             s_prepMaxMs = Math.Max(s_prepMaxMs, b.PrepMs);
-            if (b.Failed || b.C.Stale)
+            if (b.Failed || b.Cell.Stale)
             {
                 // a failed or outdated build is dropped as a whole
                 s_builds.Remove(b);
-                b.C.Pending = null;
+                b.Cell.Pending = null;
                 Dispose(b);
                 if (b.Failed)
                 {
                     s_jobFallbacks++;
                     // A failed job build falls back to an immediate synchronous Rebuild, and this
                     // cell never tries job builds again.
-                    b.C.Stale = true; b.C.LastChange = -100f;
+                    b.Cell.Stale = true; b.Cell.LastChange = -100f;
                     // no more job builds for this cell
-                    b.C.NoJobs = true;
+                    b.Cell.NoJobs = true;
                 }
             }
         }

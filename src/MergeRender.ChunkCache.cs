@@ -23,7 +23,7 @@ namespace PerfMod
                 if (sc.Levels[k]) UnityEngine.Object.Destroy(sc.Levels[k]);
                 sc.Levels[k] = null;
             }
-            sc.Level = -1; sc.Sig = 0; sc.Mode = false; sc.Min = 0;
+            sc.Level = -1; sc.Sig = 0; sc.Drawn = false; sc.Min = 0;
         }
 
         //True when none of the four cell centres lies in the active area around the zone.
@@ -46,7 +46,7 @@ namespace PerfMod
             float near = (sim.NearSimulationDistance + 1.5f) * ZoneSystem.instance.m_zoneSize + CellSize;
             Vector2s zone = ZoneSystem.GetZone(refPos);
             float vegetation = OthersVegetation;
-            // Tier 0 is processed before tier 1 so that a fine cell's Mode is already current when
+            // Tier 0 is processed before tier 1 so that a fine cell's Drawn is already current when
             // the coarse cell checks it.
             for (int tier = 0; tier < 2; tier++)
             {
@@ -59,17 +59,17 @@ namespace PerfMod
                     float dist = Mathf.Sqrt(dx * dx + dz * dz);
                     // A cell not yet shown must come 5% closer than the range at which a shown
                     // cell hides, so cells do not flicker at the edge.
-                    float range = sc.Mode ? ShowRange : ShowRange * 0.95f;
+                    float range = sc.Drawn ? ShowRange : ShowRange * 0.95f;
                     // The cell shows only once built. Debug mode 2 forces the fine tier on and
                     // everything else off, and any other non-zero mode hides all cells. Fine cells
                     // stay hidden inside the near simulation range, and coarse cells hide as soon
                     // as any part of them reaches the active area.
-                    sc.Mode = sc.Built && (FarDebug == 2 ? sc.Tier == 0 : FarDebug == 0 && dist < range && (sc.Tier == 1 ? ClearOfActive(sc, zone) : dist > near));
+                    sc.Drawn = sc.Built && (FarDebug == 2 ? sc.Tier == 0 : FarDebug == 0 && dist < range && (sc.Tier == 1 ? ClearOfActive(sc, zone) : dist > near));
                     // A coarse cell gives way to the fine cell at the same origin, which is drawn
                     // in the same frame, so the two never overlap.
-                    if (sc.Mode && sc.Tier == 1 && s_supers.TryGetValue(SuperKey(sc.Origin, 0), out SuperCell fine) && fine.Mode)
-                        sc.Mode = false;
-                    if (sc.Mode) sc.LastDrawn = Time.unscaledTime;
+                    if (sc.Drawn && sc.Tier == 1 && s_supers.TryGetValue(SuperKey(sc.Origin, 0), out SuperCell fine) && fine.Drawn)
+                        sc.Drawn = false;
+                    if (sc.Drawn) sc.LastDrawn = Time.unscaledTime;
                     if (cam != null)
                     {
                         Vector3 eye = cam.transform.position;
@@ -81,7 +81,7 @@ namespace PerfMod
                         dist = Mathf.Sqrt(ex * ex + ez * ez);
                     }
                     int level = -1;
-                    if (sc.Mode)
+                    if (sc.Drawn)
                     {
                         // Approximate world size of one screen pixel at this distance; with a 65
                         // degree view, 1080 rows and a distance of 1000, this comes to about 1.18
@@ -321,7 +321,7 @@ namespace PerfMod
 
         private static void WriteGroup(BinaryWriter w, FarGroup g)
         {
-            w.Write(g.MatKey); w.Write(g.Layer); w.Write((int)g.Shadow); w.Write(g.Receive);
+            w.Write(g.MatKey); w.Write(g.Layer); w.Write(g.Shadow); w.Write(g.Receive);
             w.Write(g.LightProbe); w.Write(g.ReflProbe); w.Write(g.SnowLevel); w.Write(g.Frozen);
             if (g.Packed == null) Pack(g);
             w.Write(g.Layout.Length);
@@ -470,10 +470,10 @@ namespace PerfMod
                 foreach (Material m in p.Mats) job.Keys.Add(MatKey(m));
                 jobs.Add(job);
             }
-            FarCell ly = FarAssemble(0, Vector3.zero, jobs);
-            if (ly == null) return null;
-            foreach (FarGroup g in ly.Groups) { Simplify(g, FarCluster, false); Pack(g); }
-            var go = MakeFarObject($"far ship model {hash}", Vector3.zero, ly.Groups, null);
+            FarCell model = FarAssemble(0, Vector3.zero, jobs);
+            if (model == null) return null;
+            foreach (FarGroup g in model.Groups) { Simplify(g, FarCluster, false); Pack(g); }
+            var go = MakeFarObject($"far ship model {hash}", Vector3.zero, model.Groups, null);
             go.SetActive(false);
             return s_moverProtos[hash] = go;
         }

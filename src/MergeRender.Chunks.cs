@@ -40,7 +40,7 @@ namespace PerfMod { internal static partial class MergeRender {
         }
 
         // Super-cell size for a tier.
-        static float SizeOf(int tier) { return CellSize * (tier == 0 ? 8 : 2); }
+        static float SizeOf(int tier) { return CellSize * (tier == 0 ? SuperCells : SmallCells); }
         static long SuperKey(Vector3 cellOrigin, int tier) {
             float size = SizeOf(tier);
             int gx = Mathf.FloorToInt(cellOrigin.x / size), gz = Mathf.FloorToInt(cellOrigin.z / size);
@@ -61,8 +61,8 @@ namespace PerfMod { internal static partial class MergeRender {
 
         // True while either super-cell holding this sub-cell is drawn whole.
         static bool InChunkDrawn(Vector3 cellOrigin) {
-            return (s_supers.TryGetValue(SuperKey(cellOrigin, 0), out var a) && a.Mode)
-                || (s_supers.TryGetValue(SuperKey(cellOrigin, 1), out var b) && b.Mode);
+            return (s_supers.TryGetValue(SuperKey(cellOrigin, 0), out var a) && a.Drawn)
+                || (s_supers.TryGetValue(SuperKey(cellOrigin, 1), out var b) && b.Drawn);
         }
 
         // Big-cell mesh: packed groups upload their vertex buffers directly; compacted ones come back
@@ -212,7 +212,7 @@ namespace PerfMod { internal static partial class MergeRender {
         static List<FarCell> ChunkMembers(long key) {
             s_members.Clear();
             if (!s_superMeta.TryGetValue(key, out var m)) return s_members;
-            int cs = m.tier == 0 ? 8 : 2;
+            int cs = m.tier == 0 ? SuperCells : SmallCells;
             for (int dx = 0; dx < cs; dx++) for (int dz = 0; dz < cs; dz++) {
                 // This must match the sub-cell id layout: gx in the high part, gz as uint in the
                 // low part, and no tier offset. Example: in a tier 1 chunk (cs 2) at gx 3, the
@@ -249,12 +249,12 @@ namespace PerfMod { internal static partial class MergeRender {
             // can't be told apart.
             MissingSlice(); if (!s_missEver) return;    // first scan not done yet
             foreach (var kv in s_superDirty) {
-                bool lv = s_supers.TryGetValue(kv.Key, out var e) && e.Sig != 0;
+                bool hasSig = s_supers.TryGetValue(kv.Key, out var e) && e.Sig != 0;
                 // Chunks that already have a signature wait 5 s after their last change; new ones
                 // wait 1 s.
-                if (now - kv.Value < (lv ? 5f : 1f)) continue;    // calm period after each change
+                if (now - kv.Value < (hasSig ? 5f : 1f)) continue;    // calm period after each change
                 if (e != null && (e.Building || e.Unloaded)) continue;
-                bool later = UseQuadric && lv && s_quadLater.Contains(kv.Key);
+                bool later = UseQuadric && hasSig && s_quadLater.Contains(kv.Key);
                 if (later && s_quadBuilding >= QuadricBuildsInFlight) continue;
                 if (s_superWait.TryGetValue(kv.Key, out float wt) && now < wt) continue;    // members still settling
                 var meta = s_superMeta[kv.Key];
@@ -309,7 +309,7 @@ namespace PerfMod { internal static partial class MergeRender {
             sc.Building = true; s_superBuilding++; s_tSuperBuilds++;
             int makeMin = LevelNeeded(sc, 300f);
             ThreadPool.QueueUserWorkItem(_ => {
-                var r = new SuperResult { S = sc, Sig = sig, Interim = interim, MakeMin = makeMin };
+                var r = new SuperResult { Super = sc, Sig = sig, Interim = interim, MakeMin = makeMin };
                 var th = Thread.CurrentThread; var thPrio = th.Priority;
                 // Pool threads are reused, so the priority is restored in finally.
                 if (quad) th.Priority = ThreadPriority.BelowNormal;
@@ -370,12 +370,12 @@ namespace PerfMod { internal static partial class MergeRender {
                                 Simplify(lod, FarLevels[l], false); Pack(lod); r.Levels[l].Add(lod); prev = lod;
                             } }
                     }
-                    long fcb = FarTriTotal(r.Levels[0]);
-                    for (int l = 1; l < FarLevels.Length; l++) { long cb = FarTriTotal(r.Levels[l]);
+                    long keptTris = FarTriTotal(r.Levels[0]);
+                    for (int l = 1; l < FarLevels.Length; l++) { long levelTris = FarTriTotal(r.Levels[l]);
                         // A level is dropped unless it costs at most MinLevelSaving times the last
-                        // kept level. fcb tracks that kept level, so savings are compared against
+                        // kept level. keptTris tracks that kept level, so savings are compared against
                         // the real predecessor.
-                        if (cb > fcb * MinLevelSaving) r.Levels[l] = null; else fcb = cb; }
+                        if (levelTris > keptTris * MinLevelSaving) r.Levels[l] = null; else keptTris = levelTris; }
                 } catch (Exception ex) { Plugin.Log.LogWarning("far builds: super-cell failed: " + ex.Message); r.Fine = null;
                 } finally { if (quad) { th.Priority = thPrio; Interlocked.Decrement(ref s_quadBuilding); } }
                 if (r.Fine != null && r.Levels != null) try {
@@ -391,7 +391,7 @@ namespace PerfMod { internal static partial class MergeRender {
         // Turns one finished build into level objects a few groups per frame, then swaps them in
         // for the chunk's old ones.
         static void SuperMakeStep() {
-            var r = s_superMaking; var sc = r.S;
+            var r = s_superMaking; var sc = r.Super;
             // The result is dropped when the chunk entry was replaced while this build ran.
             if (!s_supers.TryGetValue(sc.Key, out var cur) || cur != sc) { s_superMaking = null; return; }
             if (r.Retry) { sc.Building = false; s_superBuilding--; s_superMaking = null;

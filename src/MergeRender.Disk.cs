@@ -19,7 +19,7 @@ internal static partial class MergeRender
         if (s_diskCap < 0)
         {
             // Into what the drive has left, counting what this server uses.
-            s_diskCap = Math.Max(1073741824L, Math.Min((long)FarDiskMaxMB << 20, scan.Free / 10 + scan.Total));
+            s_diskCap = Math.Max(1073741824L, Math.Min(FarDiskMaxMB << 20, scan.Free / 10 + scan.Total));
             Plugin.Log.LogInfo($"far builds: cache cap {s_diskCap >> 20} MB ({scan.Total >> 20} MB used, {scan.Free >> 30} GB free on the drive)");
         }
         // The drive counts as nearly full below the larger of 10 GB and a twentieth of the drive.
@@ -85,12 +85,12 @@ internal static partial class MergeRender
             var fFoliage = fn.EndsWith("f");
             // This cannot throw. Only .far names that parsed above were put in the list.
             var fId = long.Parse(fFoliage ? fn.Substring(0, fn.Length - 1) : fn, NumberStyles.HexNumber);
-            var fO = s_farDisk.TryGetValue(fId, out var fo) ? fo.Origin : OriginOf(fId, fFoliage);
+            var origin = s_farDisk.TryGetValue(fId, out var disk) ? disk.Origin : OriginOf(fId, fFoliage);
             s_farDisk.Remove(fId);
             s_worldBuilt.Remove(fId);
             // Dropping the area's record makes it look unreceived, so the server is asked for it
             // again.
-            if (!fFoliage && s_remoteBuilt.Remove(AreaOfCell(fO))) s_remoteDirty = true; // So it is asked for again
+            if (!fFoliage && s_remoteBuilt.Remove(AreaOfCell(origin))) s_remoteDirty = true; // So it is asked for again
         }
         FarDiskBytes = total;
         Plugin.Log.LogInfo($"far builds: cache over its {s_diskCap >> 20} MB cap: {n} files beyond reach removed ({total >> 20} MB now)");
@@ -460,13 +460,13 @@ internal static partial class MergeRender
             MatKey = g.MatKey, Layer = g.Layer, Shadow = g.Shadow, Receive = g.Receive,
             LightProbe = g.LightProbe, ReflProbe = g.ReflProbe, SnowLevel = g.SnowLevel, Frozen = g.Frozen, Tri = tri2,
         };
-        r.Pos = Cv(g.Pos, n, keep); r.Nrm = Cv(g.Nrm, n, keep); r.Tan = Cv(g.Tan, n, keep); r.Col = Cv(g.Col, n, keep);
-        for (var c = 0; c < 4; c++) r.U[c] = Cv(g.U[c], n, keep);
+        r.Pos = KeepVertices(g.Pos, n, keep); r.Nrm = KeepVertices(g.Nrm, n, keep); r.Tan = KeepVertices(g.Tan, n, keep); r.Col = KeepVertices(g.Col, n, keep);
+        for (var c = 0; c < 4; c++) r.U[c] = KeepVertices(g.U[c], n, keep);
         return r;
     }
 
     // One per-vertex array cut down to the kept vertices, in keep's order.
-    private static T[] Cv<T>(T[] all, int n, List<int> keep)
+    private static T[] KeepVertices<T>(T[] all, int n, List<int> keep)
     {
         // An attribute array missing or of the wrong length is dropped, not cut.
         if (all == null || all.Length != n) return null;
@@ -482,10 +482,10 @@ internal static partial class MergeRender
         s_areaCells.Clear();
         float ox, oz;
         FarManifest.OriginOf(area, out ox, out oz);
-        // For example, with AreaMargin 256 and CellSize 64, k is 4 and cells are sampled at the
+        // For example, with FarManifest.Area 256 and CellSize 64, k is 4 and cells are sampled at the
         // centres of a 4 × 4 grid. k is at least 1.
-        var k = Mathf.Max(1, Mathf.RoundToInt(AreaMargin / CellSize));
-        var step = AreaMargin / k;
+        var k = Mathf.Max(1, Mathf.RoundToInt(FarManifest.Area / CellSize));
+        var step = FarManifest.Area / k;
         for (var i = 0; i < k; i++)
         for (var j = 0; j < k; j++) s_areaCells.Add(CellOf(new Vector3(ox + (i + 0.5f) * step, 0, oz + (j + 0.5f) * step)));
         return s_areaCells;
@@ -600,12 +600,12 @@ internal static partial class MergeRender
         }
         return res;
     }
-    // The distance from a point to an area or a terrain zone, each a square AreaMargin wide.
+    // The distance from a point to an area or a terrain zone, each a square FarManifest.Area or Zone wide.
     private static float AreaDistance(long id, Vector3 refPos)
     {
         float ox, oz, span;
-        if (FarManifest.IsTerrain(id)) { FarManifest.TerrainOrigin(id, out ox, out oz); span = AreaMargin; }
-        else { FarManifest.OriginOf(id, out ox, out oz); span = AreaMargin; }
+        if (FarManifest.IsTerrain(id)) { FarManifest.TerrainOrigin(id, out ox, out oz); span = FarManifest.Zone; }
+        else { FarManifest.OriginOf(id, out ox, out oz); span = FarManifest.Area; }
         // The distance is 0 inside the square on that axis.
         var dx = Mathf.Max(ox - refPos.x, 0f, refPos.x - (ox + span));
         var dz = Mathf.Max(oz - refPos.z, 0f, refPos.z - (oz + span));

@@ -103,7 +103,7 @@ namespace PerfMod {
 				// ValidateSweepSecs, and it is capped at ValidatePerFrame. For example, 600 pieces
 				// at a 0.016 s frame with a 10 s sweep add 0.96, so one check runs roughly every
 				// frame. The fractional part carries over to the next frame.
-				s_validateCredit = Mathf.Min(s_validateCredit + s_validateList.Count * Time.unscaledDeltaTime / ValidateSweepSecs, (float)ValidatePerFrame);
+				s_validateCredit = Mathf.Min(s_validateCredit + s_validateList.Count * Time.unscaledDeltaTime / ValidateSweepSecs, ValidatePerFrame);
 				int count = (int)s_validateCredit;
 				s_validateCredit -= count;
 				for(int k = 0; k < count && s_validateList.Count > 0 && Left(end); k++) {
@@ -288,7 +288,7 @@ namespace PerfMod {
 		}
 
 		private class Build {
-			public Cell C;
+			public Cell Cell;
 			public Mesh.MeshDataArray In;
 			public bool HaveIn;
 			public float CullRatio;
@@ -322,12 +322,12 @@ namespace PerfMod {
 		private class MeshInfo {
 			public int[] SubVerts;
 			public long[] SubIndices;
-			public bool N, T, C;
+			public bool Normal, Tangent, Color;
 			public int[] Uv = new int[4];
 		}
 
 		private class Finishing {
-			public Build B;
+			public Build Build;
 			public Mesh[] Made;
 			public Group[] Groups;
 			public readonly List<Renderer> Renderers = new();
@@ -397,11 +397,11 @@ namespace PerfMod {
 		}
 
 		[StructLayout(LayoutKind.Explicit)]
-		private struct FU {
+		private struct FloatBits {
 			[FieldOffset(0)]
-			public float F;
+			public float Value;
 			[FieldOffset(0)]
-			public uint U;
+			public uint Bits;
 		}
 
 		private struct FarPiece {

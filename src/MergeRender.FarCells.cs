@@ -20,12 +20,12 @@ namespace PerfMod
       var tmp = new List<int>();
       foreach (var g in c.Groups)
       {
-        if (g.Mesh == null || g.R == null || !g.Mesh.isReadable) continue;
+        if (g.Mesh == null || g.Renderer == null || !g.Mesh.isReadable) continue;
         var m = g.Mesh;
-        var fg = new FarGroup { MatKey = MatKey(VizOriginal(g.R)), Layer = g.R.gameObject.layer,
+        var fg = new FarGroup { MatKey = MatKey(VizOriginal(g.Renderer)), Layer = g.Renderer.gameObject.layer,
           Pos = m.vertices, Nrm = m.normals, Tan = m.tangents };
         ReadAttributes(m, out fg.Col, fg.U);
-        fg.TakeRenderer(g.R);
+        fg.TakeRenderer(g.Renderer);
         tmp.Clear();
         // Submeshes are flattened into one index list; the group keeps a single material, so
         // per-submesh materials are not carried over.
@@ -36,7 +36,7 @@ namespace PerfMod
           f.Groups.Add(fg);
           // The material is recorded only for groups that were kept, so every key in the file has
           // a material in this session.
-          s_farMats[fg.MatKey] = VizOriginal(g.R);
+          s_farMats[fg.MatKey] = VizOriginal(g.Renderer);
         }
       }
       // A cell with no usable group writes no file and queues nothing.
@@ -115,9 +115,9 @@ namespace PerfMod
         st[sn++] = a; st[sn++] = b; st[sn++] = c;
       }
       // Every per-vertex stream is compacted with the same keep list so the arrays stay aligned;
-      // Cv gets the old length n so it can tell a stream that matched the old vertex count.
-      g.Pos = Cv(g.Pos, n, keep); g.Nrm = Cv(g.Nrm, n, keep); g.Tan = Cv(g.Tan, n, keep); g.Col = Cv(g.Col, n, keep);
-      for (int u = 0; u < 4; u++) g.U[u] = Cv(g.U[u], n, keep);
+      // KeepVertices gets the old length n so it can tell a stream that matched the old vertex count.
+      g.Pos = KeepVertices(g.Pos, n, keep); g.Nrm = KeepVertices(g.Nrm, n, keep); g.Tan = KeepVertices(g.Tan, n, keep); g.Col = KeepVertices(g.Col, n, keep);
+      for (int u = 0; u < 4; u++) g.U[u] = KeepVertices(g.U[u], n, keep);
       // The scratch triangle buffer is pooled and may be longer than sn, so only the used part is
       // copied out.
       var ns = new int[sn]; Array.Copy(st, ns, sn);
@@ -163,18 +163,18 @@ namespace PerfMod
         if (!s_farMats.TryGetValue(g.MatKey, out var src) || src == null) continue;
         // Frozen groups get their own material.
         if (g.Frozen) src = FrozenMat(src);
-        var mesh = MakeFarMesh(g, "far " + g.MatKey, out var cen, out var scl);
+        var mesh = MakeFarMesh(g, "far " + g.MatKey, out var at, out var scale);
         g.Mesh = mesh;
         var go = new GameObject(mesh.name) { layer = g.Layer };
         go.transform.SetParent(f.Go.transform, false);
-        go.transform.localPosition = cen;
-        go.transform.localScale = new Vector3(scl, scl, scl);
+        go.transform.localPosition = at;
+        go.transform.localScale = new Vector3(scale, scale, scale);
         var mf = go.AddComponent<MeshFilter>(); mf.sharedMesh = mesh;
         {
-          var mrr = go.AddComponent<MeshRenderer>();
-          SetFarMaterial(mrr, mesh, src);
+          var mr = go.AddComponent<MeshRenderer>();
+          SetFarMaterial(mr, mesh, src);
           // The source's renderer settings, see FarGroup.
-          g.ApplyRenderer(mrr);
+          g.ApplyRenderer(mr);
         }
         f.Bytes += MeshBytes(mesh);
       }
@@ -283,8 +283,8 @@ namespace PerfMod
       // A near-simulation distance of 1 means a single zone; otherwise the simulated area's edge,
       // half a zone past the centre of its last zone.
       float simDist = (sim.NearSimulationDistance == 1 ? 1f : sim.NearSimulationDistance - 0.5f) * z;
-      float shownMin = simDist + z + CellSize;
-      float shownMax = simDist - z;
+      float bandOuter = simDist + z + CellSize;
+      float bandInner = simDist - z;
       var zonePos = ZoneSystem.GetZonePos(zone);
       if (s_visAt < 0)
       {
@@ -296,7 +296,7 @@ namespace PerfMod
         s_visList.Clear(); s_visList.AddRange(s_far.Values); s_visGone.Clear();
         s_visAt = 0;
       }
-      long visDeadline = Now + (long)(1d / Clock.TickMs);
+      long visDeadline = Now + (long)(VisSliceMs / Clock.TickMs);
       while (s_visAt < s_visList.Count)
       {
         // The clock is checked once every 32 cells to keep the check cheap; the pass resumes from
@@ -351,9 +351,9 @@ namespace PerfMod
           float dRing = Mathf.Max(Mathf.Abs(centre.x - zonePos.x), Mathf.Abs(centre.z - zonePos.z));
           // Cells in this band are built even when not wanted, so they are ready as the player
           // moves.
-          bool loadTer = dRing <= shownMin && dRing > shownMax;
+          bool inPreloadBand = dRing <= bandOuter && dRing > bandInner;
           f.Want = want;
-          if ((want || loadTer) && f.Go == null)
+          if ((want || inPreloadBand) && f.Go == null)
           {
             if (!f.Queued)
             {
@@ -363,7 +363,7 @@ namespace PerfMod
             // Shown only after RealizeSome builds it, never in the same pass.
             want = false; // shown once ready
           }
-          if (want || loadTer) f.HiddenSince = -1f;
+          if (want || inPreloadBand) f.HiddenSince = -1f;
           else if (f.Go != null)
           {
             if (f.HiddenSince < 0f) f.HiddenSince = now;
@@ -408,7 +408,7 @@ namespace PerfMod
             draws += f.Groups.Count; }
         int supersShown = 0;
         foreach (var sp in s_supers.Values)
-          if (sp.Mode)
+          if (sp.Drawn)
           {
             supersShown++;
             if (sp.Level >= 0 && sp.Levels[sp.Level] != null)

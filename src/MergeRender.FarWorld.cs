@@ -262,7 +262,7 @@ namespace PerfMod
             }
             if (s_scanList != null)
             {
-                // Scanning is time-sliced so each tick only spends about one clock tick reading
+                // Scanning is time-sliced so each tick only spends about a millisecond reading
                 // entries, then resumes from s_scanAt.
                 long scanUntil = Now + (long)(1.0 / Clock.TickMs);
                 while (s_scanAt < s_scanList.Count && Now < scanUntil)
@@ -274,8 +274,7 @@ namespace PerfMod
                     // the full scan every sector seen is marked indexed.
                     if (s_rescanFor != null)
                     {
-                        bool inRescan = s_rescanFor.Contains(sect);
-                        if (!inRescan) { s_scanAt++; continue; }
+                        if (!s_rescanFor.Contains(sect)) { s_scanAt++; continue; }
                     }
                     else s_indexed.Add(sect);
                     FarTemplate t = Template(zdo.GetPrefab());
@@ -378,8 +377,7 @@ namespace PerfMod
             if (s_worldPick == NoPick)
                 while (s_worldQueueAt < s_worldQueue.Count)
                 {
-                    KeyValuePair<float, long> peek = s_worldQueue[s_worldQueueAt++];
-                    long next = peek.Value;
+                    long next = s_worldQueue[s_worldQueueAt++].Value;
                     // a queued cell may have been built meanwhile
                     if ((s_worldBuilt.Contains(next) || HaveFar(next)) && !NeedsFine(next, playerPos)) continue;
                     s_worldPick = next;
@@ -475,7 +473,7 @@ namespace PerfMod
                 s_worldScan.AddRange(s_worldCells.Keys);
                 s_worldScanAt = 0;
             }
-            long scanUntil = Now + (long)(1.0 / Clock.TickMs);
+            long scanUntil = Now + (long)(WorldSliceMs / Clock.TickMs);
             Vector3 playerPos = s_scanRef;
             Vector3 ahead = s_scanDir;
             float aheadFade = s_scanAhead, reach = s_scanReach, folReach = s_scanFolReach;

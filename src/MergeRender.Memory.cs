@@ -36,26 +36,26 @@ namespace PerfMod { internal static partial class MergeRender {
                     for (int i = 0; i < n; i++) { int k = i * stride + off; g.Pos[i] = new Vector3(GetF(b, k), GetF(b, k + 4), GetF(b, k + 8)); }
                 } else if (at == VertexAttribute.Normal) {
                     g.Nrm = new Vector3[n];
-                    for (int i = 0; i < n; i++) { int k = i * stride + off; g.Nrm[i] = new Vector3(Get(b, k, a.format), Get(b, k + Fb(a), a.format), Get(b, k + 2 * Fb(a), a.format)); }
+                    for (int i = 0; i < n; i++) { int k = i * stride + off; g.Nrm[i] = new Vector3(Get(b, k, a.format), Get(b, k + ComponentBytes(a), a.format), Get(b, k + 2 * ComponentBytes(a), a.format)); }
                 } else if (at == VertexAttribute.Tangent) {
                     g.Tan = new Vector4[n];
-                    for (int i = 0; i < n; i++) { int k = i * stride + off; g.Tan[i] = new Vector4(Get(b, k, a.format), Get(b, k + Fb(a), a.format), Get(b, k + 2 * Fb(a), a.format), Get(b, k + 3 * Fb(a), a.format)); }
+                    for (int i = 0; i < n; i++) { int k = i * stride + off; g.Tan[i] = new Vector4(Get(b, k, a.format), Get(b, k + ComponentBytes(a), a.format), Get(b, k + 2 * ComponentBytes(a), a.format), Get(b, k + 3 * ComponentBytes(a), a.format)); }
                 } else if (at == VertexAttribute.Color) {
                     g.Col = new Color[n];
-                    for (int i = 0; i < n; i++) { int k = i * stride + off; g.Col[i] = new Color(Get(b, k, a.format), Get(b, k + Fb(a), a.format), Get(b, k + 2 * Fb(a), a.format), Get(b, k + 3 * Fb(a), a.format)); }
+                    for (int i = 0; i < n; i++) { int k = i * stride + off; g.Col[i] = new Color(Get(b, k, a.format), Get(b, k + ComponentBytes(a), a.format), Get(b, k + 2 * ComponentBytes(a), a.format), Get(b, k + 3 * ComponentBytes(a), a.format)); }
                 } else if (si >= 0 && si < 4) {
                     g.U[si] = new Vector4[n];
                     // A two-component texture channel fills z and w with 0.
-                    for (int i = 0; i < n; i++) { int k = i * stride + off; g.U[si][i] = new Vector4(Get(b, k, a.format), Get(b, k + Fb(a), a.format), a.dimension > 2 ? Get(b, k + 2 * Fb(a), a.format) : 0, a.dimension > 3 ? Get(b, k + 3 * Fb(a), a.format) : 0); }
+                    for (int i = 0; i < n; i++) { int k = i * stride + off; g.U[si][i] = new Vector4(Get(b, k, a.format), Get(b, k + ComponentBytes(a), a.format), a.dimension > 2 ? Get(b, k + 2 * ComponentBytes(a), a.format) : 0, a.dimension > 3 ? Get(b, k + 3 * ComponentBytes(a), a.format) : 0); }
                 }
                 // The offset grows even for attributes that were not read, so the ones after them
                 // stay aligned.
                 o += FormatBytes(a.format) * a.dimension;
             }
         }
-        private static int Fb(VertexAttributeDescriptor a) { return FormatBytes(a.format); }
+        private static int ComponentBytes(VertexAttributeDescriptor a) { return FormatBytes(a.format); }
         // little endian, into a stream instead of at a known offset
-        private static void PutF(byte[] b, ref int w, float v) { var u = new FU { F = v }.U; b[w++] = (byte)u; b[w++] = (byte)(u >> 8); b[w++] = (byte)(u >> 16); b[w++] = (byte)(u >> 24); }
+        private static void PutF(byte[] b, ref int w, float v) { var u = new FloatBits { Value = v }.Bits; b[w++] = (byte)u; b[w++] = (byte)(u >> 8); b[w++] = (byte)(u >> 16); b[w++] = (byte)(u >> 24); }
         /// <summary>
         /// Clamped to [-1, 1] and scaled by 32767, so -1 packs as -32767, never -32768.
         /// </summary>
@@ -76,7 +76,7 @@ namespace PerfMod { internal static partial class MergeRender {
         private static ushort ToHalf(float f) {
             // The exponent is rebased from float bias 127 to half bias 15; for example, 1.0f has a
             // raw exponent of 127 and becomes 15.
-            uint x = new FU { F = f }.U, sign = (x >> 16) & 0x8000u; int e = (int)(x >> 23 & 0xff) - 127 + 15; uint m = x & 0x7fffffu;
+            uint x = new FloatBits { Value = f }.Bits, sign = (x >> 16) & 0x8000u; int e = (int)(x >> 23 & 0xff) - 127 + 15; uint m = x & 0x7fffffu;
             // Below the smallest normal half: values more than 10 binary places further down
             // become a signed zero. Others set the hidden bit and shift it into a subnormal,
             // rounding on the last bit shifted out.
@@ -94,7 +94,7 @@ namespace PerfMod { internal static partial class MergeRender {
             if (e == 0) { if (m == 0) x = sign; else { int i = -1; do { i++; m <<= 1; } while ((m & 0x400) == 0); x = sign | (uint)(112 - i) << 23 | ((m & 0x3ff) << 13); } }
             else if (e == 31) x = sign | 0x7f800000u | (m << 13);
             else x = sign | (e - 15 + 127) << 23 | (m << 13);
-            return new FU { U = x }.F;
+            return new FloatBits { Bits = x }.Value;
         }
         // Every mesh a super cell carries, including the ones no level uses
         private static long MeshBytes(List<Mesh> meshes) {
@@ -125,15 +125,15 @@ namespace PerfMod { internal static partial class MergeRender {
             long card = GpuMemory.BudgetBytes, total = GpuMemory.UsageBytes;
             // Example: a card giving 8192 MB keeps max(1024, 1228) = 1228 MB free.
             long reserve = Math.Max(1024L << 20, card / 100 * 15); // bigger on a big card: what Windows keeps itself is not the game's to take
-            long offTile = Math.Max(0, total - FarBytes); // what is in it that the far chunks did not put there
+            long othersBytes = Math.Max(0, total - FarBytes); // what is in it that the far chunks did not put there
             // Continuing that example with 3000 MB used by the rest of the game: 8192 - 1228 -
             // 3000 = 3964 MB, then held between VramFloor and the ceiling.
-            s_budget = Math.Max(VramFloor, Math.Min(FarVramCapMb << 20, card - reserve - offTile));
+            s_budget = Math.Max(VramFloor, Math.Min(FarVramCapMb << 20, card - reserve - othersBytes));
             // Logs only the first budget and any later one that moves by more than a quarter from
             // the last value logged.
             if (s_budgetLogged == 0 || Math.Abs(s_budget - s_budgetLogged) > s_budgetLogged / 4) {
                 s_budgetLogged = s_budget;
-                Plugin.Log.LogInfo("far builds: graphics budget " + (s_budget >> 20) + " MB (Windows gives the game " + (card >> 20) + " MB, the rest of the game uses " + (offTile >> 20) + " MB, " + (reserve >> 20) + " MB kept free; ceiling " + FarVramCapMb + " MB)");
+                Plugin.Log.LogInfo("far builds: graphics budget " + (s_budget >> 20) + " MB (Windows gives the game " + (card >> 20) + " MB, the rest of the game uses " + (othersBytes >> 20) + " MB, " + (reserve >> 20) + " MB kept free; ceiling " + FarVramCapMb + " MB)");
             }
         }
         /// <summary>
@@ -154,7 +154,7 @@ namespace PerfMod { internal static partial class MergeRender {
             if (tier == 0) return d < clear - (resident ? InsideMargin : InsideBack);
             if (d < bandInner - (resident ? AreaMargin : AreaBack)) return true;
             // Without a built big chunk that is drawn over it, a small chunk is kept.
-            if (!s_supers.TryGetValue(SuperKey(origin, 0), out SuperCell big) || !big.Built || !big.Mode) return false;
+            if (!s_supers.TryGetValue(SuperKey(origin, 0), out SuperCell big) || !big.Built || !big.Drawn) return false;
             return ChunkNear(big, refPos) > clear + (resident ? UnderMargin : UnderBack);
         }
         private static float ClearDistance(out float bandInner) {
@@ -217,7 +217,7 @@ namespace PerfMod { internal static partial class MergeRender {
             PressureTick();
             float clear = ClearDistance(out float bandInner);
             long budget = VramBudget;
-            List<SuperCell> drawn = null;
+            List<SuperCell> undrawn = null;
             int gone = 0, back = 0;
             foreach (var sc in s_supers.Values) {
                 float near = ChunkNear(sc, refPos);
@@ -227,7 +227,7 @@ namespace PerfMod { internal static partial class MergeRender {
                     continue;
                 }
                 // Chunks still being built, or the one being made right now, are left alone.
-                if (!sc.Built || sc.Building || (s_superMaking != null && (object)s_superMaking.S == sc)) continue;
+                if (!sc.Built || sc.Building || (s_superMaking != null && s_superMaking.Super == sc)) continue;
                 // When a finer level is needed than the one held, the chunk is queued for a
                 // rebuild.
                 if (LevelNeeded(sc, LevelAhead) < sc.Min) {
@@ -238,11 +238,11 @@ namespace PerfMod { internal static partial class MergeRender {
                     int keep = LevelNeeded(sc, 300);
                     if (keep > sc.Min) DropLevels(sc, keep);
                 }
-                if (!sc.Mode) {
-                    // Only chunks that are not drawn (Mode false) are let go, or become
+                if (!sc.Drawn) {
+                    // Only chunks that are not drawn (Drawn false) are let go, or become
                     // candidates, and only when more than ShowRange + 128 away.
                     if (ChunkUnneeded(sc, near, clear, bandInner, refPos, true)) { SuperClear(sc); sc.Unloaded = true; gone++; }
-                    else if (near > ShowRange + 128 && (drawn = drawn ?? new List<SuperCell>()) != null) drawn.Add(sc);
+                    else if (near > ShowRange + 128 && (undrawn = undrawn ?? new List<SuperCell>()) != null) undrawn.Add(sc);
                 }
             }
             if (gone > 0 || back > 0) Plugin.Log.LogDebug("far builds: " + gone + " chunks let go (can't be drawn from here), " + back + " read in again");
@@ -250,10 +250,10 @@ namespace PerfMod { internal static partial class MergeRender {
             // At or under budget, nothing more is freed, and the next overrun is logged again.
             if (FarBytes <= budget) { s_vramOverLogged = false; return; }
             int freed = 0;
-            if (drawn != null) {
-                drawn.Sort((a, b) => a.LastDrawn != b.LastDrawn ? a.LastDrawn.CompareTo(b.LastDrawn)
+            if (undrawn != null) {
+                undrawn.Sort((a, b) => a.LastDrawn != b.LastDrawn ? a.LastDrawn.CompareTo(b.LastDrawn)
                     : ChunkNear(b, refPos).CompareTo(ChunkNear(a, refPos))); // the one drawn longest ago first, then the farthest
-                foreach (var sc in drawn) {
+                foreach (var sc in undrawn) {
                     // Frees down to 90% of budget rather than exactly to it, so this does not run
                     // again on the next tick.
                     if (FarBytes <= budget * 9 / 10) break;
@@ -266,8 +266,8 @@ namespace PerfMod { internal static partial class MergeRender {
         private static float ChunkNear(SuperCell sc, Vector3 p) {
             // The distance on XZ from p to the chunk's square; it is 0 inside it, and height is
             // ignored.
-            float dx = Mathf.Max(new float[] { sc.Origin.x - p.x, 0, p.x - (sc.Origin.x + sc.Size) });
-            float dz = Mathf.Max(new float[] { sc.Origin.z - p.z, 0, p.z - (sc.Origin.z + sc.Size) });
+            float dx = Mathf.Max(sc.Origin.x - p.x, 0, p.x - (sc.Origin.x + sc.Size));
+            float dz = Mathf.Max(sc.Origin.z - p.z, 0, p.z - (sc.Origin.z + sc.Size));
             return Mathf.Sqrt(dx * dx + dz * dz);
         }
         // A mesh's own size in bytes, from its own layout rather than a guess at one.
@@ -354,7 +354,7 @@ namespace PerfMod { internal static partial class MergeRender {
                 int p = s.Tier;
                 if (!s.Built) continue;
                 // Tier is used as an index of size 2: 0 for big chunks, 1 for small ones.
-                pathN[p]++; bool show = s.Mode && s.Level >= 0; GameObject cur = show ? s.Levels[s.Level] : null;
+                pathN[p]++; bool show = s.Drawn && s.Level >= 0; GameObject cur = show ? s.Levels[s.Level] : null;
                 if (show) { pathDrawn[p]++; long db = ObjBytes(cur, ref idx16, ref idx32); pathB[p] += db; if (p == 0) { lvl[s.Level] += db; lvlN[s.Level]++; } }
                 // every other created level as well, not just the next one down
                 for (int l = 0; l < s.Levels.Length; l++) if (s.Levels[l] != null && (l == 0 || s.Levels[l] != s.Levels[l - 1])) {

@@ -268,27 +268,27 @@ namespace PerfMod
         {
             while (true)
             {
-                FarCell built;
-                lock (s_farLock) { if (s_refilled.Count == 0) break; built = s_refilled.Dequeue(); }
-                s_refilling.Remove(built.Id);
+                FarCell loaded;
+                lock (s_farLock) { if (s_refilled.Count == 0) break; loaded = s_refilled.Dequeue(); }
+                s_refilling.Remove(loaded.Id);
                 // A stub coming back means the read failed. The cell stays evicted and out of
                 // s_refilling, so a later request can try again.
-                if (built.Evicted) continue;                                // file not there after all: it stays dead
+                if (loaded.Evicted) continue;                                // file not there after all: it stays dead
                 FarCell cell;
                 // The cell may have left range or been refilled already. In either case the loaded
                 // data is dropped.
-                if (!s_far.TryGetValue(built.Id, out cell) || !cell.Evicted) continue; // left range, or somebody else refilled it
+                if (!s_far.TryGetValue(loaded.Id, out cell) || !cell.Evicted) continue; // left range, or somebody else refilled it
                 // Same group list: take over the read arrays group by group; otherwise replace the groups
-                if (built.Groups.Count == cell.Groups.Count)
+                if (loaded.Groups.Count == cell.Groups.Count)
                 {
                     for (int k = 0; k < cell.Groups.Count; k++)
                     {
-                        var g = cell.Groups[k]; var s = built.Groups[k];
+                        var g = cell.Groups[k]; var s = loaded.Groups[k];
                         g.Packed = s.Packed; g.Tri = s.Tri; g.Layout = s.Layout; g.VertexCount = s.VertexCount;
                         g.PackedBounds = s.PackedBounds; g.Gpu = s.Gpu; g.GpuLayout = s.GpuLayout; g.GpuMin = s.GpuMin; g.GpuScale = s.GpuScale;
                     }
                 }
-                else { FarUnrealize(cell); cell.Groups.Clear(); cell.Groups.AddRange(built.Groups); }
+                else { FarUnrealize(cell); cell.Groups.Clear(); cell.Groups.AddRange(loaded.Groups); }
                 cell.Evicted = false;
                 // Resetting ReadyAt means the cell must sit for SettleSeconds before it can be
                 // evicted again, which prevents an evict/refill loop.
@@ -392,8 +392,8 @@ namespace PerfMod
                     g.PackedBounds = new Bounds(new Vector3(r.ReadSingle(), r.ReadSingle(), r.ReadSingle()), new Vector3(r.ReadSingle(), r.ReadSingle(), r.ReadSingle()));
                     // Each group's two arrays are skipped by their 4-byte element counts. The long
                     // multiply avoids int overflow on large lengths.
-                    int sLen = r.ReadInt32(); r.BaseStream.Seek(sLen * 4L, SeekOrigin.Current);
-                    int dLen = r.ReadInt32(); r.BaseStream.Seek(dLen * 4L, SeekOrigin.Current);
+                    int packedLen = r.ReadInt32(); r.BaseStream.Seek(packedLen * 4L, SeekOrigin.Current);
+                    int triLen = r.ReadInt32(); r.BaseStream.Seek(triLen * 4L, SeekOrigin.Current);
                     f.Groups.Add(g);
                 }
                 return f;

@@ -45,8 +45,8 @@ namespace PerfMod
             s_worldCells = new Dictionary<long, List<FarPiece>>();
             s_worldBuilt = new HashSet<long>();
             s_scanAt = -1;
-            // The capacity of 33 is only an initial size. The list still grows past it.
-            s_worldQueue = new List<KeyValuePair<float, long>>(33);
+            // The capacity of WorldQueueSize + 1 is only an initial size. The list still grows past it.
+            s_worldQueue = new List<KeyValuePair<float, long>>(WorldQueueSize + 1);
             FoliageDistance = DefaultReach;
             s_fogLimit = float.MaxValue;
             s_lodScale = 1f;
@@ -60,7 +60,7 @@ namespace PerfMod
             s_bases = new List<Vector3>();
             s_worldScan = new List<long>();
             s_worldScanAt = -1;
-            s_worldQueueNext = new List<KeyValuePair<float, long>>(33);
+            s_worldQueueNext = new List<KeyValuePair<float, long>>(WorldQueueSize + 1);
             s_worldDone = new Queue<long>();
             s_worldIdleCells = -1;
             s_worldIdleBuilt = -1;
@@ -338,7 +338,7 @@ namespace PerfMod
             public int Tier;
             public float Size;
             public bool Building;
-            public bool Mode;
+            public bool Drawn;
             public GameObject FoliageObj;
             public long Bytes;
             public bool Unloaded;
@@ -363,7 +363,7 @@ namespace PerfMod
         }
         private class SuperResult
         {
-            public SuperCell S;
+            public SuperCell Super;
             public List<FarGroup> Fine;
             public List<FarGroup>[] Levels;
             public long Sig;
@@ -469,7 +469,7 @@ namespace PerfMod
         private class Group
         {
             public Mesh Mesh;
-            public MeshRenderer R;
+            public MeshRenderer Renderer;
             /// <summary>
             /// Exactly one of the 16-bit or 32-bit index pairs is in use, chosen by Is32.
             /// </summary>

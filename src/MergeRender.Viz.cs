@@ -27,16 +27,16 @@ namespace PerfMod
             int stride = 3;
             // An offset of -1 means the attribute is absent from the output, and the copy loop
             // tests for this before writing.
-            int no = -1, to_ = -1, co = -1;
-            if (desc.Normal)  { no = stride; stride += 3; attrs.Add(new VertexAttributeDescriptor(VertexAttribute.Normal, VertexAttributeFormat.Float32, 3)); }
-            if (desc.Tangent) { to_ = stride; stride += 4; attrs.Add(new VertexAttributeDescriptor(VertexAttribute.Tangent, VertexAttributeFormat.Float32, 4)); }
-            if (desc.Color)   { co = stride; stride += 4; attrs.Add(new VertexAttributeDescriptor(VertexAttribute.Color, VertexAttributeFormat.Float32, 4)); }
+            int normalAt = -1, tangentAt = -1, colourAt = -1;
+            if (desc.Normal)  { normalAt = stride; stride += 3; attrs.Add(new VertexAttributeDescriptor(VertexAttribute.Normal, VertexAttributeFormat.Float32, 3)); }
+            if (desc.Tangent) { tangentAt = stride; stride += 4; attrs.Add(new VertexAttributeDescriptor(VertexAttribute.Tangent, VertexAttributeFormat.Float32, 4)); }
+            if (desc.Color)   { colourAt = stride; stride += 4; attrs.Add(new VertexAttributeDescriptor(VertexAttribute.Color, VertexAttributeFormat.Float32, 4)); }
             int[] uvsOf = { desc.Uv0, desc.Uv1, desc.Uv2, desc.Uv3 };
-            int[] uo = { -1, -1, -1, -1 };
+            int[] uvAt = { -1, -1, -1, -1 };
             // Every UV set is written as four floats whatever its width in the source, so the
             // layout does not depend on any one source mesh.
             for (int u = 0; u < 4; u++)
-                if (uvsOf[u] > 0) { uo[u] = stride; stride += 4; attrs.Add(new VertexAttributeDescriptor(VertexAttribute.TexCoord0 + u, VertexAttributeFormat.Float32, 4)); }
+                if (uvsOf[u] > 0) { uvAt[u] = stride; stride += 4; attrs.Add(new VertexAttributeDescriptor(VertexAttribute.TexCoord0 + u, VertexAttributeFormat.Float32, 4)); }
             bool idx32 = o.indexFormat == IndexFormat.UInt32;
             var outV = o.GetVertexData<float>();
             // Only the view matching the output index format is taken. The other stays default and
@@ -85,7 +85,7 @@ namespace PerfMod
                 var uv = new NativeArray<Vector4>[4];
                 var hasU = new bool[4];
                 for (int u = 0; u < 4; u++)
-                    if (uo[u] >= 0) { uv[u] = new NativeArray<Vector4>(n, Allocator.TempJob, NativeArrayOptions.UninitializedMemory); hasU[u] = m.HasVertexAttribute(VertexAttribute.TexCoord0 + u); if (hasU[u]) m.GetUVs(u, uv[u]); }
+                    if (uvAt[u] >= 0) { uv[u] = new NativeArray<Vector4>(n, Allocator.TempJob, NativeArrayOptions.UninitializedMemory); hasU[u] = m.HasVertexAttribute(VertexAttribute.TexCoord0 + u); if (hasU[u]) m.GetUVs(u, uv[u]); }
 
                 int kept = 0;
                 for (int i = 0; i < n; i++)
@@ -95,35 +95,35 @@ namespace PerfMod
                     int dest = map[i];
                     if (dest < 0) continue;
                     kept++;
-                    int o_ = dest * stride;
+                    int vertexAt = dest * stride;
                     Vector3 wp = pd.M.MultiplyPoint3x4(pos[i]);
-                    outV[o_] = wp.x; outV[o_ + 1] = wp.y; outV[o_ + 2] = wp.z;
-                    if (no >= 0)
+                    outV[vertexAt] = wp.x; outV[vertexAt + 1] = wp.y; outV[vertexAt + 2] = wp.z;
+                    if (normalAt >= 0)
                     {
                         // A source without normals gets a zero normal rather than a made-up one.
                         Vector3 wn = hasN ? inv.MultiplyVector(nor[i]).normalized : Vector3.zero;
-                        outV[o_ + no] = wn.x; outV[o_ + no + 1] = wn.y; outV[o_ + no + 2] = wn.z;
+                        outV[vertexAt + normalAt] = wn.x; outV[vertexAt + normalAt + 1] = wn.y; outV[vertexAt + normalAt + 2] = wn.z;
                     }
-                    if (to_ >= 0)
+                    if (tangentAt >= 0)
                     {
                         // A missing tangent defaults to (0,0,0,1). w is copied untransformed
                         // because it only carries the handedness sign.
                         Vector4 t = hasT ? tan[i] : new Vector4(0, 0, 0, 1);
                         Vector3 wt = pd.M.MultiplyVector(new Vector3(t.x, t.y, t.z)).normalized;
-                        outV[o_ + to_] = wt.x; outV[o_ + to_ + 1] = wt.y; outV[o_ + to_ + 2] = wt.z; outV[o_ + to_ + 3] = t.w;
+                        outV[vertexAt + tangentAt] = wt.x; outV[vertexAt + tangentAt + 1] = wt.y; outV[vertexAt + tangentAt + 2] = wt.z; outV[vertexAt + tangentAt + 3] = t.w;
                     }
-                    if (co >= 0)
+                    if (colourAt >= 0)
                     {
                         // A missing colour defaults to white, so a multiplying shader leaves such
                         // parts unchanged.
                         Color c = hasC ? col[i] : Color.white;
-                        outV[o_ + co] = c.r; outV[o_ + co + 1] = c.g; outV[o_ + co + 2] = c.b; outV[o_ + co + 3] = c.a;
+                        outV[vertexAt + colourAt] = c.r; outV[vertexAt + colourAt + 1] = c.g; outV[vertexAt + colourAt + 2] = c.b; outV[vertexAt + colourAt + 3] = c.a;
                     }
                     for (int u = 0; u < 4; u++)
-                        if (uo[u] >= 0)
+                        if (uvAt[u] >= 0)
                         {
                             Vector4 t = hasU[u] ? uv[u][i] : Vector4.zero;
-                            outV[o_ + uo[u]] = t.x; outV[o_ + uo[u] + 1] = t.y; outV[o_ + uo[u] + 2] = t.z; outV[o_ + uo[u] + 3] = t.w;
+                            outV[vertexAt + uvAt[u]] = t.x; outV[vertexAt + uvAt[u] + 1] = t.y; outV[vertexAt + uvAt[u] + 2] = t.z; outV[vertexAt + uvAt[u] + 3] = t.w;
                         }
                 }
 
@@ -138,7 +138,7 @@ namespace PerfMod
                 // Every TempJob buffer is freed per part. Skipping this would leak on each of the
                 // part loop's iterations.
                 sub.Dispose(); map.Dispose(); pos.Dispose(); nor.Dispose(); tan.Dispose(); col.Dispose();
-                for (int u = 0; u < 4; u++) if (uo[u] >= 0) uv[u].Dispose();
+                for (int u = 0; u < 4; u++) if (uvAt[u] >= 0) uv[u].Dispose();
             }
         }
 
@@ -226,7 +226,7 @@ namespace PerfMod
                 // Knuth-style multiplicative hash of the instance ID, taken modulo 24. This gives
                 // neighbouring IDs scattered but stable colours, and the same piece keeps its
                 // colour between ticks.
-                int bucket = (int)((uint)(w.GetInstanceID() * 2654435761L) % 24u);
+                int bucket = (int)((uint)(w.GetInstanceID() * 2654435761L) % PaletteSize);
                 bool shown = false;
                 foreach (var r in rs)
                 {
@@ -252,13 +252,13 @@ namespace PerfMod
             {
                 if (c.Go == null) continue;
                 // x and z both count: x is folded into the low bits before they are hashed
-                int bucket = (int)((uint)((c.Id + (c.Id >> 32) * 2654435761L) * 2654435761L) % 24u);
+                int bucket = (int)((uint)((c.Id + (c.Id >> 32) * 2654435761L) * 2654435761L) % PaletteSize);
                 foreach (var g in c.Groups)
-                    if (g.R != null)
+                    if (g.Renderer != null)
                     {
-                        s_vizWant[g.R] = bucket;
+                        s_vizWant[g.Renderer] = bucket;
                         ++meshes;
-                        if (g.R.isVisible) ++onScreen;
+                        if (g.Renderer.isVisible) ++onScreen;
                     }
                 foreach (var m in c.Pieces) if (m.InMesh) ++pieces;
             }
@@ -270,7 +270,7 @@ namespace PerfMod
             {
                 if (c.Go == null) continue;
                 int key;
-                if (Viz == VizMode.Foliage) { if (!c.Foliage) continue; key = 1090; }
+                if (Viz == VizMode.Foliage) { if (!c.Foliage) continue; key = KeyFar + 90; }
                 else key = KeyFar + (Viz == VizMode.Lod ? 80 : 30);
                 VizObject(c.Go, key, ref objects, ref onScreen);
             }
@@ -282,14 +282,14 @@ namespace PerfMod
                     // Neighbouring levels can share one object. Colouring it twice would let the
                     // later level's key win and count it twice.
                     if (L > 0 && g == s.Levels[L - 1]) continue;
-                    int key = Viz == VizMode.Lod ? 1070 + L : KeyFar + (s.Tier == 0 ? 10 : 20) + L;
+                    int key = Viz == VizMode.Lod ? KeyFar + 70 + L : KeyFar + (s.Tier == 0 ? 10 : 20) + L;
                     if (Viz == VizMode.Foliage)
                         foreach (var r in Children(g))
                         {
                             // In foliage mode only frozen-material renderers are tinted.
                             // VizOriginal is used because an already-tinted renderer's current
                             // material would not be found in s_frozen.
-                            if (r != null && s_frozen.ContainsValue(VizOriginal(r))) { s_vizWant[r] = 1090; ++objects; if (r.isVisible) ++onScreen; }
+                            if (r != null && s_frozen.ContainsValue(VizOriginal(r))) { s_vizWant[r] = KeyFar + 90; ++objects; if (r.isVisible) ++onScreen; }
                         }
                     else VizObject(g, key, ref objects, ref onScreen);
                 }
@@ -388,9 +388,8 @@ namespace PerfMod
             if (m == null) return null;
             // A cached tint whose material was destroyed reads as null and is rebuilt.
             if (s_vizMats.TryGetValue((m, key), out var t) && t != null) return t;
-            var tint = new Material(m);
-            tint.name = m.name + " (perf viz)";
-            t = tint;
+            t = new Material(m);
+            t.name = m.name + " (perf viz)";
             // Whatever built the far view already put the surface where it was wanted: gloss included,
             // and the known-good shader. Frozen surfaces light where they were frozen.
             bool froze = s_frozen.ContainsValue(m) || m.renderQueue >= 2450;
@@ -453,11 +452,11 @@ namespace PerfMod
             // Level 0 scales colours by .8, and each level removes 16% of that. Level 3 gives .8 ×
             // .52 = .416.
             float dark = .8f * (1f - .16f * level);
-            Color Dk(float r, float g, float b) { return new Color(r * dark, g * dark, b * dark, 1f); }
+            Color Darken(float r, float g, float b) { return new Color(r * dark, g * dark, b * dark, 1f); }
             switch (family)
             {
-                case 1: return Dk(.2f, .45f, 1f);                                                                             // Blue: 256 m chunks.
-                case 2: return Dk(.1f, .85f, .8f);                                                                            // Teal: 64 m chunks.
+                case 1: return Darken(.2f, .45f, 1f);                                                                             // Blue: 256 m chunks.
+                case 2: return Darken(.1f, .85f, .8f);                                                                            // Teal: 64 m chunks.
                 case 3: return new Color(1f, .55f, .1f);                                                                       // Orange: single cells (hand-off ring).
                 case 4: return new Color(1f, .2f, .9f);                                                                       // Magenta: ships, carts.
                 // Within the level family, 0 is green, 1 yellow, 2 orange, and every level above

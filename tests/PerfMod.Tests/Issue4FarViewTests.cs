@@ -116,7 +116,7 @@ namespace PerfMod.Tests
             if (c != null && (bool)F(c, "Shown") && F(c, "Go") is GameObject go && go.activeInHierarchy && go.name.StartsWith("far ")) return true;
             Vector3 o = (Vector3)Call("OriginOf", BaseCells[0], false);
             for (int tier = 0; tier < 2; tier++)
-                if (Dict("s_supers")[Call("SuperKey", o, tier)] is object sc && (bool)F(sc, "Mode") && (int)F(sc, "Level") >= 0) return true;
+                if (Dict("s_supers")[Call("SuperKey", o, tier)] is object sc && (bool)F(sc, "Drawn") && (int)F(sc, "Level") >= 0) return true;
             return false;
         }
     }
