@@ -200,7 +200,7 @@ namespace PerfMod
                         // read inside one tick, and let the client re-ask
                         // whatever didn't fit
                         if (cellBody.Length > 131072L) break;
-                        uint hash = s_index.TryGetValue(a, out uint key) ? key : 0;
+                        uint hash = s_index.TryGetValue(a, out uint stored) ? stored : 0;
                         cell.Write(hash);
                         if (FarManifest.IsTerrain(a))
                         {

@@ -421,11 +421,9 @@ internal static partial class MergeRender
             }
             // Weld by position, normal and first uv (see FarQuadric.WeldSoft).
             var rep = FarQuadric.WeldSoft(pos, nrm, uv0f, n, SoftWeldCos, SoftWeldUv, FarQuadric.Grow(ref scratch.Rep, n), scratch);
-            FarQuadric.Stats stats;
-            var partsR = FarQuadric.Levels(pos, n, fine.Tri, QuadricBounds, out stats, rep, scratch);
+            var levelFaces = FarQuadric.Levels(pos, n, fine.Tri, QuadricBounds, out _, rep, scratch);
             for (var lv = 0; lv < levels.Length; lv++) {
-                var src = partsR[lv];
-                var g = Subset(fine, src);
+                var g = Subset(fine, levelFaces[lv]);
                 Pack(g);
                 levels[lv].Add(g);
             }

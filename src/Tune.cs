@@ -155,7 +155,7 @@ namespace PerfMod
                         : arg == "far" ? MergeRender.VizMode.Far
                         : arg == "lod" ? MergeRender.VizMode.Lod
                         : arg == "foliage" ? MergeRender.VizMode.Foliage
-                        : arg == "off" ? MergeRender.VizMode.Off : MergeRender.VizMode.Off;
+                        : MergeRender.VizMode.Off;
                     // An unknown or empty word prints usage and leaves the current view as it is.
                     if (arg != "pieces" && arg != "cells" && arg != "far" && arg != "lod" && arg != "foliage" && arg != "off")
                     { args.Context.AddString("perf viz pieces|cells|far|lod|foliage|off - false-colour views of what the mod draws"); break; }

@@ -9,9 +9,9 @@ using Xunit;
 
 namespace PerfMod.Tests
 {
-    // Issue 8: far view on servers. Server and client are games started as users start them, each
+    // Far view on servers. Server and client are games started as users start them, each
     // with a game folder of its own, talking over 127.0.0.1.
-    public class Issue8FarNetTests
+    public class FarNetTests
     {
         const string FarOn = "[Far builds]\nEnabled = true\n";
         static string Temp() => Path.Combine(Path.GetTempPath(), "perfmod-i8-" + Guid.NewGuid().ToString("N"));

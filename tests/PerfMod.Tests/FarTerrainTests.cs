@@ -8,8 +8,8 @@ using Xunit;
 
 namespace PerfMod.Tests
 {
-    // Issue 7: terrain edits on the distant land.
-    public class Issue7FarTerrainTests
+    // Terrain edits on the distant land.
+    public class FarTerrainTests
     {
         // The ground at a point, untouched and on the distant land (once it is built), and the
         // distant land's paint there.

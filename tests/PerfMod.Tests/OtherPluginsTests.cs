@@ -12,7 +12,7 @@ namespace PerfMod.Tests
     // The links to the two other plug-ins. Each is installed as a user does it, its dll dropped into
     // the plugins folder of a second game started with a folder of its own, so the shared game
     // keeps none of it. The rules under the links are tried on the shared game.
-    public class Issue11OtherPluginsTests
+    public class OtherPluginsTests
     {
         // A second game with the other plug-in's dll in its plugins folder and the settings of both.
         static GameProcess SecondGame(string plugin, string settings)

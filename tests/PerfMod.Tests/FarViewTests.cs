@@ -121,10 +121,10 @@ namespace PerfMod.Tests
         }
     }
 
-    // Issue 4: far copies of bases, drawn past the game's range.
-    public class Issue4FarViewTests
+    // Far copies of bases, drawn past the game's range.
+    public class FarViewTests
     {
-        public Issue4FarViewTests() => _ = TheGame.Root;
+        public FarViewTests() => _ = TheGame.Root;
 
         [Fact]
         public void CellsAreCapturedAndDrawnFarAway()

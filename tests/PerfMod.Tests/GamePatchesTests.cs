@@ -11,7 +11,7 @@ using Xunit;
 namespace PerfMod.Tests
 {
     // Streaming, water, floaters, zones and terrain builds: each compared on with off in the one game.
-    public class Issue9GamePatchesTests
+    public class GamePatchesTests
     {
         static readonly AccessTools.FieldRef<ZNetScene, Dictionary<ZDO, ZNetView>> Instances =
             AccessTools.FieldRefAccess<ZNetScene, Dictionary<ZDO, ZNetView>>("m_instances");
@@ -36,8 +36,8 @@ namespace PerfMod.Tests
         [Fact]
         public void StreamingSkipMakesTheSameObjectsAndSkipsIdlePasses()
         {
-            var h = new Harmony("issue9.count");
-            h.Patch(AccessTools.Method(typeof(ZNetScene), "CreateDestroyObjects"), postfix: new HarmonyMethod(typeof(Issue9GamePatchesTests), nameof(Counted)));
+            var h = new Harmony("tests.count");
+            h.Patch(AccessTools.Method(typeof(ZNetScene), "CreateDestroyObjects"), postfix: new HarmonyMethod(typeof(GamePatchesTests), nameof(Counted)));
             var seen = new List<string>();
             try
             {
@@ -55,7 +55,7 @@ namespace PerfMod.Tests
                     Assert.Empty(Live("wood_wall", -1280, 0, 8));
                 });
             }
-            finally { h.UnpatchAll("issue9.count"); }
+            finally { h.UnpatchAll("tests.count"); }
             Assert.Equal(3, seen[0].Split(',').Length);
             Assert.Equal(seen[0], seen[1]);
         }

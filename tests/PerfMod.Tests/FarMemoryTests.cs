@@ -6,10 +6,10 @@ using Xunit;
 
 namespace PerfMod.Tests
 {
-    // Issue 6: far view's graphics memory budget, residency and the memory log.
-    public class Issue6FarMemoryTests
+    // Far view's graphics memory budget, residency and the memory log.
+    public class FarMemoryTests
     {
-        public Issue6FarMemoryTests() => _ = TheGame.Root;
+        public FarMemoryTests() => _ = TheGame.Root;
 
         static long Budget => (long)Far.Get("VramBudget");
 

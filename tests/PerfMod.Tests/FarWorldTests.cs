@@ -9,7 +9,7 @@ using Xunit;
 namespace PerfMod.Tests
 {
     // Far view from the world's records: a base, trees, a rock and a ship placed 1.2 km from Home.
-    public class Issue5FarWorldTests
+    public class FarWorldTests
     {
         static readonly Vector3 Home = new Vector3(-2000f, 0f, 1400f), Place = new Vector3(-2000f, 0f, 2600f);
         static readonly Vector3 Trees = Place + new Vector3(0f, 0f, 40f), Ship = Place + new Vector3(0f, 0f, -40f);

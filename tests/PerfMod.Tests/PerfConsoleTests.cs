@@ -8,7 +8,7 @@ using Xunit;
 namespace PerfMod.Tests
 {
     // The perf console: status and switches, the fps readout, the colour views, tune, reset, the shortcuts.
-    public class Issue10PerfConsoleTests
+    public class PerfConsoleTests
     {
         static bool s_built;
 

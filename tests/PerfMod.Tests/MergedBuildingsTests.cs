@@ -9,10 +9,10 @@ namespace PerfMod.Tests
 {
     // Merged buildings: pieces built with the game's commands, merged by the plug-in as the game
     // loads it. Each test builds in a 64 m block of its own and takes its pieces down at the end.
-    public class Issue3MergedBuildingsTests
+    public class MergedBuildingsTests
     {
         // Other tests leave the player far out; these build beside the start.
-        public Issue3MergedBuildingsTests() => TheGame.Type("goto 0 0");
+        public MergedBuildingsTests() => TheGame.Type("goto 0 0");
 
         // A block beside the player's, its corner on every cell size's grid.
         static Vector3 Spot(int k)
