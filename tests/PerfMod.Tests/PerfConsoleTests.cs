@@ -12,6 +12,8 @@ namespace PerfMod.Tests
     {
         static bool s_built;
 
+        public PerfConsoleTests() => _ = TheGame.Root;
+
         // A small base beside the player, merged.
         static void Base()
         {
