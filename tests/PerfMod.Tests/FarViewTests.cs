@@ -18,7 +18,7 @@ namespace PerfMod.Tests
         public static object Call(string name, params object[] a) =>
             MR.GetMethods(All).First(m => m.Name == name && m.GetParameters().Length == a.Length).Invoke(null, a);
         public static object Get(string name) =>
-            (object)MR.GetField(name, All)?.GetValue(null) ?? MR.GetProperty(name, All).GetValue(null);
+            MR.GetField(name, All) is FieldInfo f ? f.GetValue(null) : MR.GetProperty(name, All).GetValue(null);
         public static void Set(string name, object v) => MR.GetField(name, All).SetValue(null, v);
         public static object New(string type) => Activator.CreateInstance(MR.GetNestedType(type, All));
         public static object F(object o, string name) =>
